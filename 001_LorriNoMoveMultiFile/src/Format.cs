@@ -1,0 +1,6 @@
+namespace LorriNo.Move.MultiFile;
+
+public enum Format
+{
+    GZip = 1,
+}

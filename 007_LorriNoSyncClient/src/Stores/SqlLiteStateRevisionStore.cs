@@ -1,0 +1,37 @@
+using LorriNo.Sync.Client.Domain;
+using LorriNo.Sync.Client.Infrastructure;
+using LorriNo.Sync.Client.Stores.Domain;
+using Garrato.RevisionState.Client.GrpcServices;
+using LorriNo.Sync.MessageTypes.Shared;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace LorriNo.Sync.Client.Stores
+{
+    /// <summary>
+    /// Reads the resume point for a sync task from the local SQLite database, creating the task
+    /// record on first request so callers always get a revision back.
+    /// </summary>
+    public class SqlLiteStateRevisionStore : IStateRevisionStore
+    {
+        private readonly ISyncContextFactory _syncContextFactory;
+        private readonly ILogger<SqlLiteStateRevisionStore> _logger;
+
+        public SqlLiteStateRevisionStore(ISyncContextFactory syncContextFactory, ILogger<SqlLiteStateRevisionStore> logger)
+        {
+            _syncContextFactory = syncContextFactory;
+            _logger = logger;
+        }
+        
+        public async Task<(long currentRevision, RevisionsStatus status)> GetCurrentRevision(Guid taskId, StateType stateType)
+        {
+            // The context is disposed at the end of the method, so each lookup uses its own
+            // short-lived context.
+            using var dbContext = _syncContextFactory.CreateSyncContext(null);
+            var task = await dbContext.Context.GetOrCreateSyncTask(taskId, stateType).ConfigureAwait(false);
+            
+            // The stored status is cast to RevisionsStatus without a range check.
+            return (task.CurrentRevision, (RevisionsStatus)task.Status);
+        }
+    }
+}

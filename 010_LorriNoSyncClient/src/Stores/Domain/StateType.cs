@@ -1,0 +1,13 @@
+namespace LorriNo.Sync.Client.Stores.Domain;
+
+/// <summary>
+/// Zero is Unknown, so a default or unset value never selects a real state.
+/// </summary>
+public enum StateType
+{
+    Unknown = 0,
+    LocalState = 1,
+    RemoteState = 2,
+    DestinationState = 3,
+    Unused = 4
+}

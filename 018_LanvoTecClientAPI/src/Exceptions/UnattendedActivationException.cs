@@ -1,0 +1,11 @@
+using System;
+
+namespace LanvoTec.Client.API.Exceptions
+{
+    public class UnattendedActivationException : Exception
+    {
+        public UnattendedActivationException(string message) : base(message)
+        {
+        }
+    }
+}
