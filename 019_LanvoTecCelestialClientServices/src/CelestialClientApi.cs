@@ -1,6 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using LanvoTec.Services.TelteRexClient;
+using LanvoTec.Services.DigitalPlaformClient;
 
 namespace LanvoTec.Celestial.Client.Services;
 

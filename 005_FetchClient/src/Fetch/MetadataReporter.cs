@@ -81,7 +81,7 @@ public class MetadataReporter : BackgroundService
     /// Severity indexes an eight-slot array, so it must be 0 to 7, otherwise an
     /// IndexOutOfRangeException is thrown.
     /// </summary>
-    public void RegisterTraffic(IPAddress address, string hostname, int severity, int size, bool sent)
+    public void RegisterTraffic(IPAddress address, string hostname, int severity, int size, bool success)
     {
         // Lookup and insert are separate steps, and the counters are plain increments, so
         // concurrent calls for a new hostname or the same device can lose counts.
@@ -99,7 +99,7 @@ public class MetadataReporter : BackgroundService
         deviceTraffic.LogSize += size;
         deviceTraffic.LinesBySeverity[severity]++;
 
-        if (sent)
+        if (success)
         {
             deviceTraffic.LinesSentBySeverity[severity]++;
             deviceTraffic.LogSizeSent += size;
