@@ -9,14 +9,15 @@ using Akka.Hosting;
 using Garrato.BlobStore;
 using Garrato.BlobStore.Configuration;
 using Garrato.BlobStore.Persistence.Sqlite.Actors;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Responses;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Responses;
 using Garrato.BlobStore.Persistence.Sqlite.Providers;
 using Garrato.BlobStore.Persistence.Sqlite.Services;
 using Microsoft.Data.Sqlite;
 using OneOf;
 using OneOf.Types;
 using MemoryBuffer = Garrato.BlobStore.MemoryBuffer;
+using Success = Garrato.BlobStore.Persistence.Sqlite.Actors.Responses.Success;
 
 namespace Garrato.BlobStore.Persistence.Sqlite;
 
@@ -160,8 +161,8 @@ public class SqliteBlobStorePersistence : IBlobStorePersistence
             var path = Path.Combine(basePath, chunkPosition.PartialPathToContainer)
                            .Replace('/', Path.DirectorySeparatorChar);
 
-            // A ByteChunk created before the try is what gets yielded when the read or match
-            // throws.
+            // A ByteChunk created before the try stays empty when the read or match throws, and
+            // an empty one is not yielded.
             var chunk = new ByteChunk();
 
             try
@@ -180,7 +181,8 @@ public class SqliteBlobStorePersistence : IBlobStorePersistence
                 // Ends up not returning the chunk if it fails, which we want.
             }
 
-            yield return chunk;
+            if (chunk.ChunkInformation.Hash is not null)
+                yield return chunk;
         }
     }
 

@@ -1,3 +1,5 @@
+using System.Buffers;
+
 namespace Garrato.BlobStore;
 
 /// <summary>
@@ -11,5 +13,15 @@ public readonly struct ByteChunk(MemoryBuffer data, ChunkInformation chunkInform
     public void Dispose()
     {
         Data.Dispose();
+    }
+
+    /// <summary>
+    /// Copies the data into a pooled buffer that the new chunk owns.
+    /// </summary>
+    public static ByteChunk Create(ReadOnlySpan<byte> data, string hash, short level)
+    {
+        var owner = MemoryPool<byte>.Shared.Rent(data.Length);
+        data.CopyTo(owner.Memory.Span);
+        return new ByteChunk(new MemoryBuffer(owner, data.Length), new ChunkInformation(hash, level, data.Length));
     }
 }

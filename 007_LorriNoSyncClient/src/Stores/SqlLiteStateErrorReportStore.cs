@@ -55,9 +55,9 @@ namespace LorriNo.Sync.Client.Stores
                     Path = er.Path.Split(Path.DirectorySeparatorChar),
                     ChangeType = er.ChangeType switch
                     {
-                        0 => DirectoryState.Common.Operations.Diff.StateChange.Add,
-                        1 => DirectoryState.Common.Operations.Diff.StateChange.Modify,
-                        2 => DirectoryState.Common.Operations.Diff.StateChange.Remove,
+                        0 => DirectoryState.Common.Operations.Diff.StateChange.Created,
+                        1 => DirectoryState.Common.Operations.Diff.StateChange.Changed,
+                        2 => DirectoryState.Common.Operations.Diff.StateChange.Deleted,
                         _ => throw new ArgumentException("Unknown ChangeType")
                     }
                 };
@@ -89,9 +89,9 @@ namespace LorriNo.Sync.Client.Stores
                     Path = er.Path.Split(Path.DirectorySeparatorChar),
                     ChangeType = er.ChangeType switch
                     {
-                        0 => DirectoryState.Common.Operations.Diff.StateChange.Add,
-                        1 => DirectoryState.Common.Operations.Diff.StateChange.Modify,
-                        2 => DirectoryState.Common.Operations.Diff.StateChange.Remove,
+                        0 => DirectoryState.Common.Operations.Diff.StateChange.Created,
+                        1 => DirectoryState.Common.Operations.Diff.StateChange.Changed,
+                        2 => DirectoryState.Common.Operations.Diff.StateChange.Deleted,
                         _ => throw new ArgumentException("Unknown ChangeType")
                     }
                 };

@@ -191,7 +191,7 @@ namespace LorriNo.Sync.Client.Stores
                     {
                         StateChange.Created => HandleCreated(diff, contextScope.Context, syncTask, stateCache),
                         StateChange.Deleted => HandleDelete(diff, contextScope.Context, stateCache),
-                        StateChange.Updated => HandleChanged(diff, contextScope.Context, syncTask, stateCache),
+                        StateChange.Changed => HandleChanged(diff, contextScope.Context, syncTask, stateCache),
                         _ => throw new InvalidOperationException("Unknown StateChange Type")
                     };
 

@@ -1,5 +1,3 @@
-using Garrato.Data;
-
 namespace Garrato.BlobStore.Client;
 
 public interface ISyncCallDispatcher

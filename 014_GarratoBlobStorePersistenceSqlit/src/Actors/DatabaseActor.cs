@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Data;
+using Akka;
 using Akka.Actor;
 using Akka.DependencyInjection;
 using Akka.Event;

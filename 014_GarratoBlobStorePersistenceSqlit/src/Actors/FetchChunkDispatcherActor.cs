@@ -46,8 +46,8 @@ public sealed class FetchChunkDispatcherActor : ReceiveActor
         // Errors go back as Status.Failure so an Ask caller sees a faulted task instead of waiting
         // for a timeout.
         result.Switch(
-            success: buffer => Sender.Tell(new Commands.FetchedChunk(command.Hash, buffer, command.ChunkLength)),
-            error: error => Sender.Tell(new Status.Failure(error)));
+            buffer => Sender.Tell(new Commands.FetchedChunk(command.Hash, buffer, command.ChunkLength)),
+            error => Sender.Tell(new Status.Failure(error)));
     }
 
     public static Props Props(IDependencyResolver dependencyResolver)

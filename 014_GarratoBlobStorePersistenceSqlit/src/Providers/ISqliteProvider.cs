@@ -1,7 +1,6 @@
 using Garrato.BlobStore.Persistence;
 using OneOf;
 using OneOf.Types;
-using Garrato.BlobStore.Persistence.Actors;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

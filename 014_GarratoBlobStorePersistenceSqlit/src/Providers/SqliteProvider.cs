@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.IO;
 using Dapper;
 using Garrato.BlobStore.Configuration;
-using Garrato.BlobStore.Persistence.Sqlite.SqliteModels;
+using static Garrato.BlobStore.Persistence.Sqlite.Providers.SqliteModels;
 using Microsoft.Data.Sqlite;
 using OneOf;
 using OneOf.Types;
@@ -283,7 +283,7 @@ WHERE Key IN @hashes";
         return connection.Query<ChunkInfo>(query, param: parameters).ToArray();
     }
     
-    public ChunkInfo GetChunkInformation(string hash)
+    public SqliteModels.ChunkInfo GetChunkInformation(string hash)
     {
         const string query = @"SELECT Key as Hash, PlainLength as Length, StoreLength, RefCount
 FROM Blob
@@ -295,10 +295,10 @@ WHERE Key = @hash";
         using var connection = CreateConnection();
 
         // A missing key yields the default ChunkInfo.
-        return connection.QueryFirstOrDefault<ChunkInfo>(query, param: parameters);
+        return connection.QueryFirstOrDefault<SqliteModels.ChunkInfo>(query, param: parameters);
     }
 
-    public void SetChunkInformation(ChunkInfo chunkInformation)
+    public void SetChunkInformation(SqliteModels.ChunkInfo chunkInformation)
     {
         const string query = @"UPDATE Blob
 SET RefCount = @refCount

@@ -1,5 +1,4 @@
 using System;
-using Garrato.BlobStore.Core;
 
 namespace Garrato.BlobStore.Cryptography;
 

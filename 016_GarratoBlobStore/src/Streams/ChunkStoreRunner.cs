@@ -36,7 +36,7 @@ public class ChunkStoreRunner
         _seenHashes = new HashSet<string>(1024);
     }
 
-    public (TMat, StoreReport, Task<Guid> garbageId) Run<TMat>(Source<ByteChunk, TMat> source,
+    public (TMat writer, StoreReport report, Task<Guid> rootHash) Run<TMat>(Source<ByteChunk, TMat> source,
             CancellationToken cancellationToken, IDbTransaction? transaction = null)
     {
         // The report and seen-hash set are per instance, so a second run would mix counts and drop

@@ -43,7 +43,7 @@ public static class SourceExtensions
     }
 
     public static Source<ChunkInformation, T> ConstructHashList<T>(this Source<ByteChunk, T> source)
-        => source.StatefulSelectMany(() =>
+        => source.StatefulSelectMany<ByteChunk, ChunkInformation, T>(() =>
         {
             var hashProducer = new HashListProducer();
 

@@ -38,14 +38,14 @@ public sealed class SyncPullCommand : AsyncCommand<SyncPullSettings>
 				result.Switch(static _ => { }, syncReport => report = syncReport);
 			}
 		}
-		catch (Grpc.Core.RpcException ex)
-			when (ex.StatusCode is Grpc.Core.StatusCode.Unimplemented)
+		catch (global::Grpc.Core.RpcException ex)
+			when (ex.StatusCode is global::Grpc.Core.StatusCode.Unimplemented)
 		{
 			AnsiConsole.MarkupLine("[Red]Cannot call sync pull on server side.[/]");
 			returnValue = ReturnValues.Failure;
 		}
-		catch (Grpc.Core.RpcException ex)
-			when (ex.StatusCode is Grpc.Core.StatusCode.NotFound)
+		catch (global::Grpc.Core.RpcException ex)
+			when (ex.StatusCode is global::Grpc.Core.StatusCode.NotFound)
 		{
 			AnsiConsole.MarkupLine("[Red]Blob was not found.[/]");
 			returnValue = ReturnValues.Failure;

@@ -37,14 +37,14 @@ public sealed class SyncPushCommand : AsyncCommand<SyncPushSettings>
 		{
 			// A fresh correlation id is generated per run, so two pushes of the same file are
 			// never tied together.
-			await foreach (var result in client.Push(settings.BlobId.Value, Guid.NewGuid(), settings.Force))
+			await foreach (var result in client.Push(settings.BlobId.Value, Guid.NewGuid(), settings.Force, verify: false))
 			{
 				// Only the final sync report is kept; progress items are discarded.
 				result.Switch(static _ => { }, syncReport => report = syncReport);
 			}
 		}
-		catch (Grpc.Core.RpcException ex)
-			when (ex.StatusCode is Grpc.Core.StatusCode.Unimplemented)
+		catch (global::Grpc.Core.RpcException ex)
+			when (ex.StatusCode is global::Grpc.Core.StatusCode.Unimplemented)
 		{
 			AnsiConsole.MarkupLine("[Red]Cannot call sync push on server side.[/]");
 			returnValue = ReturnValues.Failure;

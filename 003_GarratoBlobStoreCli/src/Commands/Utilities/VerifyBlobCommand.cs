@@ -38,7 +38,7 @@ public class VerifyBlobCommand : AsyncCommand<VerifyBlobSettings>
 
             AnsiConsole.MarkupLine($"[bold]Blob {settings.BlobId} is {(result ? "valid" : "invalid")}[/]");
         }
-        catch (Grpc.Core.RpcException ex) when (ex.StatusCode is Grpc.Core.StatusCode.NotFound)
+        catch (global::Grpc.Core.RpcException ex) when (ex.StatusCode is global::Grpc.Core.StatusCode.NotFound)
         {
             AnsiConsole.MarkupLine("[Red]Blob was not found.[/]");
             return -1;

@@ -139,8 +139,8 @@ public class FolderStateWriter : IFolderStateWriter
             // and is reported as a failed change.
             return change.ChangeType switch
             {
-                StateChange.NewFile => AddFolder(folder, cancellationToken),
-                StateChange.DeletedFile => DeleteFolder(folder, cancellationToken),
+                StateChange.Created => AddFolder(folder, cancellationToken),
+                StateChange.Deleted => DeleteFolder(folder, cancellationToken),
                 _ => throw new SystemException("Invalid change type " + change.ChangeType +
                                                " for folder " + folder.FullPath)
             };
@@ -168,9 +168,9 @@ public class FolderStateWriter : IFolderStateWriter
         {
             return change.ChangeType switch
             {
-                StateChange.NewFile => UpdateFile(change.FileInfo, change.ChangeType, folderStructureItems, retrieveService, logger, cancellationToken),
-                StateChange.ChangedFile => UpdateFile(change.FileInfo, change.ChangeType, folderStructureItems, retrieveService, logger, cancellationToken),
-                StateChange.DeletedFile => DeleteFile(change.Path, folderStructureItems, logger, cancellationToken),
+                StateChange.Created => UpdateFile(change.FileInfo, change.ChangeType, folderStructureItems, retrieveService, logger, cancellationToken),
+                StateChange.Changed => UpdateFile(change.FileInfo, change.ChangeType, folderStructureItems, retrieveService, logger, cancellationToken),
+                StateChange.Deleted => DeleteFile(change.Path, folderStructureItems, logger, cancellationToken),
                 _ => throw new SystemException("Invalid change type " + change.ChangeType + " for file " +
                                                change.Path.FullPath)
             };
@@ -201,7 +201,7 @@ public class FolderStateWriter : IFolderStateWriter
 
             // Only for changed files: the blob mapped to this path is deleted after the new
             // content is written, so a failed download leaves that blob in place.
-            if (stateChange == StateChange.ChangedFile)
+            if (stateChange == StateChange.Changed)
             {
                 // Example: "a\b.txt" becomes "/a/b.txt".
                 var path = "/" + fileInfo.FullPath.Replace('\\', '/');

@@ -16,10 +16,7 @@ public static class IStateDiffExtensions
         {
             switch (diff.ChangeType)
             {
-                // Only file removals are deferred here; a RemoveOrVoid on a folder path passes
-                // through in stream order.
-                case StateChange.RemoveOrVoid when !diff.Path.IsFolder:
-                case StateChange.RemoveFolder:
+                case StateChange.Deleted:
                     removeTasks.Add(diff);
                     break;
                 default:

@@ -55,7 +55,7 @@ public class DataImportService : BackgroundService
             Directory.CreateDirectory(this.Path);
         }
 
-        // Each pass builds a new scanner over an empty state, so every file present counts as New
+        // Each pass builds a new scanner over an empty state, so every file present counts as Created
         // and files still in the folder are picked up again.
         while (cancellationToken.IsCancellationRequested == false)
         {
@@ -72,7 +72,7 @@ public class DataImportService : BackgroundService
                     continue;
                 }
 
-                var newFiles = diffs.Where(h => h.ChangeType == StateChange.New && h.Path.IsFolder == false);
+                var newFiles = diffs.Where(h => h.ChangeType == StateChange.Created && h.Path.IsFolder == false);
                 foreach (var file in newFiles)
                 {
                     // Only files directly in the import folder, with no grandparent in the path,

@@ -108,7 +108,7 @@ public sealed class DownloadBlobsActor : ReceiveActor, IWithTimers
             _filesToDownload = message.RemoteDifferences
                 .Where(d => !d.IsDownloaded)
                 .Where(d => d.IsFolder is false)
-                .Where(d => d.ChangeType != DirectoryState.Common.Operations.Diff.StateChange.Remove)
+                .Where(d => d.ChangeType != DirectoryState.Common.Operations.Diff.StateChange.Deleted)
                 .ToList();
 
             var connected = await _syncDownloadReporter.Connect(_parentToken);

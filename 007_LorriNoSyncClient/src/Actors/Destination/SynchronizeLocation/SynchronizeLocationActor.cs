@@ -86,18 +86,18 @@ public sealed class SynchronizeLocationActor : ReceiveActor
             {
                 diffCount++;
 
-                if (diff.Path.IsFolder && diff.ChangeType == StateChange.Removed)
+                if (diff.Path.IsFolder && diff.ChangeType == StateChange.Deleted)
                     await HandleDeleteFolder(message.Configuration, diff, cancellationToken);
 
-                if (!diff.Path.IsFolder && diff.ChangeType == StateChange.Removed)
+                if (!diff.Path.IsFolder && diff.ChangeType == StateChange.Deleted)
                     await HandleDeleteFile(message.Configuration, diff, cancellationToken);
 
-                if (diff.Path.IsFolder && diff.ChangeType == StateChange.Added)
+                if (diff.Path.IsFolder && diff.ChangeType == StateChange.Created)
                     await HandleAddFolder(message.Configuration, diff, cancellationToken);
 
                 // Because && binds tighter than ||, any Changed diff enters this branch whether it
-                // is a file or a folder, while Added applies only to files.
-                if (!diff.Path.IsFolder && diff.ChangeType == StateChange.Added || diff.ChangeType == StateChange.Changed)
+                // is a file or a folder, while Created applies only to files.
+                if (!diff.Path.IsFolder && diff.ChangeType == StateChange.Created || diff.ChangeType == StateChange.Changed)
                 {
                     _log.Info(
                         "File {Path} was changed at the local destination location. Last Changed Difference: {LastChangeDiff:g}, Size Difference: {SizeDiff:N0}",

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Garrato.BlobStore;
-using Garrato.BlobStore.Abstraction;
 using Garrato.BlobStore.Proto.Sync;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;

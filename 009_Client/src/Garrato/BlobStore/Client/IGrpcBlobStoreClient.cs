@@ -19,12 +19,21 @@ public interface IGrpcBlobStoreClient
     /// Fetches by top key and level instead of by id.
     /// </summary>
     Task FetchFile(Stream stream, string topKey, short topLevel, Guid correlationId, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Fetches by id, pulling it first if asked and not found locally; false when the local copy fails verification.
+    /// </summary>
+    Task<bool> FetchBlob(Guid id, Stream stream, Guid correlationId, bool downloadIfNotFoundLocally = false, bool verifyIfFoundLocally = false, CancellationToken cancellationToken = default);
     Task DeleteFile(Guid id, Guid correlationId, CancellationToken cancellationToken = default);
     Task<global::BlobInformation> GetBlobInformation(Guid id, CancellationToken cancellationToken = default);
-    IAsyncEnumerable<SyncReturnValues> Push(Guid id, Guid correlationId, bool forcePush, CancellationToken cancellationToken = default);
+    IAsyncEnumerable<SyncReturnValues> Push(Guid id, Guid correlationId, bool forcePush, bool verify, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Push without forcing; the same as the form above with forcePush false.
+    /// </summary>
+    IAsyncEnumerable<SyncReturnValues> Push(Guid id, Guid correlationId, bool verify = false, CancellationToken cancellationToken = default);
     /// <summary>
     /// Cancellation flows into the enumeration through EnumeratorCancellation, so a token given to
-    /// WithCancellation also applies.
+    /// WithCancellation also applies. downloadChunks transfers every chunk, whether or not it is
+    /// found locally.
     /// </summary>
-    IAsyncEnumerable<SyncReturnValues> Pull(Guid id, bool force, bool verify, Guid correlationId, [EnumeratorCancellation] CancellationToken cancellationToken = default);
+    IAsyncEnumerable<SyncReturnValues> Pull(Guid id, bool downloadChunks, bool verify, Guid correlationId, [EnumeratorCancellation] CancellationToken cancellationToken = default);
 }

@@ -44,7 +44,7 @@ public class PullClientCallbackHandlers : IPullClientCallbackHandlers
     {
         // No transaction is passed, so the top hash is stored on its own, apart from any chunk
         // writes of the same pull.
-        return blobStorePersistence.StoreTopHashAsync(blobStoreId, level, key, length, dbTransaction: null, cancellationToken);
+        return blobStorePersistence.StoreTopHashAsync(blobStoreId, level, key, length, transaction: null, cancellationToken);
     }
 
     public async Task<bool> TopKeyExistsAsync(System.Guid blobStoreId, CancellationToken cancellationToken)
