@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Data;
 using System.Runtime.CompilerServices;
 using Garrato.BlobStore.Metrics;
 using Microsoft.Extensions.Configuration;
