@@ -61,6 +61,7 @@ public sealed class FetchCommand : AsyncCommand<FetchSettings>
         }
         stopwatch.Stop();
         // The size shown is read from the FileInfo after writing.
+        settings.Output.Refresh();
         AnsiConsole.MarkupLine(
             $"Fetched blob to file [Yellow]{settings.Output.FullName}[/] ({settings.Output.Length.Bytes()}) with id [Yellow]{settings.BlobId?.ToString() ?? settings.TopKey}[/]. Operation took [Yellow]{stopwatch.Elapsed.Humanize()}[/]",
             ConsoleColor.Green

@@ -10,7 +10,7 @@ using Spectre.Console.Cli;
 /// </summary>
 public class Program
 {
-    private static async Task Main(string[] args)
+    private static async Task<int> Main(string[] args)
     {
         var app = new CommandApp();
 
@@ -107,9 +107,7 @@ public class Program
             );
         });
 
-        // The exit code returned by RunAsync is discarded, so Main finishes without returning the
-        // exit code of the command that ran.
-        await app.RunAsync(args);
+        return await app.RunAsync(args);
     }
 }
 

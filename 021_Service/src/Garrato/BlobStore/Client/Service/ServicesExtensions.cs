@@ -1,8 +1,7 @@
 using System.Net.Http;
 using LanvoTec.Services.DigitalPlaformClient;
 using Garrato.BlobStore.Configuration;
-using Garrato.BlobStore.Proto.Sync.PullService;
-using Garrato.BlobStore.Proto.Sync.PushService;
+using Garrato.BlobStore.Proto.Sync;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Grpc.Net.ClientFactory;

@@ -4,12 +4,14 @@ using Garrato.BlobStore.Client.Service.Services;
 using Garrato.BlobStore.Configuration;
 using Garrato.BlobStore.Cryptography;
 using Garrato.BlobStore.DeDuplication;
+using Garrato.BlobStore.Exceptions;
 using Garrato.BlobStore.Grpc;
 using Garrato.BlobStore.Grpc.Common;
 using Garrato.BlobStore.Persistence;
-using Garrato.BlobStore.Proto.Sync.PushService;
+using static Garrato.BlobStore.Proto.Sync.PushService;
 using Garrato.BlobStore.Streams;
 using LanvoTec.Services.DigitalPlaformClient;
+using Google.Protobuf;
 using Grpc.Core;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -133,6 +135,91 @@ public sealed class BlobStoreGrpcServer(
         {
             await _cleanupLockService.ReleaseLockAsync();
         }
+    }
+
+    /// <summary>
+    /// Stream the content of the blob, defined by id or else by top key and level, leaf chunk by leaf chunk.
+    /// </summary>
+    public override async Task Fetch(FetchRequest request, IServerStreamWriter<FetchResponse> responseStream, ServerCallContext context)
+    {
+        // Held like Store, so compaction cannot move the chunks while they are read.
+        await _cleanupLockService.AcquireLockAsync();
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
+        await using var _ = _hostApplicationLifetime.ApplicationStopping.Register(() => cts.Cancel());
+
+        try
+        {
+            var syncCorrelationId = context.GetCorrelationId();
+            using var scope = _logger.BeginScope(new Dictionary<string, object?> { ["SyncCorrelationId"] = syncCorrelationId });
+            _logger.LogInformation("Fetch request received");
+
+            var top = string.IsNullOrEmpty(request.BlobStoreId)
+                ? new ChunkInformation(request.TopKey, (short)request.TopLevel, -1)
+                : await GetTopChunk(request, syncCorrelationId, cts.Token);
+            var encryptionProvider = new RijandelEncryptionProvider();
+
+            // The local copy must be whole: every chunk of the tree indexed and readable from its
+            // container, as a verifying pull checks it.
+            if (request.VerifyIfFoundLocally)
+            {
+                var hashes = await Source.Single(top)
+                    .RealiseAllHashes(top.Level, _blobStorePersistence, encryptionProvider, cts.Token)
+                    .RunAsAsyncEnumerable(_materializer)
+                    .Select(x => x.HashOfHash)
+                    .ToHashSetAsync(cancellationToken: cts.Token);
+
+                if (await _blobStorePersistence.ChunkExistsAsync(hashes, true, cts.Token).AnyAsync(cts.Token))
+                    throw new RpcException(new Status(StatusCode.DataLoss, "Local copy failed verification"));
+            }
+
+            var parts = Source.Single(top)
+                .RealiseLeafHashes(top.Level, _blobStorePersistence, encryptionProvider, cts.Token)
+                .Select(x => x.Hash)
+                .Grouped(_blobStoreOptions.BatchSize ?? ApplicationConstants.BatchSize)
+                .FetchChunks(_blobStorePersistence, encryptionProvider)
+                .RunAsAsyncEnumerable(_materializer);
+
+            await foreach (var buffers in parts.WithCancellation(cts.Token))
+            {
+                foreach (var buffer in buffers)
+                {
+                    using (buffer)
+                    {
+                        await responseStream.WriteAsync(new FetchResponse { Data = ByteString.CopyFrom(buffer.Memory.Span) }, cts.Token);
+                    }
+                }
+            }
+
+            _logger.LogInformation("Fetch request completed");
+        }
+        catch (Exception e) when (request.VerifyIfFoundLocally && e is ChunkNotFoundException or ChunkContainerFileNotFoundException)
+        {
+            throw new RpcException(new Status(StatusCode.DataLoss, e.Message));
+        }
+        finally
+        {
+            await _cleanupLockService.ReleaseLockAsync();
+        }
+    }
+
+    /// <summary>
+    /// The top chunk of the blob; a blob missing here is pulled from upstream first when the request asks for it.
+    /// </summary>
+    private async Task<ChunkInformation> GetTopChunk(FetchRequest request, Guid correlationId, CancellationToken cancellationToken)
+    {
+        var blobStoreId = request.BlobStoreId.GetGuid(nameof(request));
+        var result = await _blobStorePersistence.GetBlobInformationAsync(blobStoreId, cancellationToken);
+
+        if (result.IsT1 && request.DownloadIfNotFoundLocally)
+        {
+            _logger.LogInformation("Blob {BlobStoreId} not found locally, pulling it", blobStoreId);
+            await foreach (var _ in _syncPullClient.Pull(blobStoreId, false, false, correlationId, cancellationToken)) { }
+            result = await _blobStorePersistence.GetBlobInformationAsync(blobStoreId, cancellationToken);
+        }
+
+        return result.Match(
+            info => new ChunkInformation(info.Hash, info.Level, -1),
+            _ => throw new RpcException(new Status(StatusCode.NotFound, "Blob not found")));
     }
 
     public override async Task<DeleteResponse> Delete(DeleteRequest request, ServerCallContext context)

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Akka.Event;
 using Akka.Streams;
 using Akka.Streams.Dsl;
-using Garrato.BlobStore.Abstraction;
 using Garrato.BlobStore.Client.Service.Services;
 using Garrato.BlobStore.Cryptography;
 using Garrato.BlobStore.Grpc;
