@@ -10,6 +10,7 @@ using EndpointSecurity.Client.Configuration;
 using EndpointSecurity.Client.Interface;
 using EndpointSecurity.Client.OS;
 using EndpointSecurity.Client.Processes;
+using EndpointSecurity.Client.Services;
 using EndpointSecurity.Client.Workers;
 using MediatR;
 using Microsoft.Extensions.Configuration.UserSecrets;
@@ -88,6 +89,12 @@ public class Program
         services.AddSingleton<IRegistryEventListener, RegistryEventListener>();
         services.AddSingleton<IApacheService, ApacheService>();
         services.AddSingleton<IEsetManagementAgentService, EsetManagementAgentService>();
+        // All hosted services start together; CloudDownloadWorker reads the ESET-installed flag from
+        // a shared channel and waits until something writes to it.
+        services.AddHostedService<ApacheWorker>();
+        services.AddHostedService<EsetWorker>();
+        services.AddHostedService<EsetManagementAgentWorker>();
+        services.AddHostedService<CloudDownloadWorker>();
       }
 
       // AddHttpClient is followed by AddScoped for the same interface; the later registration is
@@ -98,6 +105,7 @@ public class Program
       services.AddMediatR(config =>
       {
         config.RegisterServicesFromAssembly(System.Reflection.Assembly.GetExecutingAssembly());
+        config.TypeEvaluator = type => type != typeof(ApacheConfigurationNotifier) || RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
       });
 
       services.AddClientNotification(options =>
@@ -120,13 +128,7 @@ public class Program
 
       services.AddSingleton<OS.IOperatingSystem, Windows>();
 
-      // All hosted services start together; CloudDownloadWorker reads the ESET-installed flag from
-      // a shared channel and waits until something writes to it.
-      services.AddHostedService<ApacheWorker>();
-      services.AddHostedService<EsetWorker>();
-      services.AddHostedService<EsetManagementAgentWorker>();
       services.AddHostedService<ConfigurationPoller>();
-      services.AddHostedService<CloudDownloadWorker>();
       services.AddSingleton<IConfigurationService, ConfigurationService>();
 
       services.AddTransient<INetworkTestService, NetworkTestService>();

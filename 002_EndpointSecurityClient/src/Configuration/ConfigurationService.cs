@@ -12,7 +12,7 @@ namespace EndpointSecurity.Client.Configuration
     public class ConfigurationService: IConfigurationService
     {
         private readonly ILogger<ConfigurationService> _logger;
-        private readonly IApacheService _apacheService;
+        private readonly IApacheService? _apacheService;
         private readonly IServiceProvider _serviceProvider;
         /// <summary>
         /// Null until a local or remote update succeeds; callers must handle null before the first
@@ -42,8 +42,8 @@ namespace EndpointSecurity.Client.Configuration
             }
         }
 
-        public ConfigurationService(ILogger<ConfigurationService> logger, IApacheService apacheService,
-            IServiceProvider serviceProvider)
+        public ConfigurationService(ILogger<ConfigurationService> logger,
+            IServiceProvider serviceProvider, IApacheService? apacheService = null)
         {
             _logger = logger;
             _apacheService = apacheService;
@@ -60,7 +60,7 @@ namespace EndpointSecurity.Client.Configuration
             // until the publish finishes.
             using var scope = _serviceProvider.CreateScope();
             var proxyConfig =
-                JsonSerialization.ReadConfigFromFile(Path.Join(_apacheService.GetContentRoot(),
+                JsonSerialization.ReadConfigFromFile(Path.Join(_apacheService?.GetContentRoot() ?? Program.GetContentRoot(),
                     "proxy-config.json"));
             if (proxyConfig is null)
             {
@@ -107,7 +107,7 @@ namespace EndpointSecurity.Client.Configuration
                     // This is the file UpdateFromLocal reads, so the saved copy is what gets used
                     // when the cloud service cannot be reached.
                     JsonSerialization.WriteConfigToFile(
-                        Path.Join(_apacheService.GetContentRoot(), "proxy-config.json"), remoteConfiguration);
+                        Path.Join(_apacheService?.GetContentRoot() ?? Program.GetContentRoot(), "proxy-config.json"), remoteConfiguration);
                 }
             }
             catch (Exception e)

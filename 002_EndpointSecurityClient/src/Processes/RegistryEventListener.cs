@@ -15,7 +15,7 @@ public class RegistryEventListener : IRegistryEventListener
         _logger = logger;
     }
 
-    public (Guid EsetInstall, string? EsetVersion) GetEsetInformation()
+    public (Guid installationKey, string Version) GetEsetInformation()
     {
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {

@@ -116,7 +116,7 @@ internal class EsetManagementAgentWorker : BackgroundService
       {
         var serviceStarted = await _esetManagementAgentService.StartService(stoppingToken);
 
-        _currentEraAgentStatus = serviceStarted ? EEraAgentSvcStatus.ServiceRestarted : EEraAgentSvcStatus.ServiceRestartFailed;
+        _currentEraAgentStatus = serviceStarted ? EEraAgentSvcStatus.ServiceRestartSuccess : EEraAgentSvcStatus.ServiceRestartFailed;
       }
       else
       {

@@ -83,6 +83,12 @@ namespace LanvoTec.Client.API.Controllers
             return Ok(this._garratoCloudService.GetBaseUri() );
         }
 
+        [HttpGet("serviceEndpoint/{serviceName}")]
+        public async Task<IActionResult> GetServiceEndpoint(string serviceName)
+        {
+            return Ok(await this._configService.GetServiceEndpointAsync(serviceName));
+        }
+
         [HttpGet("ServerAddress/{protocol}")]
         public IActionResult GetServerAddress(string protocol)
         {

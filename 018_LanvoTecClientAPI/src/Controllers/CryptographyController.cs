@@ -1,3 +1,4 @@
+using Helpers.ExceptionResults;
 using LanvoTec.Client.API.Services.Cryptography;
 using LanvoTec.Services.DigitalPlaformClient.Dto;
 using Microsoft.AspNetCore.Http;

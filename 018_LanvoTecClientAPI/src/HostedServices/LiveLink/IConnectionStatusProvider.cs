@@ -1,0 +1,8 @@
+namespace LanvoTec.Client.API.HostedServices.LiveLink;
+
+public interface IConnectionStatusProvider
+{
+    Task SetOnline();
+    Task SetOffline();
+    bool IsConnected();
+}

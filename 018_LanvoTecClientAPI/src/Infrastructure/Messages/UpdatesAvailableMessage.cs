@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace LanvoTec.Client.API.Infrastructure.Messages
+{
+    public class UpdatesAvailableMessage : INotification
+    {
+    }
+}

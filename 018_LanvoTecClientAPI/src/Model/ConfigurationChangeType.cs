@@ -1,0 +1,10 @@
+namespace LanvoTec.Client.API.Model
+{
+    public enum ConfigurationChangeType
+    {
+        Added,
+        Changed,
+        Deleted,
+        Unknown
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace LanvoTec.Client.API.Model.InstallationInfo
+{
+    public class CarrierDetectionInfo
+    {
+        public Guid Id { get; set; }
+    }
+}

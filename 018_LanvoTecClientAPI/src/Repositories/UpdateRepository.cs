@@ -1,0 +1,6 @@
+namespace LanvoTec.Client.API.Repositories
+{
+    public class UpdateRepository
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanvoTec.Client.API.Services.Base
+{
+    public interface ILiveLinkNotificationService
+    {
+        void Notify(string topic, string message);
+    }
+}

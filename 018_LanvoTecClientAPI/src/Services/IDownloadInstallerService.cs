@@ -1,0 +1,10 @@
+namespace LanvoTec.Client.API.Services
+{
+    public interface IDownloadInstallerService
+    {
+    }
+
+    public class DownloadInstallerService : IDownloadInstallerService
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanvoTec.Client.API.Services
+{
+    public interface INetworkService
+    {
+    }
+
+    public class NetworkService : INetworkService
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanvoTec.Client.API.Services
+{
+    public interface IServiceVersionService
+    {
+    }
+
+    public class ServiceVersionService : IServiceVersionService
+    {
+    }
+}
