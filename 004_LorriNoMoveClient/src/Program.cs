@@ -2,10 +2,26 @@ using CommandLine;
 using LanvoTec.ClientNotification;
 using LanvoTec.RunAsService;
 using LanvoTec.Serilog;
+using LanvoTec.Services.DigitalPlaformClient;
 using LanvoTec.Utils;
 using LorriNo.FileHash;
+using LorriNo.FileHash.SHA256Hash;
 using LorriNo.Move.Client.Extensions;
+using LorriNo.Move.Client.FileSystem;
+using LorriNo.Move.Client.Helpers;
 using LorriNo.Move.Client.Infrastructure;
+using LorriNo.Move.Client.Repositories;
+using LorriNo.Move.Client.Services.AcknowledgingService;
+using LorriNo.Move.Client.Services.BackgroundWorkerSynchronizationService;
+using LorriNo.Move.Client.Services.CancelTransmissionService;
+using LorriNo.Move.Client.Services.Config;
+using LorriNo.Move.Client.Services.ErrorService;
+using LorriNo.Move.Client.Services.Filter;
+using LorriNo.Move.Client.Services.Malware;
+using LorriNo.Move.Client.Services.MoveServer;
+using LorriNo.Move.Client.Services.NotificationService;
+using LorriNo.Move.Client.Services.Unpackaging;
+using LorriNo.Move.Client.Services.WebSocketClientService;
 using LorriNo.Move.Client.Services.Grpc;
 using LorriNo.Move.Client.Services.Scanning;
 using Serilog;
@@ -19,7 +35,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.ObjectPool;
 using Microsoft.Extensions.Options;
 using MediatR;
-using LorriNo.Move.Client.Services.Scheduling;
 using Polly;
 using LorriNo.Move.Client.Services;
 using Serilog.Context;
@@ -75,6 +90,7 @@ public class Program
                     // relies on it.
                     RunningHost = host;
                     await host.MigrateDbContext();
+                    MoveFolderHelper.Initialize(host.Services);
                 });
                 await RUN;
             }
@@ -85,6 +101,7 @@ public class Program
                     async host =>
                     {
                         await host.MigrateDbContext();
+                        MoveFolderHelper.Initialize(host.Services);
                     },
                     ServiceInfoHelper.GetServiceInfo("LorriNo.Move.Client", Assembly.GetExecutingAssembly()),
                     60);
@@ -95,6 +112,7 @@ public class Program
                 await HostBuilder.RunConsoleAsync(async host =>
                 {
                     await host.MigrateDbContext();
+                    MoveFolderHelper.Initialize(host.Services);
                 });
             }
 
@@ -164,7 +182,7 @@ public class Program
             .ConfigureServices((context, services) =>
             {
                 // A command-line value overrides the LinkClientUrl configuration setting.
-                string clientUrl = o.LinkClientUrl ?? context.Configuration.GetValue<string>("LinkClientUrl");
+                string clientUrl = o.LinkClientUrl ??= context.Configuration.GetValue<string>("LinkClientUrl");
 
                 services.Configure<MoveClientOptions>(options =>
                 {
@@ -172,10 +190,14 @@ public class Program
                     options.TempFolderPath = o.TempFolderPath ?? context.Configuration.GetValue<string>("TempFolderPath");
                 });
 
-                services.Configure<ClientNotificationOptions>((options) =>
+                services.AddClientNotification((options) =>
                 {
                     options.ClientName = "LorriNo.Move.Client";
                     options.LanvoTecUrl = clientUrl + "/clientLink";
+                    options.MessageTypes.Add("LorriNo.Move.ConfigChanged");
+                    options.MessageTypes.Add("LorriNo.Move");
+                    options.MessageTypes.Add("LorriNo.Move.MalwarePackageScanned");
+                    options.MessageTypes.Add("LorriNo.Move.CancelTransmission");
                 });
 
                 services.AddHttpClient<IProcessingStatusService, ProcessingStatusService>((serviceProvider, httpClient) =>
@@ -232,6 +254,39 @@ public class Program
                     var policy = new StringBuilderPooledObjectPolicy();
                     return objectPoolProvider.Create(policy);
                 });
+
+                services.AddSingleton(o);
+                services.AddHttpClient<ILanvoTecClientService, LanvoTecClientService>(httpClient => httpClient.BaseAddress = new Uri(clientUrl));
+                services.AddHttpClient(nameof(IMoveServerService));
+                services.AddAutoMapper(typeof(Program));
+                services.AddSingleton<DbContextProxy<FileTransferContext>>();
+                services.AddSingleton<ConfigService>();
+                services.AddSingleton<PackageService>();
+                services.AddSingleton<MalwareService>();
+                services.AddSingleton<PathService>();
+                services.AddSingleton<FileSystemHelperFactory>();
+                services.AddSingleton<SourceCoordinator>();
+                services.AddSingleton<DestinationCoordinator>();
+                services.AddSingleton<LiveLinkNotificationCoordinator>();
+                services.AddSingleton<ICancelTransmissionService, CancelTransmissionService>();
+                services.AddSingleton<IFilterService, FilterService>();
+                services.AddSingleton<IBackgroundWorkerSynchronizationService, BackgroundWorkerSynchronizationService>();
+                // These keep no state between calls; the move server service keeps its transfer
+                // flags per instance.
+                services.AddTransient<IMoveConfigsService, MoveConfigsService>();
+                services.AddTransient<IErrorService, ErrorService>();
+                services.AddTransient<IMoveServerService, MoveServerService>();
+                services.AddTransient<IHttpClientHelper, HttpClientHelper>();
+                services.AddTransient<IWebSocketClientService, WebSocketClientService>();
+                services.AddTransient<IFileTransferRepository, FileTransferRepository>();
+                services.AddTransient<IAcknowledgingService, AcknowledgingService>();
+                services.AddTransient<INotificationService, NotificationService>();
+                services.AddTransient<IFileHashService, FileSHA256Service>();
+                services.AddTransient<FileDeliveryHandlerFactory>();
+                services.AddTransient<FileReceiverHandlerFactory>();
+                services.AddHostedService<MasterFileChangeListener>();
+                services.AddHostedService<UnpackFilesListener>();
+                services.AddHostedService<ErrorReporterService>();
             });
     }
 

@@ -9,7 +9,6 @@ using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Internal;
 using LorriNo.Sync.Client.Net;
 using LorriNo.Sync.BlobTransferStatus.Handlers;
-using LorriNo.Sync.Shared;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

@@ -13,7 +13,7 @@ namespace LorriNo.Move.Client.Extensions
         /// Any failure is logged and rethrown, so startup stops instead of running on a
         /// half-migrated database.
         /// </summary>
-        public static async Task MigrateDbContext(IHost host)
+        public static async Task MigrateDbContext(this IHost host)
         {
             using var scope = host.Services.CreateScope();
             var services = scope.ServiceProvider;

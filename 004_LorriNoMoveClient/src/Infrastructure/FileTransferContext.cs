@@ -21,6 +21,9 @@ public class FileTransferContext : DbContext
     public DbSet<Acknowledge>? Acknowledges { get; set; }
     public DbSet<TaskError>? TaskErrors { get; set; }
     public DbSet<ErrorFile>? ErrorFiles { get; set; }
+    public DbSet<MoveConfig>? MoveConfigs { get; set; }
+    public DbSet<TransferRules>? TransferRules { get; set; }
+    public DbSet<Provider>? Providers { get; set; }
 
     public FileTransferContext(DbContextOptions options) : base(options)
     {
@@ -29,6 +32,11 @@ public class FileTransferContext : DbContext
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // The tables keep the names the migrations gave them before these sets existed.
+        modelBuilder.Entity<MoveConfig>().ToTable("MoveConfig");
+        modelBuilder.Entity<TransferRules>().ToTable("TransferRules");
+        modelBuilder.Entity<Provider>().ToTable("Provider");
+
         // Stores the Guid as ToByteArray bytes and reads them back with new Guid(bytes); changing
         // this layout makes existing rows read as different Guids.
         modelBuilder.Entity<Acknowledge>()

@@ -13,7 +13,6 @@ using LorriNo.Move.Client.Services.Filter;
 using LorriNo.Move.Client.Services.Malware;
 using LorriNo.Move.Client.Services.MoveServer;
 using LorriNo.Move.Client.Services.MoveServer.Dto;
-using LorriNo.Move.Client.Services.PasswordService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileSystemGlobbing;
 using SMBLibrary;
@@ -343,7 +342,7 @@ public class FileChangeListener
             {
                 var taskErrorCode = sambaException.Status switch
                 {
-                    NTStatus.STATUS_OBJECT_NAME_NOT_FOUND_OR_INVALID_DFS_PATH => TaskErrorCode.UnableToConnect,
+                    NTStatus.STATUS_BAD_NETWORK_NAME => TaskErrorCode.UnableToConnect,
                     NTStatus.STATUS_ACCESS_DENIED => TaskErrorCode.AccessDeniedOrEncryptionFailure,
                     NTStatus.STATUS_LOGON_FAILURE => TaskErrorCode.IllegalUsernamePwd,
                     _ => TaskErrorCode.Unknown
@@ -394,7 +393,7 @@ public class FileChangeListener
             {
                 var taskErrorCode = sambaException.Status switch
                 {
-                    NTStatus.STATUS_OBJECT_NAME_NOT_FOUND_OR_INVALID_DFS_PATH => TaskErrorCode.UnableToConnect,
+                    NTStatus.STATUS_BAD_NETWORK_NAME => TaskErrorCode.UnableToConnect,
                     NTStatus.STATUS_ACCESS_DENIED => TaskErrorCode.AccessDeniedOrEncryptionFailure,
                     NTStatus.STATUS_LOGON_FAILURE => TaskErrorCode.IllegalUsernamePwd,
                     _ => TaskErrorCode.Unknown
@@ -1373,7 +1372,7 @@ public class FileChangeListener
                 // The trailing separator stops a sibling folder whose name starts with the backup
                 // folder's name from matching. For example, with a backup folder ...\Backup and a
                 // separator added, ...\Backup2\a.txt does not match.
-                if (this.Config.BackupLocation.Type == ShareType.Disk) //This is not strictly neccessary, but will add one "\" for file paths check below.
+                if (this.Config.BackupLocation.Type == LocationType.Local) //This is not strictly neccessary, but will add one "\" for file paths check below.
                 {
                     backupFullPath += Path.DirectorySeparatorChar;
                 }

@@ -129,11 +129,13 @@ namespace LorriNo.Move.Client.Services
             {
                 return await context.MoveTasks
                     .Include(x => x.MoveConfig)
+                    .ThenInclude(x => x.WindowsShareLocation)
+                    .ThenInclude(x => x.Credentials)
                     .Include(x => x.Package)
                     .ThenInclude(x => x.Files)
                     .Where(x => !currentConfigs.Contains(x.MoveConfig.Guid))
                     .OrderBy(x =>  x.MoveConfig.Guid)
-                    .ThenBy(x => x.Package.Created)
+                    .ThenBy(x => x.Package.Timestamp)
                     .ToArrayAsync();
             });
 
@@ -414,7 +416,7 @@ namespace LorriNo.Move.Client.Services
                         if (_activeFolderListeners.TryGetValue(configId, out var tuple) && ReferenceEquals(tuple.Listener, fileChangeListener))
                         {
                             await tuple.Cts.CancelAsync();
-                            _activeFolderListeners.TryRemove(configId, out _);
+                            _activeFolderListeners.TryRemove(configId, out var _);
                         }
                     }
                     finally

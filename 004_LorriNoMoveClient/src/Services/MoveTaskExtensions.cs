@@ -12,7 +12,7 @@ namespace LorriNo.Move.Client.Services
         /// content-root or system folder, or is a drive root itself. Empty or null input counts as
         /// valid.
         /// </summary>
-        public static bool IsValidLocation(string location, out string forbiddenPath)
+        public static bool IsValidLocation(this string location, out string forbiddenPath)
         {
             forbiddenPath = null;
 
@@ -55,7 +55,7 @@ namespace LorriNo.Move.Client.Services
         /// Any resolution failure, including null or malformed input, yields false instead of
         /// throwing.
         /// </summary>
-        public static bool IsLocationEqual(string? basePath, string? checkPath)
+        public static bool IsLocationEqual(this string? basePath, string? checkPath)
         {
             try
             {
@@ -69,7 +69,7 @@ namespace LorriNo.Move.Client.Services
             }
         }
 
-        public static string ConvertWindowsShareToPath(WindowsShareLocation windowsShare)
+        public static string ConvertWindowsShareToPath(this WindowsShareLocation windowsShare)
         {
             // Builds a UNC path, e.g. server "fs1", share "data", path "in" gives "\\fs1\data\in".
             var path = $@"\\{windowsShare.ServerAddress}\{windowsShare.ShareName}\{windowsShare.Path}";

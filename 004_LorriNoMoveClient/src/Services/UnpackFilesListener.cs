@@ -1,7 +1,5 @@
 using AutoMapper.Internal;
 using LanvoTec.IO.FileSystem;
-using LorriNo.Move.Client.Commands;
-using LorriNo.Move.Client.Comparers;
 using LorriNo.Move.Client.FileSystem;
 using LorriNo.Move.Client.Helpers;
 using LorriNo.Move.Client.Infrastructure;
@@ -20,7 +18,6 @@ using Microsoft.Extensions.Hosting;
 using Polly;
 using Serilog.Context;
 using Task = System.Threading.Tasks.Task;
-using TaskStatus = LorriNo.Move.Client.Models.TaskStatus;
 
 namespace LorriNo.Move.Client.Services;
 
@@ -308,7 +305,7 @@ internal class UnpackFilesListener : BackgroundService
         // it is possible that the package is removed before the files are moved, then remove the package from db
         await _fileTransferRepository.RemovePackages(new[] { package }, contextProxy);
         await errorService.ReportTaskErrorResolved(moveConfigGuid, false, stoppingToken,
-            TaskErrorCode.Unknown);
+            [TaskErrorCode.Unknown]);
     }
 
     /// <summary>

@@ -98,8 +98,7 @@ public class WebPostFileDeliveryHandler : FileDeliveryHandler
                     }
 
 
-                    if (_moveConfig.FileScanningOptions is FileScanningOptions.ScanAndQuarantine or
-                        FileScanningOptions.ScanAndConfirm)
+                    if (_moveConfig.FileScanningOptions.HasFlag(FileScanningOptions.Malware))
                     {
                         // Check Malware Against Move Server
                         var filesWithHashes = new Dictionary<string, List<DuaFile>>();

@@ -15,9 +15,9 @@ namespace LorriNo.Sync.Client.Options
         public bool Debug { get; set; }
 
         /// <summary>
-        /// Defaults to Samba2 when --remotefstype is not given.
+        /// Defaults to Samba when --remotefstype is not given.
         /// </summary>
-        [Option(shortName: 'r', longName: "remotefstype", Required = false, Default = RemoteFileStoreType.Samba2, HelpText = "Set the method to be used when handling remote files")]
+        [Option(shortName: 'r', longName: "remotefstype", Required = false, Default = RemoteFileStoreType.Samba, HelpText = "Set the method to be used when handling remote files")]
         public RemoteFileStoreType RemoteFileStoreType { get; set; }
 
         /// <summary>

@@ -46,7 +46,7 @@ public class EndUploadHandler
             context.Logger.LogInformation("Version for task {TaskId} is scanning", context.Item.TaskId);
             // While the scan runs the task is marked as waiting, its jobs are cleared and the
             // revision is dropped, so StartUpload later sees scanning.
-            await _syncStateService.SetMalwareScanningStatusAsync(context.Item.TaskId, StateType.Upload, true, cancellationToken);
+            await _syncStateService.SetMalwareScanningStatusAsync(context.Item.TaskId, StateType.RemoteState, true, cancellationToken);
             await _syncStateService.CleanSyncJobsForTask(context.Item.TaskId);
             await _syncStateService.DeleteUploadRevisionInProgress(context.Item.TaskId);
             return;

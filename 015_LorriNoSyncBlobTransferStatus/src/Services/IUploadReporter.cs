@@ -15,6 +15,6 @@ public interface IUploadReporter
     /// Synchronous, unlike the other members, so progress updates return without being awaited.
     /// </summary>
     void FileProgress(Guid taskId, Guid transmissionId, Guid blobStoreFileId, long bytesMadeGood, ILogger logger, CancellationToken cancellationToken);
-    Task<FileCompleteResult> FileComplete(Guid task, Guid transmissionId, Guid blobStoreFileId, long bytesTransmittedOut, Guid uniqueId, ILogger logger, CancellationToken cancellationToken);
+    Task<FileCompleteResult> FileComplete(Guid taskId, Guid transmissionId, Guid blobStoreFileId, long bytesTransferred, Guid uniqueId, ILogger logger, CancellationToken cancellationToken);
     Task<UploadCompleteResult> UploadComplete(Guid taskId, Guid transmissionId, ILogger logger, CancellationToken cancellationToken);
 }

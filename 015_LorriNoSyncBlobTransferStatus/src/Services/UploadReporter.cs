@@ -92,7 +92,7 @@ public sealed class UploadReporter : IUploadReporter, IAsyncDisposable
         // A 404 is treated as scanning only when local state also says the task waits for a
         // malware scan; this check runs before the version test.
         var isScanning = rMessage.StartUpload.Error.ErrorCode == 404 
-               && await _syncStateService.IsWaitingForMalwareScanningCompletedAsync(taskId, StateType.Upload, cancellationToken);
+               && await _syncStateService.IsWaitingForMalwareScanningCompletedAsync(taskId, StateType.RemoteState, cancellationToken);
         if (isScanning)
         {
             return StartUploadResult.TaskIsScanning();

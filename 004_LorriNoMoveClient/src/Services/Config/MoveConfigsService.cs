@@ -180,7 +180,7 @@ public class MoveConfigsService : IMoveConfigsService
                 guid,
                 moveConfig.IsSource,
                 CancellationToken.None,
-                TaskErrorCode.InvalidConfig);
+                [TaskErrorCode.InvalidConfig]);
             
             moveConfigs.Add(guid, moveConfig);
         }

@@ -9,7 +9,7 @@ namespace LorriNo.Move.Client.Services.ErrorService
     /// </summary>
     public interface IErrorService
     {
-        Task SaveTaskError(Guid configId, TaskErrorCode errorCode, string errorText, bool isSource, CancellationToken cancellationToken);
+        Task SaveTaskError(Guid configId, TaskErrorCode errorCode, string errorText, bool isSource, CancellationToken cancellationToken = default);
         /// <summary>
         /// A null errorCodes argument applies to the config without naming specific codes.
         /// </summary>
@@ -27,6 +27,6 @@ namespace LorriNo.Move.Client.Services.ErrorService
         /// <summary>
         /// Only configs in existingConfigIds are kept; errors for every other config are removed.
         /// </summary>
-        Task RemoveErrorsForDeletedConfigs(IReadOnlyCollection<Guid> existingConfigIds, CancellationToken cancellationToken);
+        Task RemoveErrorsForDeletedConfigs(IReadOnlyCollection<Guid> existingConfigIds, CancellationToken cancellationToken = default);
     }
 }

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using LorriNo.Move.Client.Models;
+using LorriNo.Move.Client.Models.Enums;
 
 namespace LorriNo.Move.Client.Services.Filter;
 
@@ -204,7 +205,7 @@ public class FilterService : IFilterService
     /// </summary>
     private bool CheckIfTaskIsOnSameDrive(MoveConfig moveConfig)
     {
-        if (moveConfig.SourceLocationType == SourceLocationType.Folder)
+        if (moveConfig.SourceLocationType == LocationType.Local)
         {
             var parentFolder = Path.GetPathRoot(Program.GetContentRoot());
             var taskFolder = Path.GetPathRoot(moveConfig.Location);

@@ -11,7 +11,7 @@ namespace LorriNo.Move.Client.Services.WebSocketClientService
     {
         Task ConnectClientWebSocket(ClientWebSocket clientWebSocket, CancellationToken cancellationToken);
         Task<ClientWebSocket> CreateClientWebSocket(string guid);
-        Task<string> GetToken(bool forceNew);
+        Task<string> GetToken(bool forceRefresh = false);
         /// <summary>
         /// Given the last receive result, throws when it signals a connection error.
         /// </summary>

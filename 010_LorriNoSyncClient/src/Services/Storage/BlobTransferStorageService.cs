@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;
+using Garrato.BlobStore;
 using Garrato.BlobStore.Client;
 using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Extensions;

@@ -1,5 +1,5 @@
 using Garrato.BlobStore.Client;
-using Garrato.BlobStore.Grpc.BlobStoreMaintenance;
+using static Garrato.BlobStore.Grpc.BlobStoreMaintenance;
 using Grpc.Net.Client;
 using System;
 

@@ -1,0 +1,21 @@
+namespace LorriNo.Sync.Rest.v2;
+
+public enum TaskErrorCode
+{
+    GenericSyncError,
+    InvalidTaskConfiguration
+}
+
+public enum FileErrorCode
+{
+    UnknownError,
+    AccessDenied,
+    StatusSharingViolation
+}
+
+public enum ErrorType
+{
+    ConfigError,
+    SourceError,
+    DestinationError
+}
