@@ -47,8 +47,9 @@ public static class LanvoTecCloud
         var api = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>
             store.FindByToken(context.HttpContext.Request.Headers.Authorization) == null ? Results.Unauthorized() : await next(context));
 
+        // Read from the data file at every request, so an edit is served at once.
         api.MapGet("/v1/Configuration/{serviceName}", (string serviceName) =>
-            store.Data.Configurations.TryGetValue(serviceName, out var configuration)
+            CloudStore.Load(app.Configuration).Data.Configurations.TryGetValue(serviceName, out var configuration)
                 ? Results.Text(configuration.GetRawText(), "application/json")
                 : Results.NotFound());
 

@@ -8,37 +8,48 @@ namespace Garrato.BlobStore.Tests.Service;
 
 /// <summary>
 /// The blob store service (021) started as its users start it, with -c and a storage folder, its
-/// upstream a port where nothing answers; the command line (003) runs against it.
+/// upstream a port where nothing answers, or else the one the local LanvoTec client API at link
+/// names; the command line (003) runs against it.
 /// </summary>
 sealed class BlobStoreService : IAsyncDisposable
 {
     public string Root { get; } = Directory.CreateTempSubdirectory().FullName;
     public string Uri { get; private set; } = null!;
     private Process? _process;
+    private string? _link;
 
-    public static async Task<BlobStoreService> Start()
+    public static async Task<BlobStoreService> Start(string? link = null)
     {
-        var service = new BlobStoreService();
+        var service = new BlobStoreService { _link = link };
         await service.Restart();
         return service;
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public async Task Restart()
     {
         await DisposeAsync();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Uri = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Uri = $"http://127.0.0.1:{FreePort()}";
 
+        // Its settings come from the environment, as the test's folder holds another program's appsettings.json.
         var work = Directory.CreateDirectory(Path.Combine(Root, "work")).FullName;
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), Path.Combine(work, "appsettings.json"), true);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Garrato.BlobStore.Client.Service.dll"), "-c", "-u", "http://127.0.0.1:1", "-s", Path.Combine(Root, "store") })
+        string[] upstream = _link is null ? ["-u", "http://127.0.0.1:1"] : [];
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Garrato.BlobStore.Client.Service.dll"), "-c", "-s", Path.Combine(Root, "store") }.Concat(upstream))
         {
             start.ArgumentList.Add(arg);
         }
         start.Environment["Kestrel__Endpoints__Grpc__Url"] = Uri;
+        start.Environment["Kestrel__Endpoints__Grpc__Protocols"] = "Http2";
+        start.Environment["LinkClientUrl"] = _link ?? "http://127.0.0.1:1";
         _process = Process.Start(start)!;
 
         for (var i = 0; i < 150 && (await Cli("utilities", "list-blobs")).ExitCode != 0; i++)

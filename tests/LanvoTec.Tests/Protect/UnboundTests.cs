@@ -4,6 +4,7 @@ using Protect.Client;
 
 namespace LanvoTec.Tests.Protect;
 
+[Collection("Unbound")]
 public class UnboundTests
 {
     /// <summary>

@@ -249,9 +249,9 @@ public class UnboundRunner
 
     /// <summary>
     /// Applies latestConfiguration to Unbound. An UnboundException rolls back to the active
-    /// configuration and then starts the fallback server; any other exception is retried up to
-    /// three times before stopping and falling back. A retry value of -1 marks the loop as
-    /// finished, 0 marks it as exhausted.
+    /// configuration, or starts the fallback server when none is known; any other exception is
+    /// retried up to three times before stopping and falling back. A retry value of -1 marks the
+    /// loop as finished, 0 marks it as exhausted.
     /// </summary>
     public void UpdateRunningConfig()
     {
@@ -457,9 +457,9 @@ public class UnboundRunner
                 else
                 {
                     _logger.LogError("Unable to apply configuration, aborting because no good configuration is known: {ErrorMessage}", exception.Message);
+                    _logger.LogError("Trying to start fallback server");
+                    Run(true);
                 }
-                _logger.LogError("Trying to start fallback server");
-                Run(true);
                 retry = -1;
             }
             catch (Exception exception) {

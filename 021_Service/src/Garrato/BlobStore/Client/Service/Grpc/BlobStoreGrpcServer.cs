@@ -222,6 +222,96 @@ public sealed class BlobStoreGrpcServer(
             _ => throw new RpcException(new Status(StatusCode.NotFound, "Blob not found")));
     }
 
+    /// <summary>
+    /// Send the blob's chunks that the upstream store lacks, then its ref count and top hash; progress streams back
+    /// while it runs, the report last.
+    /// </summary>
+    public override async Task Push(PushRequest request, IServerStreamWriter<PushResponse> responseStream, ServerCallContext context)
+    {
+        var blobStoreId = request.BlobStoreId.GetGuid(nameof(request));
+        // Held like Fetch, so compaction cannot move the chunks while they are read.
+        await _cleanupLockService.AcquireLockAsync();
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
+        await using var _ = _hostApplicationLifetime.ApplicationStopping.Register(() => cts.Cancel());
+
+        try
+        {
+            var syncCorrelationId = context.GetCorrelationId();
+            using var scope = _logger.BeginScope(new Dictionary<string, object?> { ["SyncCorrelationId"] = syncCorrelationId });
+            _logger.LogInformation("Push request received for blob store id {BlobStoreId}", blobStoreId);
+
+            var info = (await _blobStorePersistence.GetBlobInformationAsync(blobStoreId, cts.Token)).Match(
+                found => found,
+                _ => throw new RpcException(new Status(StatusCode.NotFound, "Blob not found")));
+            var report = new SyncReport { BlobStoreId = blobStoreId, TotalBytes = info.Length };
+            var options = new SyncFactoryOptions { ForceSync = request.Force, Verify = request.Verify, BatchSize = _blobStoreOptions.BatchSize ?? ApplicationConstants.BatchSize };
+            if (_blobStoreOptions.MaxTransferBatchBytes is { } maxTransferBatchBytes) options.MaxTransferBatchBytes = maxTransferBatchBytes;
+            var installationId = await _lanvoTecClientService.GetInstallationId(cts.Token);
+            var tracker = new SyncProgressTracker(blobStoreId, installationId, options, new NoOpSyncCheckpointStore(), 0);
+
+            await using var progressReporter = new ProgressReporter(report);
+            progressReporter.Start(responseStream, cts.Token);
+            await using (var dispatcher = new ClientSyncCallDispatcher(_pushClient, syncCorrelationId, _logger))
+            {
+                await dispatcher.InitiateAsync(info.Hash, info.Level, cts.Token);
+                await new SyncFactory(_blobStorePersistence, dispatcher, new RijandelEncryptionProvider(), tracker, options, _logger)
+                    .Sync(info.Hash, info.Level, report, cts.Token)
+                    .RunWith(Sink.Ignore<ChunkInformation>(), _materializer);
+                await dispatcher.InitiateRefCount(info.Hash, info.Level, cts.Token);
+                await dispatcher.TransferTopHash(info.Hash, info.Level, blobStoreId, info.Length, cts.Token);
+            }
+
+            await progressReporter.StopAsync();
+            await responseStream.WriteAsync(new PushResponse { SyncSuccess = ToSuccess(report) }, cts.Token);
+            _logger.LogInformation("Push request completed");
+        }
+        finally
+        {
+            await _cleanupLockService.ReleaseLockAsync();
+        }
+    }
+
+    /// <summary>
+    /// Receive the blob from the upstream store, the chunks missing here only unless forced; the upstream's progress
+    /// streams back, the report last.
+    /// </summary>
+    public override async Task Pull(PullRequest request, IServerStreamWriter<PullResponse> responseStream, ServerCallContext context)
+    {
+        var blobStoreId = request.BlobStoreId.GetGuid(nameof(request));
+        // Held like Store, as the pulled chunks are written.
+        await _cleanupLockService.AcquireLockAsync();
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
+        await using var _ = _hostApplicationLifetime.ApplicationStopping.Register(() => cts.Cancel());
+
+        try
+        {
+            var syncCorrelationId = context.GetCorrelationId();
+            using var scope = _logger.BeginScope(new Dictionary<string, object?> { ["SyncCorrelationId"] = syncCorrelationId });
+            _logger.LogInformation("Pull request received for blob store id {BlobStoreId}", blobStoreId);
+
+            await foreach (var result in _syncPullClient.Pull(blobStoreId, request.Force, request.Verify, syncCorrelationId, cts.Token))
+            {
+                await responseStream.WriteAsync(result.Match(
+                    progress => new PullResponse { SyncProgress = new SyncOperationProgress { TotalBytes = progress.TotalBytes, BytesTransferred = progress.BytesTransferred } },
+                    report => new PullResponse { SyncSuccess = ToSuccess(report ?? new SyncReport()) }), cts.Token);
+            }
+
+            _logger.LogInformation("Pull request completed");
+        }
+        finally
+        {
+            await _cleanupLockService.ReleaseLockAsync();
+        }
+    }
+
+    private static SyncOperationSuccess ToSuccess(SyncReport report) => new()
+    {
+        TotalBytes = report.TotalBytes,
+        BytesTransferred = report.BytesTransferred,
+        TotalChunks = report.TotalChunks,
+        ChunksTransferred = report.ChunksTransferred
+    };
+
     public override async Task<DeleteResponse> Delete(DeleteRequest request, ServerCallContext context)
     {
         // Every call to the persistence layer below receives this Guid, whether the parse
