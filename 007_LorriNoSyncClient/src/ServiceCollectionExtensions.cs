@@ -3,6 +3,7 @@ using Akka.Event;
 using Akka.Hosting;
 using Akka.DependencyInjection;
 using Akka.Logger.Serilog;
+using LogLevel = Akka.Event.LogLevel;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -45,14 +46,6 @@ public static class ServiceCollectionExtensions
                 setup.AddSerilogLogging(true);
             });
 
-            // Carrier detection is started in its own StartActors step, apart from the WithActors
-            // group below.
-            configurationBuilder.StartActors((system, registry, resolver) =>
-            {
-                registry.Register<CarrierDetectionActor>(
-                    system.ActorOf(DependencyResolver.For(system).Props<CarrierDetectionActor>(), "carrier-detection"));
-            });
-
             configurationBuilder.WithActors((system, registry, resolver) =>
             {
                 registry.Register<ErrorReportingActor>(
@@ -60,6 +53,9 @@ public static class ServiceCollectionExtensions
 
                 registry.Register<ConfigurationPollerActor>(
                     system.ActorOf(resolver.Props<ConfigurationPollerActor>(), "configuration-poller"));
+
+                registry.Register<StateManagerActor>(
+                    system.ActorOf(DependencyResolver.For(system).Props<StateManagerActor>(), "state-manager"));
 
                 // StoppingStrategy stops a failing child task actor rather than restarting it, so
                 // a failed task does not rerun automatically.
@@ -72,11 +68,17 @@ public static class ServiceCollectionExtensions
                 registry.Register<DestinationTaskSupervisorActor>(
                     system.ActorOf(destinationSupervisorProps, "destination-task-supervisor"));
 
-                registry.Register<StateManagerActor>(
-                    system.ActorOf(DependencyResolver.For(system).Props<StateManagerActor>(), "state-manager"));
-
                 registry.Register<MalwarePollerActor>(
                     system.ActorOf(DependencyResolver.For(system).Props<MalwarePollerActor>(), "malware-poller"));
+            });
+
+            // Carrier detection is started in its own StartActors step, after the WithActors group
+            // above, as it looks the supervisors up when it is created; an actor's lookups in its
+            // constructor find only the actors registered before it.
+            configurationBuilder.StartActors((system, registry, resolver) =>
+            {
+                registry.Register<CarrierDetectionActor>(
+                    system.ActorOf(DependencyResolver.For(system).Props<CarrierDetectionActor>(), "carrier-detection"));
             });
         });
 

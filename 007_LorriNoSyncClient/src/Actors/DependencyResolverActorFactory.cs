@@ -12,12 +12,12 @@ public class DependencyResolverActorFactory : IActorFactory
 {
     public virtual IActorRef CreateActor<TActor>(
         IActorContext context,
-        string? actorName = null,
-        Func<Props, Props>? configureProps = null) where TActor : ActorBase
+        string? name = null,
+        Func<Props, Props>? wrapProps = null) where TActor : ActorBase
     {
         var props = DependencyResolver.For(context.System).Props<TActor>();
-        if (configureProps != null) props = configureProps(props);
-        return context.ActorOf(props, actorName);
+        if (wrapProps != null) props = wrapProps(props);
+        return context.ActorOf(props, name);
     }
 
     /// <summary>
@@ -27,11 +27,11 @@ public class DependencyResolverActorFactory : IActorFactory
     public virtual IActorRef CreateActor<TActor>(
         IActorContext context,
         object[] args,
-        string? actorName = null,
-        Func<Props, Props>? configureProps = null) where TActor : ActorBase
+        string? name = null,
+        Func<Props, Props>? wrapProps = null) where TActor : ActorBase
     {
         var props = DependencyResolver.For(context.System).Props<TActor>(args);
-        if (configureProps != null) props = configureProps(props);
-        return context.ActorOf(props, actorName);
+        if (wrapProps != null) props = wrapProps(props);
+        return context.ActorOf(props, name);
     }
 }

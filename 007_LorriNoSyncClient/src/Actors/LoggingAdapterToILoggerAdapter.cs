@@ -1,5 +1,6 @@
 using Akka.Event;
 using Microsoft.Extensions.Logging;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace LorriNo.Sync.Client.Actors;
 

@@ -3,11 +3,11 @@ using Akka.Event;
 using Akka.Hosting;
 using LorriNo.Sync.BlobTransferStatus.Services;
 using LorriNo.Sync.Client.Actors.CarrierDetection;
-using LorriNo.Sync.Client.Actors.CarrierDetection.CarrierDetectionMessages;
+using static LorriNo.Sync.Client.Actors.CarrierDetection.CarrierDetectionMessages;
 using LorriNo.Sync.Client.Actors.ErrorReporting;
-using LorriNo.Sync.Client.Actors.ErrorReporting.ErrorReportingMessages;
+using static LorriNo.Sync.Client.Actors.ErrorReporting.ErrorReportingMessages;
 using LorriNo.Sync.Client.Actors.StateManagement;
-using LorriNo.Sync.Client.Actors.StateManagement.StateManagerMessages;
+using static LorriNo.Sync.Client.Actors.StateManagement.StateManagerMessages;
 using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Options;
 using LorriNo.Sync.Client.Stores;
@@ -41,7 +41,10 @@ public abstract class TaskSupervisorActor
     private readonly ICanAlterConfigurationList _canAlterConfigurationList;
     private readonly ConfigurationDeletedListener _listener;
     private readonly IActorRef _errorReportingActor;
-    private readonly IActorRef _carrierDetectionActor;
+    /// <summary>
+    /// Looked up at first use: carrier detection is created after the supervisors.
+    /// </summary>
+    private readonly Lazy<IActorRef> _carrierDetectionActor;
     private readonly TimeSpan _timeBetweenRuns;
     private readonly IActorRef _stateManagerActor;
 
@@ -54,7 +57,7 @@ public abstract class TaskSupervisorActor
         _canAlterConfigurationList = canAlterConfigurationList;
         _listener = listener;
         _errorReportingActor = actorRegistry.Get<ErrorReportingActor>();
-        _carrierDetectionActor = actorRegistry.Get<CarrierDetectionActor>();
+        _carrierDetectionActor = new Lazy<IActorRef>(() => actorRegistry.Get<CarrierDetectionActor>());
         _timeBetweenRuns = TimeSpan.FromSeconds(applicationOptions.Value.FileScannerWaitTime);
         _stateManagerActor = actorRegistry.Get<StateManagerActor>();
 
@@ -228,7 +231,7 @@ public abstract class TaskSupervisorActor
         // still starts.
         try
         {
-            var evaluationResult = await _carrierDetectionActor.Ask<EvaluateTaskResult>(
+            var evaluationResult = await _carrierDetectionActor.Value.Ask<EvaluateTaskResult>(
                 new EvaluateTask(message.Configuration),
                 TimeSpan.FromSeconds(5));
             canRun = evaluationResult.CanRun;

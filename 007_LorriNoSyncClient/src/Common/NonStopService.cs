@@ -68,7 +68,7 @@ public static class SyncTaskExtensions
     /// Returns false with forbiddenPath set when the location falls under a protected folder or is
     /// a drive root.
     /// </summary>
-    public static bool IsValidLocation(string location, out string forbiddenPath)
+    public static bool IsValidLocation(this string location, out string forbiddenPath)
     {
         forbiddenPath = null;
 

@@ -1,4 +1,5 @@
 using Autofac;
+using Microsoft.EntityFrameworkCore;
 
 namespace LorriNo.Sync.Client.Infrastructure;
 
@@ -22,6 +23,16 @@ public class SyncContextFactory : ISyncContextFactory
         // TempTableNames; null gives an empty table.
         var context = scope.Resolve<SyncContext>(TypedParameter.From<IEnumerable<KeyValuePair<string, string>>?>(tableLookup));
         return new SyncContextScope(scope, context);
+    }
+
+    public async Task<BlobStoreContext> CreateAsync(SyncContextNames name)
+    {
+        var options = new DbContextOptionsBuilder<BlobStoreContext>()
+            .UseSqlite($"Data Source={name}.sqlite3;Pooling=False")
+            .Options;
+        var context = new BlobStoreContext(options);
+        await context.Database.EnsureCreatedAsync();
+        return context;
     }
 }
 

@@ -1,8 +1,5 @@
-using LorriNo.Sync.Client.Domain;
 using LorriNo.Sync.Client.Infrastructure;
 using LorriNo.Sync.Client.Stores.Domain;
-using Garrato.RevisionState.Client.GrpcServices;
-using LorriNo.Sync.MessageTypes.Shared;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -23,7 +20,7 @@ namespace LorriNo.Sync.Client.Stores
             _logger = logger;
         }
         
-        public async Task<(long currentRevision, RevisionsStatus status)> GetCurrentRevision(Guid taskId, StateType stateType)
+        public async Task<(long RevisionNo, RevisionsStatus Status)> GetCurrentRevision(Guid taskId, StateType stateType)
         {
             // The context is disposed at the end of the method, so each lookup uses its own
             // short-lived context.

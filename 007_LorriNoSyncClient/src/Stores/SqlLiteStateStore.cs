@@ -103,7 +103,7 @@ namespace LorriNo.Sync.Client.Stores
         public async Task SetReconciledWithServer(Guid taskId, bool value, CancellationToken cancellationToken = default)
         {
             using var contextScope = _syncContextFactory.CreateSyncContext(null);
-            var syncTask = await contextScope.Context.GetOrCreateSyncTask(taskId, StateType.Current);
+            var syncTask = await contextScope.Context.GetOrCreateSyncTask(taskId, StateType.LocalState);
             syncTask.HasReconciledWithServer = value;
             await contextScope.Context.SaveChangesAsync(cancellationToken);
         }
@@ -323,7 +323,7 @@ namespace LorriNo.Sync.Client.Stores
         public async Task StoreTransferDiff(Guid taskId, IEnumerable<IStateDiff> diffs, long revision, Guid versionId)
         {
             using var contextScope = _syncContextFactory.CreateSyncContext(null);
-            var syncTask = await contextScope.Context.GetOrCreateSyncTask(taskId, StateType.Set);
+            var syncTask = await contextScope.Context.GetOrCreateSyncTask(taskId, StateType.RemoteState);
 
             var list = diffs.ToList();
             var serializedDiffs = JsonSerializer.Serialize(DiffMapper.ToDiffs(list));
@@ -383,7 +383,7 @@ namespace LorriNo.Sync.Client.Stores
                 // state change is committed before this scope removes the TransferDiff; a failure
                 // after that point leaves a row whose revision is now covered by CurrentRevision,
                 // which the stale-row branch above then removes on the next call.
-                await UpdateState(stateDiffs, taskId, StateType.Set, transferDiff.Revision, transferDiff.VersionId, RevisionsStatus.SucceededAndAvailable, System.Guid.Empty);
+                await UpdateState(stateDiffs, taskId, StateType.RemoteState, transferDiff.Revision, transferDiff.VersionId, RevisionsStatus.SucceededAndAvailable, System.Guid.Empty);
             }
 
             contextScope.Context.TransferDiffs.Remove(transferDiff);
@@ -621,6 +621,17 @@ namespace LorriNo.Sync.Client.Stores
 
             await contextScope.Context.SaveChangesAsync();
         }
+
+        /// <summary>
+        /// Kept as JSON in a file named after the type, beside the database.
+        /// </summary>
+        public T Read<T>() where T : new()
+        {
+            var path = $"{typeof(T).Name}.json";
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : new T();
+        }
+
+        public void Write<T>(T value) => File.WriteAllText($"{typeof(T).Name}.json", JsonSerializer.Serialize(value));
 
         public async Task DeleteAllMaintenanceTopKeyExternalKeys(CancellationToken cancellationToken)
         {

@@ -1,3 +1,5 @@
+using LorriNo.Sync.Client.Services;
+
 namespace LorriNo.Sync.Client.Common;
 
 public interface IBlobTransferMaintenanceService
@@ -15,4 +17,6 @@ public interface IBlobTransferMaintenanceService
     Task<bool> CleanupLockAcquire(CancellationToken cancellationToken = default);
     Task<bool> CleanupLockRelease(CancellationToken cancellationToken = default);
     Task<bool> CleanupLockCheck(CancellationToken cancellationToken = default);
+    Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken = default);
+    Task<List<MaintenanceTopKeyExternalKey>> GetActiveMaintenanceTopKeysAsync(CancellationToken cancellationToken = default);
 }

@@ -14,6 +14,10 @@ public enum RevisionsStatus {
     Started    = 2,
     Finished   = 3,
     Halted     = 4,
+    Confirmed  = 5,
+    ManualReplace = 6,
+    SucceededAndAvailable = 7,
+    InSync     = 8,
 }
 
 public interface IStateRevisionStore

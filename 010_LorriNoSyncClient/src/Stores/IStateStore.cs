@@ -157,4 +157,11 @@ public interface IStateStore
     /// Records whether this task's state has been reconciled with the server.
     /// </summary>
     Task SetReconciledWithServer(Guid taskId, bool value, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// A stored settings object of the given type; a new one when none was written.
+    /// </summary>
+    T Read<T>() where T : new();
+
+    void Write<T>(T value);
 }

@@ -8,7 +8,6 @@ using Akka.Util.Internal;
 
 using LanvoTec.Services.DigitalPlaformClient;
 
-using DotNext.Extensions;
 
 using LorriNo.Sync.Client.Actors.Destination;
 using LorriNo.Sync.Client.Actors.ErrorReporting;

@@ -19,7 +19,6 @@ using LorriNo.Sync.Client.Actors.ErrorReporting;
 using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Actors.Destination.CleanUp;
 using LorriNo.Sync.Client.Actors.Destination.RedownloadFailedBlobs;
-using LorriNo.Sync.Client.Common.ErrorLogging;
 using LorriNo.Sync.Client.Stores;
 
 namespace LorriNo.Sync.Client.Actors.Destination;

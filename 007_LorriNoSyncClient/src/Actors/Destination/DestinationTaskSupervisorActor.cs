@@ -52,7 +52,7 @@ public sealed class DestinationTaskSupervisorActor : TaskSupervisorActor
             Context,
             new object[] { config.Configuration, cancellationToken },
             name: ActorNames.Destination.TaskInstance(config.TaskId),
-            customizeProps: props => props.WithSupervisorStrategy(SupervisorStrategy.StoppingStrategy));
+            wrapProps: props => props.WithSupervisorStrategy(Akka.Actor.SupervisorStrategy.StoppingStrategy));
         // The watch lets the supervisor see the run end, both on success, which sends no message
         // to the parent, and on failure.
         Context.Watch(newActor);

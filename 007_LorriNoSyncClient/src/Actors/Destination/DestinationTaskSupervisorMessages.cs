@@ -1,4 +1,3 @@
-using LorriNo.Sync.Client.Actors.Destination.FileProcessing;
 
 namespace LorriNo.Sync.Client.Actors.Destination;
 

@@ -10,7 +10,7 @@ using LorriNo.Sync.Client.Actors.Source.CheckRevisionConsistency;
 using LorriNo.Sync.Client.Actors.Source.CommitTransferDiff;
 using LorriNo.Sync.Client.Actors.Source.CreateDiff;
 using LorriNo.Sync.Client.Actors.Source.FolderScanner;
-using LorriNo.Sync.Client.Actors.Source.HealthCheck;
+using LorriNo.Sync.Client.Actors.Destination.HealthCheck;
 using LorriNo.Sync.Client.Actors.Source.SaveToLocalStore;
 using LorriNo.Sync.Client.Actors.Source.SendMetadata;
 using LorriNo.Sync.Client.Actors.Source.TransferFiles;
@@ -18,7 +18,6 @@ using LorriNo.Sync.Client.Actors.Source.UpdateBlobStore;
 using LorriNo.Sync.Client.Actors.Source.WaitForMalwareScan;
 using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Stores;
-using LorriNo.Sync.Dtos.DirectoryState.Common.Models;
 
 namespace LorriNo.Sync.Client.Actors.Source;
 
@@ -782,23 +781,23 @@ public class SourceTaskActor : FSM<SourceTaskState, ISourceTaskData>
             {
                 _log.Info("Reporting {Count} error files for task {TaskId}", data.ErrorFiles.Length, taskId);
                 _errorReportingActor.Tell(new ErrorReportingMessages.ReportErrorFiles(
-                    taskId: taskId,
-                    isSourceTask: true,
-                    errors: data.ErrorFiles));
+                    TaskId: taskId,
+                    IsSource: true,
+                    ErrorFiles: data.ErrorFiles));
             }
 
             // Both Tells go from this actor to the same recipient, so the recipient sees the error
             // list before the resolved list and before the task resolution.
             _errorReportingActor.Tell(new ErrorReportingMessages.ReportResolvedErrorFiles(
-                taskId: taskId,
-                isSourceTask: true,
-                entries: data.ErrorFiles));
+                TaskId: taskId,
+                IsSource: true,
+                ErrorFiles: data.ErrorFiles));
 
             // Task resolution is reported only for cycles that ended as a success. Failed cycles
             // leave the task unresolved.
             if (isSuccess)
             {
-                _errorReportingActor.Tell(new ErrorReportingMessages.ReportTaskResolved(taskId, isSourceTask: true));
+                _errorReportingActor.Tell(new ErrorReportingMessages.ReportTaskResolved(taskId, IsSource: true));
             }
         }
         catch (Exception ex)

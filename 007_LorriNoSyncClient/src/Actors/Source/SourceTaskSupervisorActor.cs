@@ -98,7 +98,7 @@ public sealed class SourceTaskSupervisorActor : TaskSupervisorActor
             context: Context,
             args: [config.Configuration, cancellationToken],
             name: ActorNames.Source.TaskInstance(config.TaskId),
-            wrapProps: props => props.WithSupervisorStrategy(SupervisorStrategy.StoppingStrategy));
+            wrapProps: props => props.WithSupervisorStrategy(Akka.Actor.SupervisorStrategy.StoppingStrategy));
 
         // Watching lets this supervisor receive Terminated when the child stops, which the
         // stopping strategy makes the outcome of any child failure.

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Akka.Actor;
 using Akka.Event;
 using LorriNo.Sync.Client.Stores;
-using LorriNo.Sync.Shared.Exceptions;
 
 namespace LorriNo.Sync.Client.Actors.StateManagement;
 
@@ -32,10 +31,10 @@ public sealed class StateManagerActor : ReceiveActor, IWithTimers
         {
             // The four state types are deleted in sequence and the completion is sent only after
             // all succeed; a failure part way leaves earlier types already deleted.
-            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.Source);
-            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.Target);
-            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.LastReconciled);
-            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.BlobAck);
+            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.LocalState);
+            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.RemoteState);
+            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.DestinationState);
+            await _stateStore.DeleteState(message.TaskId, Stores.Domain.StateType.Unused);
             actorRef.Tell(new StateManagerMessages.DeleteAllStatesCompleted(message.TaskId));
         }
         catch (Exception e)

@@ -31,14 +31,14 @@ public class TaskMigrations
     {
         using var dbContext = _syncContextFactory.CreateSyncContext();
 
-        var localTask = await GetSyncTask(dbContext.Context, taskId, StateType.Local).ConfigureAwait(false);
+        var localTask = await GetSyncTask(dbContext.Context, taskId, StateType.LocalState).ConfigureAwait(false);
         // Source tasks keep their state types; only destination tasks are changed.
         if (localTask == null || configuration.IsSource)
             return;
 
         // The task is saved with its new state type, so a later Local lookup no longer finds it
         // and running the migration again does nothing.
-        localTask.RevisionStateType = StateType.RemoteDestination;
+        localTask.RevisionStateType = StateType.Unused;
 
         await dbContext.Context.SaveChangesAsync().ConfigureAwait(false);
     }
@@ -47,7 +47,7 @@ public class TaskMigrations
     {
         using var dbContext = _syncContextFactory.CreateSyncContext();
 
-        var remoteTask = await GetSyncTask(dbContext.Context, taskId, StateType.RemoteSource).ConfigureAwait(false);
+        var remoteTask = await GetSyncTask(dbContext.Context, taskId, StateType.RemoteState).ConfigureAwait(false);
         if (remoteTask == null || configuration.IsSource)
             return;
 

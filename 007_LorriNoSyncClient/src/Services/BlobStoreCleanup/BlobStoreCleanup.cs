@@ -20,6 +20,8 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using MaintenanceChunkRefCountState = LorriNo.Sync.Client.Domain.StateStore.Settings.MaintenanceChunkRefCountState;
+using MaintenanceTopKeyState = LorriNo.Sync.Client.Domain.StateStore.Settings.MaintenanceTopKeyState;
 
 namespace LorriNo.Sync.Client.Services.BlobStoreCleanup;
 

@@ -16,7 +16,6 @@ using LorriNo.DirectoryState.Common.Operations.Diff;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-using LorriNo.DirectoryState.Common.CreationOptions;
 
 using Microsoft.Extensions.DependencyInjection;
 

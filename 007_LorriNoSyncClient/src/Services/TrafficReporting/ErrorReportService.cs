@@ -94,7 +94,8 @@ public class ErrorReportService : IErrorReportService
         _logger.LogWarning("{taskId} reported an error: {errorType}. Details: {details}", taskId, errorType,
             string.IsNullOrWhiteSpace(fullErrorMessage) ? errorMessage : fullErrorMessage);
 
-        using var context = _syncContextFactory.CreateSyncContext().Context;
+        using var scope = _syncContextFactory.CreateSyncContext();
+        var context = scope.Context;
 
         // At most one task error is kept per task id; a new error overwrites it rather than adding
         // a row.
@@ -144,7 +145,7 @@ public class ErrorReportService : IErrorReportService
         {
             var result = await _reportService.ReportTaskError(taskError, isSource, ct);
             return result;
-        });
+        }, CancellationToken.None);
 
         await context.SaveChangesAsync();
         _logger.LogInformation("Successfully reported error task.");
@@ -152,7 +153,8 @@ public class ErrorReportService : IErrorReportService
 
     public async Task ReportTaskResolved(Guid taskId, bool isSource)
     {
-        using var context = _syncContextFactory.CreateSyncContext().Context;
+        using var scope = _syncContextFactory.CreateSyncContext();
+        var context = scope.Context;
 
         var previousError = await context.TaskErrors.Where(x => x.ConfigComputedId == taskId)
             .FirstOrDefaultAsync();
@@ -184,7 +186,7 @@ public class ErrorReportService : IErrorReportService
             {
                 var result = await _reportService.ReportTaskError(errorDto, isSource, ct);
                 return result;
-            });
+            }, CancellationToken.None);
 
             // The stored error is dropped only after the resolution was accepted. Until then a
             // later call resends it.
@@ -225,7 +227,8 @@ public class ErrorReportService : IErrorReportService
     public async Task ReportErrorFiles(Guid configId, IEnumerable<ErrorFileDto> errorFileDtos, bool isSource,
         CancellationToken cancellationToken)
     {
-        await using var context = _syncContextFactory.CreateSyncContext().Context;
+        using var scope = _syncContextFactory.CreateSyncContext();
+        var context = scope.Context;
 
         var reportedErrorFiles = await context.ErrorFiles
             .Where(errFile => errFile.ConfigComputedId == configId).ToArrayAsync(cancellationToken);
@@ -274,7 +277,8 @@ public class ErrorReportService : IErrorReportService
     public async Task ReportResolvedErrorFiles(Guid configId, IEnumerable<ErrorFileDto> errorFileDtos, bool isSource,
         CancellationToken cancellationToken)
     {
-        await using var context = _syncContextFactory.CreateSyncContext().Context;
+        using var scope = _syncContextFactory.CreateSyncContext();
+        var context = scope.Context;
 
         var reportedErrorFiles = await context.ErrorFiles
             .Where(errFile => errFile.ConfigComputedId == configId).ToArrayAsync(cancellationToken);
@@ -326,7 +330,8 @@ public class ErrorReportService : IErrorReportService
 
     public async Task RemoveErrorsForDeletedTasks(IReadOnlyCollection<Guid> existingTaskIds, CancellationToken cancellationToken)
     {
-        await using var context = _syncContextFactory.CreateSyncContext().Context;
+        using var scope = _syncContextFactory.CreateSyncContext();
+        var context = scope.Context;
 
         // The rows are loaded in full and filtered in memory against the given ids; any record
         // whose id is not in existingTaskIds is removed.

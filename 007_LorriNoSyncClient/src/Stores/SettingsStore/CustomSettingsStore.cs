@@ -37,6 +37,19 @@ namespace LorriNo.Sync.Client.Stores.SettingsStore
         }
 
         /// <inheritdoc />
+        public Tout? ParseRead<Tout, TEnumSettingKey>(TEnumSettingKey key)
+            where TEnumSettingKey : struct
+            where Tout : struct, IParsable<Tout>
+        {
+            if (Tout.TryParse(Read(key), null, out var result))
+            {
+                return result;
+            }
+
+            return Tout.TryParse(GetDefaultValue(key), null, out var defaultResult) ? defaultResult : null;
+        }
+
+        /// <inheritdoc />
         public TenumSettingVal Read<TEnumSettingKey>(TEnumSettingKey key) where TEnumSettingKey : struct
         {
             var (settingFilePath, settingsKey) = GetSettingsFilePathAndKeyPath(key);

@@ -3,7 +3,9 @@ namespace LorriNo.Sync.Rest.v2;
 public enum TaskErrorCode
 {
     GenericSyncError,
-    InvalidTaskConfiguration
+    InvalidTaskConfiguration,
+    AccessDenied,
+    LocationNotFound
 }
 
 public enum FileErrorCode

@@ -1,5 +1,6 @@
 using Garrato.BlobStore.Client;
 using LorriNo.Sync.Client.Common;
+using LorriNo.Sync.Client.Services;
 using LorriNo.Sync.Client.Options;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -127,4 +128,16 @@ public class BlobTransferMaintenanceService : IBlobTransferMaintenanceService
 
         return await client.Client.CleanupLockCheckAsync(cancellationToken);
     }
+
+    /// <summary>
+    /// The blob store service offers no operation for this yet.
+    /// </summary>
+    public Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken = default) =>
+        throw new NotSupportedException("The blob store service has no operation to delete maintenance chunk reference counts");
+
+    /// <summary>
+    /// The blob store service offers no operation for this yet.
+    /// </summary>
+    public Task<List<MaintenanceTopKeyExternalKey>> GetActiveMaintenanceTopKeysAsync(CancellationToken cancellationToken = default) =>
+        throw new NotSupportedException("The blob store service has no operation to list the active maintenance top keys");
 }

@@ -9,5 +9,9 @@ public enum StateType
     LocalState = 1,
     RemoteState = 2,
     DestinationState = 3,
-    Unused = 4
+    Unused = 4,
+    /// <summary>
+    /// A task of the earlier upload implementation whose upload had started.
+    /// </summary>
+    UploadStarted = 5
 }

@@ -36,7 +36,7 @@ public sealed class AcquireTaskStatusActor : ReceiveActor
         try
         {
             _log.Debug("Acquiring task status for task {TaskId}", message.Configuration.TaskId);
-            var state = await _destinationTaskStatusStore.GetState(message.Configuration.TaskId, StateType.Download);
+            var state = await _destinationTaskStatusStore.GetState(message.Configuration.TaskId, StateType.DestinationState);
                 
             sender.Tell(new AcquireTaskStatusActorMessages.AcquireTaskStatusComplete(state));
         }

@@ -46,7 +46,7 @@ public sealed class CleanUpActor : ReceiveActor
         {
             await _remoteDiffInformationStore.DeleteDiffInformation(message.Configuration.TaskId);
             await _remoteDiffStore.ClearDiffForTask(message.Configuration.TaskId);
-            await _destinationTaskStatusStore.SetState(message.Configuration.TaskId, StateType.Download, DestinationState.Idle);
+            await _destinationTaskStatusStore.SetState(message.Configuration.TaskId, StateType.DestinationState, DestinationState.Idle);
             
             sender.Tell(new CleanUpMessages.CleanUpComplete());
         }

@@ -255,7 +255,7 @@ public sealed class DownloadBlobsActor : ReceiveActor, IWithTimers
 
         // State is marked Completed only after DownloadComplete succeeded; every failure path
         // returns earlier.
-        await _destinationTaskStatusStore.SetState(_configuration.TaskId, StateType.File, DestinationState.Completed);
+        await _destinationTaskStatusStore.SetState(_configuration.TaskId, StateType.DestinationState, DestinationState.Completed);
         _replyTo.Tell(new DownloadBlobsMessages.DownloadBlobsComplete());
         Context.Stop(Self);
     }

@@ -3,7 +3,6 @@ using Akka.Event;
 using LorriNo.Sync.Client.Stores;
 using LorriNo.Sync.Client.Stores.Domain;
 using LorriNo.Sync.Rest.v2;
-using LorriNo.Sync.Synchronizer.ServerSynchronizer;
 using LorriNo.Sync.Synchronizer.Services.DownloadRevisionService;
 using System;
 using System.Collections.Immutable;
@@ -90,7 +89,7 @@ public sealed class DownloadRemoteStateActor : ReceiveActor
             // CheckingLocally is set only after the diff and its revision are both stored, so that
             // state always has a matching stored diff.
             await _destinationTaskStatusStore.SetState(message.Configuration.TaskId,
-                StateType.Destination, DestinationState.CheckingLocally);
+                StateType.DestinationState, DestinationState.CheckingLocally);
 
             replyTo.Tell(new DownloadRemoteStateMessages.DownloadRemoteStateComplete(
                 remoteDifferences, remoteRevision.DestinationId, remoteRevision.Revision));
@@ -125,7 +124,7 @@ public sealed class DownloadRemoteStateActor : ReceiveActor
 
             await _destinationTaskStatusStore.SetState(
                 taskId,
-                StateType.Destination,
+                StateType.DestinationState,
                 DestinationState.Completed);
         }
         catch (Exception cleanupEx)

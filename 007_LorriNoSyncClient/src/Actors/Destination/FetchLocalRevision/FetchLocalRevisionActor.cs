@@ -37,7 +37,7 @@ public sealed class FetchLocalRevisionActor : ReceiveActor
         {
             // The destination row supplies the revision, destination id and state together; any
             // store error turns into FetchLocalRevisionFailed rather than a crash.
-            var localRevision = await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.Destination);
+            var localRevision = await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.DestinationState);
             replyTo.Tell(new FetchLocalRevisionMessages.FetchLocalRevisionComplete(localRevision.Revision, localRevision.DestinationId, localRevision.State));
         }
         catch (Exception ex)

@@ -67,7 +67,7 @@ public sealed class LoadDiffActor : ReceiveActor
                 // The state is set to Completed, not Failed, so the next run starts over from a
                 // fresh server download.
                 await _destinationTaskStatusStore.SetState(message.Configuration.TaskId,
-                    Stores.Domain.StateType.Destination, DestinationState.Completed);
+                    Stores.Domain.StateType.DestinationState, DestinationState.Completed);
                 replyTo.Tell(new LoadDiffActorMessages.LoadDiffFailed("Diff does not contain the new BlobStoreFileId. Cleared it so the next run downloads updated diffs."));
                 return;
             }

@@ -52,7 +52,7 @@ public sealed class ReportErrorActor : ReceiveActor
                     FileErrorCode = result.FileErrorCode,
                 });
 
-            await _errorReportService.ReportRevision(message.Configuration.TaskId, StateType.Desired, message.RevisionNumber,
+            await _errorReportService.ReportRevision(message.Configuration.TaskId, StateType.DestinationState, message.RevisionNumber,
                 errors);
 
             sender.Tell(new ReportErrorActorMessages.ReportErrorComplete());

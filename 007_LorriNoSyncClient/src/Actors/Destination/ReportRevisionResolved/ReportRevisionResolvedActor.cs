@@ -58,11 +58,11 @@ public sealed class ReportRevisionResolvedActor : ReceiveActor
         try
         {
             var state =
-                await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.Desired);
+                await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.DestinationState);
             // Looks up earlier reports for the current desired revision, so a report is only sent
             // when something was reported before.
             var existingReports = _stateErrorReportStore.GetLastErrorReport(message.Configuration.TaskId,
-                StateType.Desired, state.Revision);
+                StateType.DestinationState, state.Revision);
 
             // A resolution is sent only when files changed, none of them failed, and an earlier
             // report exists for this revision.
@@ -70,7 +70,7 @@ public sealed class ReportRevisionResolvedActor : ReceiveActor
                 && !message.FailedBlobStoreFileIds.Any()
                 && await existingReports.AnyAsync(cancellationToken))
             {
-                await _errorReportService.ReportRevision(message.Configuration.TaskId, StateType.Desired,
+                await _errorReportService.ReportRevision(message.Configuration.TaskId, StateType.DestinationState,
                     state.Revision, new List<SynchronizeErrorReport>());
                 _log.Info("Reported revision {Revision} errors resolved for task {TaskId}.",
                     state.Revision, message.Configuration.TaskId);

@@ -2,7 +2,6 @@
 
 using System;
 using LorriNo.Sync.Client.Common;
-using LorriNo.Sync.Shared;
 using System.Collections.Immutable;
 
 namespace LorriNo.Sync.Client.Actors.Destination.ReportRevisionResolved;

@@ -1,6 +1,5 @@
 #nullable enable
 
-using LorriNo.Sync.Client.Actors.Destination.Destinations;
 using LorriNo.Sync.Client.Common;
 using System.Collections.Immutable;
 

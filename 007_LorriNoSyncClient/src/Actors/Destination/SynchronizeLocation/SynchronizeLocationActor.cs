@@ -188,7 +188,7 @@ public sealed class SynchronizeLocationActor : ReceiveActor
                 _retrieveService = _lifetimeScope.Resolve<IRetrieveService>();
 
             var state = await _fileStore.GetFileFromPath(configuration.TaskId,
-                StateType.Destination, fileState.FullPath);
+                StateType.DestinationState, fileState.FullPath);
 
             try
             {
@@ -336,7 +336,7 @@ public sealed class SynchronizeLocationActor : ReceiveActor
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var destinationState =
-            await _stateStore.GetCurrentState(configuration.TaskId, StateType.Destination).ConfigureAwait(false);
+            await _stateStore.GetCurrentState(configuration.TaskId, StateType.DestinationState).ConfigureAwait(false);
 
         var localDestinationPath = configuration.FullPath();
         var systemHelperFactory = _systemHelperFactoryResolver.Resolve(configuration);

@@ -3,7 +3,6 @@ using Akka.Event;
 using Akka.Hosting;
 using LanvoTec.IO.FileSystem.Samba;
 using LorriNo.Sync.Client.Actors.ErrorReporting;
-using LorriNo.Sync.Client.Actors.ErrorReporting.Shared;
 using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Stores;
 using LorriNo.Sync.Client.Stores.Domain;
@@ -69,7 +68,7 @@ public sealed class UpdateDestinationFolderActor : ReceiveActor
         var ctx = Context;
         try
         {
-            var currentRemoteState = await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.Remote);
+            var currentRemoteState = await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.DestinationState);
             // Per-file errors are returned inside results, so only failures outside the per-change
             // loop reach the catch blocks below.
             var results = await _folderStateWriter.ApplyState(message.Configuration, currentRemoteState.State, message.FolderStructureItems, _retrieveService, _log.ToILogger(), _cancellationToken);
@@ -91,7 +90,7 @@ public sealed class UpdateDestinationFolderActor : ReceiveActor
             // errors; other exceptions are only logged and returned.
             var (taskErrorCode, errorType) = SambaTaskErrorMapper.Map(ex.Status);
             _errorReportingActor.Tell(new ErrorReportingMessages.ReportTaskError(
-                message.Configuration.TaskId, isSource: false, taskErrorCode, errorType, ex.GetFormattedMessage(), ex.Message));
+                message.Configuration.TaskId, IsSource: false, taskErrorCode, errorType, ex.GetFormattedMessage(), ex.Message));
 
             sender.Tell(new UpdateDestinationFolderActorMessages.UpdateDestinationFolderFailed(ex.Message));
         }

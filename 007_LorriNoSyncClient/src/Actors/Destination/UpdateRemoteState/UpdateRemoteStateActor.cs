@@ -1,7 +1,9 @@
+using System.Collections.Immutable;
 using Akka.Actor;
 using Akka.Event;
 using Akka.Hosting;
 using LorriNo.Sync.Client.Actors.Destination.UpdateDestinationFolder;
+using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Stores;
 using LorriNo.Sync.Client.Stores.Domain;
 using LorriNo.Sync.Synchronizer.Mapping;
@@ -37,7 +39,7 @@ public sealed class UpdateRemoteStateActor : ReceiveActor
         {
             var diffs = DiffMapper.ToTransmissionStateDiffs(message.Diffs);
             await _stateStore.UpdateState(diffs,
-                message.Configuration.TaskId, StateType.Remote, message.RemoteRevision, Guid.Empty,
+                message.Configuration.TaskId, StateType.DestinationState, message.RemoteRevision, Guid.Empty,
                 RevisionsStatus.InSync, message.RemoteDestinationId);
             sender.Tell(new UpdateRemoteStateMessages.UpdateRemoteStateCompleted());
         }
@@ -53,3 +55,15 @@ public sealed class UpdateRemoteStateActor : ReceiveActor
         }
     }
 }
+
+#region Messages
+    /// <summary>
+    /// Messages for recording a new remote revision; a request is answered by either the completed
+    /// or the failed reply, the latter carrying only error text.
+    /// </summary>
+    public static class UpdateRemoteStateMessages {
+	public sealed record UpdateRemoteState(ISyncConfiguration Configuration, long RemoteRevision, Guid RemoteDestinationId, ImmutableArray<DownloadDiffInformation> Diffs);
+    public sealed record UpdateRemoteStateCompleted();
+    public sealed record UpdateRemoteStateFailed(string Error);
+    }
+#endregion Messages

@@ -74,7 +74,7 @@ namespace LorriNo.Sync.Client.Actors.Source.AcquireSourceTaskStatus
                 {
                     // The scan-wait state is only queried when scanning requires completion. With
                     // any other option this step is skipped with no store call.
-                    if (message.Configuration.FileScanningOptions == FileScanningOptions.EnabledWithCompletion)
+                    if (message.Configuration.FileScanningOptions == FileScanningOptions.Malware)
                     {
                         var isWaitingForScan = await _syncStateService.IsWaitingForMalwareScanningCompletedAsync(
                             taskId, StateType.RemoteState, _cancellationToken);

@@ -33,9 +33,11 @@ public sealed class SaveToLocalStoreActor : ReceiveActor
 
         try
         {
-            // Written as LocalRequested, the same state type the wait actor later checks for
-            // pending malware scans.
-            await _stateStore.UpdateState(message.Differences, message.Configuration.TaskId, StateType.LocalRequested);
+            // The scanned changes go into LocalState, which keeps its revision; the diff against
+            // the server's state is made from it afterwards.
+            var current = await _stateStore.GetCurrentState(message.Configuration.TaskId, StateType.LocalState, fetchFolderState: false);
+            await _stateStore.UpdateState(message.Differences, message.Configuration.TaskId, StateType.LocalState,
+                current.Revision, Guid.Empty, current.Status, current.DestinationId);
             sender.Tell(new SaveToLocalStoreMessages.SaveToLocalStoreCompleted(message.Differences));
         }
         catch (Exception e)

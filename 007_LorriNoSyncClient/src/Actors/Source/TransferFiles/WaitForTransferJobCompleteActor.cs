@@ -60,7 +60,7 @@ public sealed class WaitForTransferJobCompleteActor : ReceiveActor, IWithTimers
                 // completed transfer.
                 var isMalwareScanningPending =
                     await _syncStateService.IsWaitingForMalwareScanningCompletedAsync(
-                        message.Configuration.TaskId, StateType.LocalRequested, _cancellationToken);
+                        message.Configuration.TaskId, StateType.RemoteState, _cancellationToken);
 
                 if (isMalwareScanningPending)
                     _log.Info("Transfer complete for Task {TaskId}, waiting for malware scan to complete",

@@ -35,7 +35,7 @@ public class SyncTaskTypeConfiguration : IEntityTypeConfiguration<SyncTask>
             .OnDelete(DeleteBehavior.ClientCascade);
         builder.Property(m => m.TaskType)
             .HasConversion(new EnumToStringConverter<TaskType>())
-            .HasDefaultValue(TaskType.Normal);
+            .HasDefaultValue(TaskType.Unknown);
         builder.HasMany(m => m.Files)
             .WithOne(m => m.Task);
         builder.Property(m => m.RevisionStateType)

@@ -1,0 +1,11 @@
+namespace LorriNo.Sync.Client.Actors;
+
+public enum RunStatus
+{
+    Uninitialized,
+    Running,
+    Paused,
+    Suspended,
+    Stopped,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace LorriNo.Sync.Client.Actors.Source.TransferFiles;
+
+public enum TransferFilesState
+{
+    NotStarted,
+    CreatingJob,
+    TransmittingFiles
+}
