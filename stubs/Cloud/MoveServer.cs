@@ -97,6 +97,9 @@ public static class MoveServer
             }
         }
 
+        // A cancelled package stays cancelled.
+        MovePackage Advance(Guid id, MoveState state) => Change(id, p => p.State = p.State == MoveState.Cancelled ? p.State : state)!;
+
         // Read from the data file at every use, so an edit is served at once.
         JsonNode Data() => JsonNode.Parse(File.ReadAllText(app.Configuration["DataFile"]!))!;
         JsonNode? ConfigOf(Guid id) => Data()["configurations"]?["LorriNo.Move"]?[id.ToString()];
@@ -210,6 +213,11 @@ public static class MoveServer
                 p.Cancellation = cancellation;
                 p.State = MoveState.Cancelled;
             });
+            if (package?.UploadId == null)
+            {
+                File.Delete(FileOf(cancellation.GetProperty("packageId").GetGuid()));
+            }
+
             logger.LogInformation("Package {id} cancelled", cancellation.GetProperty("packageId").GetGuid());
             return package == null ? Results.NotFound() : Results.Ok();
         });
@@ -310,7 +318,7 @@ public static class MoveServer
                 offset = 0;
             }
 
-            Change(package.Guid, p => p.State = MoveState.TransmissionInProgress);
+            Advance(package.Guid, MoveState.TransmissionInProgress);
             logger.LogInformation("Upload of {id} from offset {offset} of {length}", package.Guid, offset, contentLength);
             await socket.SendAsync(BitConverter.GetBytes(offset), WebSocketMessageType.Binary, true, default);
             await using (var stream = new FileStream(file, FileMode.Append))
@@ -329,7 +337,14 @@ public static class MoveServer
 
             var scanning = ConfigOf(package.LorriNoId)?["fileScanningOptions"] is { } options
                 && (options.GetValueKind() == JsonValueKind.Number ? (options.GetValue<int>() & 2) != 0 : options.ToString().Contains("Malware", StringComparison.OrdinalIgnoreCase));
-            package = Change(package.Guid, p => p.State = MoveState.TransmissionCompleted)!;
+            // A package cancelled while it was being sent is not completed.
+            package = Advance(package.Guid, MoveState.TransmissionCompleted);
+            if (package.State == MoveState.Cancelled)
+            {
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "cancelling", default);
+                return;
+            }
+
             if (scanning && !package.Scanned)
             {
                 _ = ScanLater(package.Guid);
@@ -363,7 +378,7 @@ public static class MoveServer
                 return;
             }
 
-            Change(package.Guid, p => p.State = MoveState.TransmissionInProgress);
+            Advance(package.Guid, MoveState.TransmissionInProgress);
             logger.LogInformation("Download of {id} from offset {offset} of {length}", package.Guid, offset, length);
             await socket.SendAsync(BitConverter.GetBytes(length), WebSocketMessageType.Binary, true, default);
             await using (var stream = File.OpenRead(file))
@@ -383,7 +398,7 @@ public static class MoveServer
                 return;
             }
 
-            Change(package.Guid, p => p.State = MoveState.TransmissionCompleted);
+            Advance(package.Guid, MoveState.TransmissionCompleted);
             await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", default);
         }
 

@@ -342,10 +342,7 @@ public class MoveServerService : IMoveServerService
 
                     // Receive the file as chunks of data
                     res = await _webSocketClientService.ReceiveResultWithTimeout(clientWebSocket, fileSegment, TimeSpan.FromMinutes(5), stoppingToken);
-                    // This adds the full segment size, not the number of bytes received, so after
-                    // a partial last chunk bytesDownloaded can be larger than the bytes actually
-                    // stored.
-                    bytesDownloaded += fileSegment.Count;
+                    bytesDownloaded += res.Count;
 
                     // A close frame ends the loop before anything is stored; the close status is
                     // then checked against connection errors after the finally block.
@@ -361,27 +358,9 @@ public class MoveServerService : IMoveServerService
                         await _webSocketClientService.SendChunkWithTimeout(clientWebSocket, new ArraySegment<byte>(BitConverter.GetBytes(bytesDownloaded)), WebSocketMessageType.Binary, false, TimeSpan.FromMinutes(10), stoppingToken);
                         lastAck = DateTime.UtcNow;
                     }
-                    if (res.EndOfMessage)
-                    {
-                        // The bytes stored in the last chunk are contentLength modulo BufferSize,
-                        // e.g. 10,000 bytes with a 4,096 buffer gives 10,000 - 2*4,096 = 1,808.
-                        // The final segment is cut to that count, so the buffer's unused tail is
-                        // never stored.
-                        int trimmedCount = (int)(contentLength -
-                                       ((int)(contentLength / config.BufferSize) *
-                                        (long)config.BufferSize));
-
-                        // A zero remainder with a nonzero length means the file is an exact
-                        // multiple of the buffer, e.g. 8,192 with a 4,096 buffer, so the last
-                        // chunk is stored whole.
-                        var actualCount = trimmedCount == 0 && contentLength != 0 ? (int)fileSegment.Count : trimmedCount;
-
-                        var trimmedBytes = fileSegment.Slice(0, actualCount);
-                        await storingAction(trimmedBytes.ToArray());
-                        break;
-                    }
-
-                    await storingAction(fileSegment.ToArray());
+                    // A receive may fill only part of the buffer, so only the bytes received are
+                    // stored.
+                    await storingAction(fileSegment.Slice(0, res.Count).ToArray());
                 }
                 while (res.EndOfMessage == false);
             }

@@ -87,7 +87,7 @@ public class MoveServiceFixture : IAsyncLifetime
         }
     }
 
-    static string FreeUrl()
+    public static string FreeUrl()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -52,7 +52,7 @@ public class MoveConfigsService : IMoveConfigsService
             // Indexes filter with "!", so the filter object must be present here, even though the
             // lines below allow it to be null.
             moveConfig.IncludeGlobs = JsonSerializer.Deserialize<string[]>(config["filter"]!["includeGlobs"], _options) ?? new[] { "**/*" };
-            moveConfig.ExcludeGlobs = JsonSerializer.Deserialize<string[]>(config["filter"]!["excludeGlobs"], _options) ?? new[] { "**/*" };
+            moveConfig.ExcludeGlobs = JsonSerializer.Deserialize<string[]>(config["filter"]!["excludeGlobs"], _options) ?? Array.Empty<string>();
             // A missing filter or minimumAgeInSeconds gives a zero minimum age.
             moveConfig.MinimumAgeInSeconds = TimeSpan.FromSeconds((config["filter"] == null ? null : config["filter"]!["minimumAgeInSeconds"] == null ? null : (int?)JsonSerializer.Deserialize<int>(config["filter"]!["minimumAgeInSeconds"], _options)) ?? default);
             // Null means no size limit; the same applies when filter is missing.

@@ -2,6 +2,7 @@ using System.Globalization;
 using LorriNo.Move.Client.Grpc;
 using LorriNo.Move.Client.Infrastructure;
 using LorriNo.Move.Client.Models;
+using LorriNo.Move.Client.Models.Enums;
 using LorriNo.Move.Client.Services.CancelTransmissionService;
 using LorriNo.Move.Client.Services.Config;
 using LorriNo.Move.Client.Services.WebSocketClientService;
@@ -236,6 +237,8 @@ public sealed class CliGrpcServer : MoveClientCli.MoveClientCliBase
                 await cancelService.CancelUploadPackage(configId, packageGuid, ct);
             else
                 await cancelService.CancelDownloadPackage(configId, packageGuid, ct);
+            // A transfer of the package that is running now stops at its next chunk.
+            cancelService.SetPackageCancelling(configId, packageGuid, isSource ? CancelPackageType.Upload : CancelPackageType.Download);
 
             return new CancelTransferResponse
             {

@@ -149,10 +149,10 @@ public static class UnpackagingHelper
             // Dispose of the temp files
             files.ToList().ForEach(x => x.Dispose());
         }
-        catch (ArgumentException argEx) when (argEx.Message == "Not a valid Garrato multifile.")
+        catch (ArgumentException argEx) when (argEx.Message is "Not a valid Garrato multifile." or "Stream is not a Garrato multifile.")
         {
-            // Only the decompressor's signature error is handled here, matched by its exact
-            // message text; other exceptions propagate to the caller.
+            // Only the decompressor's signature errors (a short or a wrong header) are handled here,
+            // matched by their exact message text; other exceptions propagate to the caller.
             Log.Error(argEx, $"Failed to unpack package with id {package.Guid}.");
             // A package with no files falls back to the package guid as the name and the move
             // folder as the path.

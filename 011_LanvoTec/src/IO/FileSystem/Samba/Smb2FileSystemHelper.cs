@@ -259,8 +259,12 @@ namespace LanvoTec.IO.FileSystem.Samba
         {
             if (_fileStore != null)
             {
-                _fileStore.Disconnect();
-                _client.Logoff();
+                // The server may have closed an idle connection, and with it the session.
+                if (_client.IsConnected)
+                {
+                    _fileStore.Disconnect();
+                    _client.Logoff();
+                }
                 _client.Disconnect();
                 _fileStore = null;
             }
