@@ -426,6 +426,19 @@ public class SqliteBlobStorePersistence : IBlobStorePersistence
         };
     }
 
+    public async Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken)
+    {
+        var message = new DeleteMaintenanceChunkRefCount(lessEqualDeleteTimeFilter);
+        var response = await _databaseActor.Ask<object>(message, cancellationToken);
+
+        return response switch
+        {
+            Success s => s.NumberOfRowsAffected,
+            Status.Failure f => throw f.Cause,
+            _ => throw new InvalidOperationException("Unexpected response")
+        };
+    }
+
     /// <summary>
     /// Only chunks whose delete time is at or before the filter are removed. What force changes is
     /// decided by the actor.

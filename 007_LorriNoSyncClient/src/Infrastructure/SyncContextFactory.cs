@@ -1,5 +1,6 @@
 using Autofac;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 
 namespace LorriNo.Sync.Client.Infrastructure;
 
@@ -25,13 +26,19 @@ public class SyncContextFactory : ISyncContextFactory
         return new SyncContextScope(scope, context);
     }
 
+    /// <summary>
+    /// A name with a connection string (BlobStore: the local blob store's own database) opens that
+    /// database; any other is a file of this service, created when new.
+    /// </summary>
     public async Task<BlobStoreContext> CreateAsync(SyncContextNames name)
     {
+        var connectionString = _lifetimeScope.Resolve<IConfiguration>().GetConnectionString(name.ToString());
         var options = new DbContextOptionsBuilder<BlobStoreContext>()
-            .UseSqlite($"Data Source={name}.sqlite3;Pooling=False")
+            .UseSqlite(connectionString ?? $"Data Source={name}.sqlite3;Pooling=False")
             .Options;
         var context = new BlobStoreContext(options);
-        await context.Database.EnsureCreatedAsync();
+        if (connectionString is null)
+            await context.Database.EnsureCreatedAsync();
         return context;
     }
 }

@@ -111,6 +111,11 @@ public interface IBlobStorePersistence
     /// <param name="maintenanceChunkRefCount">the amount of decimals that the maintenance</param>
     Task<int> UpdateMaintenanceChunkRefCountBackToNormalAsync(int maintenanceChunkRefCount, CancellationToken cancellationToken);
     /// <summary>
+    /// Removes chunks left at a maintenance ref count whose deletetime &lt;= lessEqualDeleteTimeFilter
+    /// </summary>
+    /// <returns>amount of documents effected</returns>
+    Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken);
+    /// <summary>
     /// Removes chunk that has the target of refcount &lt;= 0 &amp;&amp; deletetime &lt;= force ? DateTime.Now : lessEqualDeleteTimeFilter
     /// </summary>
     /// <example>

@@ -76,6 +76,8 @@ public sealed class Commands {
 
 	public sealed record UpdateMaintenanceChunkRefCountBackToNormal(int MaintenanceChunkRefCount);
 
+	public sealed record DeleteMaintenanceChunkRefCount(DateTime LessEqualDeleteTimeFilter);
+
 	/// <summary>
 	/// Only chunks whose delete time is at or before the filter are meant to be removed.
 	/// </summary>

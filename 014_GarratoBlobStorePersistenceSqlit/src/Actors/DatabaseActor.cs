@@ -52,6 +52,7 @@ public sealed class DatabaseActor : ReceiveActor
         Receive<Commands.SetNonMaintenanceChunksRefCountTo>(HandleSetNonMaintenanceChunksRefCountTo);
         Receive<Commands.IncrementMaintenanceChunksRefCountBy>(HandleIncrementMaintenanceChunksRefCountBy);
         Receive<Commands.UpdateMaintenanceChunkRefCountBackToNormal>(HandleUpdateMaintenanceChunkRefCountBackToNormal);
+        Receive<Commands.DeleteMaintenanceChunkRefCount>(HandleDeleteMaintenanceChunkRefCount);
         ReceiveAsync<Commands.RemoveZeroRefCountChunks>(HandleRemoveZeroRefCountChunks);
         ReceiveAsync<Commands.RemoveOneContainerWithZeroRefCountChunks>(HandleRemoveOneContainerWithZeroRefCountChunks);
 
@@ -322,6 +323,19 @@ public sealed class DatabaseActor : ReceiveActor
         try
         {
             var count = _dbProvider.UpdateMaintenanceChunkRefCountBackToNormal(command.MaintenanceChunkRefCount);
+            Sender.Tell(new Responses.Success(count));
+        }
+        catch (Exception ex)
+        {
+            Sender.Tell(new Status.Failure(ex));
+        }
+    }
+
+    private void HandleDeleteMaintenanceChunkRefCount(Commands.DeleteMaintenanceChunkRefCount command)
+    {
+        try
+        {
+            var count = _dbProvider.DeleteMaintenanceChunkRefCount(command.LessEqualDeleteTimeFilter);
             Sender.Tell(new Responses.Success(count));
         }
         catch (Exception ex)

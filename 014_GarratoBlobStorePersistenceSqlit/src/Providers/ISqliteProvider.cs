@@ -46,6 +46,7 @@ public interface ISqliteProvider
     int SetNonMaintenanceChunksRefCountTo(int refCount);
     int IncrementMaintenanceChunksRefCountBy(IEnumerable<string> blobKeys, int changeAmount);
     int UpdateMaintenanceChunkRefCountBackToNormal(int maintenanceChunkRefCount);
+    int DeleteMaintenanceChunkRefCount(DateTime lessEqualDeleteTimeFilter);
     /// <summary>
     /// When ignoreExpiration is true, the delete-time filter is not meant to apply, and
     /// limitToContainerCount caps how many containers the result may cover.

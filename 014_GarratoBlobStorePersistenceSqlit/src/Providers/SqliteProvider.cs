@@ -569,6 +569,21 @@ WHERE RefCount < -1";
         return connection.Execute(query, parameters);
     }
 
+    public int DeleteMaintenanceChunkRefCount(DateTime lessEqualDeleteTimeFilter)
+    {
+        // Rows still below -1 were left by a recount that never finished; those with a delete time
+        // had no reference when it began.
+        const string query = @"DELETE FROM Blob
+WHERE RefCount < -1
+AND DeleteTime <= @lessEqualDeleteTimeFilter";
+
+        var parameters = new DynamicParameters();
+        parameters.Add("@lessEqualDeleteTimeFilter", new DateTimeOffset(lessEqualDeleteTimeFilter));
+
+        using var connection = CreateConnection();
+        return connection.Execute(query, parameters);
+    }
+
     public ChunkPositionDto[] GetZeroRefCountExpiredDeleteTimeChunks(bool ignoreExpiration, DateTimeOffset lessEqualDeleteTimeFilter, int? limitToContainerCount = null)
     {
         var expirationFilter = ignoreExpiration ? "" : " AND DeleteTime <= @lessEqualDeleteTimeFilter";

@@ -43,6 +43,8 @@ public sealed class SyncServerPeer : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.ConfigureKestrel(k =>
         {
+            // The output folder's appsettings.json names 007's endpoints; the peer takes none of them.
+            k.Configure(builder.Configuration.GetSection("none"));
             k.Listen(IPAddress.Loopback, ports[0]);
             k.Listen(IPAddress.Loopback, ports[1], o => o.Protocols = HttpProtocols.Http2);
         });

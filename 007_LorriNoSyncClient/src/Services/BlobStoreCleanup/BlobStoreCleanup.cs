@@ -303,11 +303,12 @@ public class BlobStoreCleanup(IServiceProvider serviceProvider) : IBlobStoreClea
 
         using var context = await syncContextFactory.CreateAsync(SyncContextNames.BlobStore);
         
-        // The cut-off is built from DateTime.UtcNow and evaluated again by the delete below, so
-        // each delete uses its own later instant.
+        // The cut-off is taken once, here, as SQLite cannot subtract a TimeSpan; the delete below
+        // applies it again.
+        var chunkSafetyCutoff = DateTime.UtcNow.Subtract(config.ChunkSafetyDelay);
         var filesQuery = context
             .BlobChunkRefCount
-            .Where(x => x.LastCheckedForCleanup < DateTime.UtcNow.Subtract(config.ChunkSafetyDelay))
+            .Where(x => x.LastCheckedForCleanup < chunkSafetyCutoff)
             .Where(x => x.RefCount <= 0)
             .Select(x => x.ChunkFile)
             .Distinct()
@@ -334,7 +335,7 @@ public class BlobStoreCleanup(IServiceProvider serviceProvider) : IBlobStoreClea
                 // gained a reference after being listed is left in place.
                 await context.BlobChunkRefCount
                     .Where(chunk => batchFiles.Contains(chunk.ChunkFile))
-                    .Where(chunk => chunk.LastCheckedForCleanup < DateTime.UtcNow.Subtract(config.ChunkSafetyDelay))
+                    .Where(chunk => chunk.LastCheckedForCleanup < chunkSafetyCutoff)
                     .Where(chunk => chunk.RefCount <= 0)
                     .ExecuteDeleteAsync(cancellationToken);
 

@@ -196,6 +196,9 @@ public class SqlLiteSyncStateService : ISyncStateService
         var blobTransferStatesToBeDeleted = contextScope.Context.BlobTransferStates.AsQueryable().Where(b => b.SyncFile.Task.TaskId == taskId);
         contextScope.Context.BlobTransferStates.RemoveRange(blobTransferStatesToBeDeleted);
         var numberOfDeletedItems = await contextScope.Context.SaveChangesAsync().ConfigureAwait(false);
+        // The task's transfer job goes with them (its files through the foreign key), so an upload
+        // the server has completed leaves nothing pending for the task.
+        await contextScope.Context.BlobTransferJobs.Where(j => j.TaskId == taskId).ExecuteDeleteAsync();
         _logger.LogTrace("Deleted {NumberOfDeletedItems} blob transfer states for task {TaskId}", numberOfDeletedItems, taskId);
     }
 

@@ -129,15 +129,17 @@ public class BlobTransferMaintenanceService : IBlobTransferMaintenanceService
         return await client.Client.CleanupLockCheckAsync(cancellationToken);
     }
 
-    /// <summary>
-    /// The blob store service offers no operation for this yet.
-    /// </summary>
-    public Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken = default) =>
-        throw new NotSupportedException("The blob store service has no operation to delete maintenance chunk reference counts");
+    public async Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken = default)
+    {
+        using var client = _maintenanceClientFactory.CreateDisposableClientForAddress(_configurationOptions.BlobTransferGrpcUrl);
+
+        return await client.Client.DeleteMaintenanceChunkRefCountAsync(lessEqualDeleteTimeFilter, cancellationToken);
+    }
 
     /// <summary>
-    /// The blob store service offers no operation for this yet.
+    /// The local blob store keeps one top key per blob store file, under the file's own id, and no
+    /// maintenance top keys beside them, so none is ever active.
     /// </summary>
     public Task<List<MaintenanceTopKeyExternalKey>> GetActiveMaintenanceTopKeysAsync(CancellationToken cancellationToken = default) =>
-        throw new NotSupportedException("The blob store service has no operation to list the active maintenance top keys");
+        Task.FromResult(new List<MaintenanceTopKeyExternalKey>());
 }

@@ -50,15 +50,16 @@ public sealed class FolderScannerActor : ReceiveActor
     }
 
     /// <summary>
-    /// No filter, or one without include globs, takes every file.
+    /// No filter, or one without globs, takes every file; without include globs every file not
+    /// excluded.
     /// </summary>
     private static Matcher? CreateMatcher(Filter? filter)
     {
-        if (filter?.IncludeGlobs is not { Length: > 0 })
+        if (filter?.IncludeGlobs is not { Length: > 0 } && filter?.ExcludeGlobs is not { Length: > 0 })
             return null;
 
         var matcher = new Matcher();
-        matcher.AddIncludePatterns(filter.IncludeGlobs);
+        matcher.AddIncludePatterns(filter.IncludeGlobs is { Length: > 0 } includes ? includes : ["**/*"]);
         matcher.AddExcludePatterns(filter.ExcludeGlobs ?? []);
         return matcher;
     }

@@ -68,7 +68,7 @@ public sealed class UpdateBlobStoreActor : ReceiveActor
                         Error = true,
                         ErrorCode = e switch
                         {
-                            UnauthorizedAccessException => FileErrorCode.AccessDenied,
+                            UnauthorizedAccessException or Samba2Exception { Status: NTStatus.STATUS_ACCESS_DENIED } => FileErrorCode.AccessDenied,
                             Samba2Exception { Status: NTStatus.STATUS_SHARING_VIOLATION } => FileErrorCode.StatusSharingViolation,
                             IOException { HResult: -2147024864 } => FileErrorCode.StatusSharingViolation,
                             _ => FileErrorCode.UnknownError
@@ -86,6 +86,10 @@ public sealed class UpdateBlobStoreActor : ReceiveActor
         }
         finally
         {
+            // The files of one scan share its file system helper; disposing it closes the
+            // connection to a share.
+            foreach (var diff in message.Differences.Where(d => d.FileInfo != null))
+                await diff.FileInfo.DisposeAsync();
             context.Stop(self);
         }
     }

@@ -20,12 +20,18 @@ public class BlobStoreFileSqliteTableModel
     public Guid Id { get; set; }
 }
 
-[Table("BlobChunkRefCount")]
+/// <summary>
+/// A chunk row of the blob store's database: its container file, reference count and the time the
+/// count fell to zero.
+/// </summary>
+[Table("Blob")]
 public class BlobChunkRefCountSqliteTableModel
 {
     [Key]
     public string Key { get; set; } = default!;
+    [Column("PartialPathToContainer")]
     public string ChunkFile { get; set; } = default!;
     public int RefCount { get; set; }
-    public DateTime LastCheckedForCleanup { get; set; }
+    [Column("DeleteTime")]
+    public DateTime? LastCheckedForCleanup { get; set; }
 }

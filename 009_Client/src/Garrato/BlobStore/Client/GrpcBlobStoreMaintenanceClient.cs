@@ -38,6 +38,11 @@ public sealed class GrpcBlobStoreMaintenanceClient(BlobStoreMaintenance.BlobStor
             new UpdateMaintenanceChunkRefCountBackToNormalRequest { MaintenanceRefcount = maintenanceChunkRefCount },
             cancellationToken: cancellationToken)).UpdateCount;
 
+    public async Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken = default) =>
+        (await client.DeleteMaintenanceChunkRefCountAsync(
+            new DeleteMaintenanceChunkRefCountRequest { LessEqualDeleteTimeFilter = Time(lessEqualDeleteTimeFilter) },
+            cancellationToken: cancellationToken)).UpdateCount;
+
     /// <summary>
     /// Without a filter the service removes what is due now.
     /// </summary>

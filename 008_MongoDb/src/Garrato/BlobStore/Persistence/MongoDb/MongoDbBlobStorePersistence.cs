@@ -431,6 +431,11 @@ public class MongoDbBlobStorePersistence : IBlobStorePersistence
         throw new NotImplementedException();
     }
 
+    public Task<int> DeleteMaintenanceChunkRefCountAsync(DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken)
+    {
+        throw new NotImplementedException();
+    }
+
     public Task<int> RemoveZeroRefCountChunksAsync(bool force, DateTime lessEqualDeleteTimeFilter, CancellationToken cancellationToken)
     {
         throw new NotImplementedException();

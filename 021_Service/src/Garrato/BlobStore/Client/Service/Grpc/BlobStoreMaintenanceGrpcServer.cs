@@ -184,6 +184,30 @@ public sealed class BlobStoreMaintenanceGrpcServer : BlobStoreMaintenanceBase
         }
     }
 
+    public override async Task<UpdateResponse> DeleteMaintenanceChunkRefCount(DeleteMaintenanceChunkRefCountRequest request, ServerCallContext context)
+    {
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, _cleanupLockService.CancellationToken);
+        await using var _ = _hostApplicationLifetime.ApplicationStopping.Register(() => cts.Cancel());
+        try
+        {
+            ThrowOperationCanceledExceptionOnCleanupLock();
+
+            _logger.LogDebug("{OperationName} request received", nameof(DeleteMaintenanceChunkRefCount));
+
+            var result = await _blobStorePersistence.DeleteMaintenanceChunkRefCountAsync(
+                request.LessEqualDeleteTimeFilter.ToDateTimeOffset().DateTime,
+                cts.Token);
+
+            return new UpdateResponse { UpdateCount = result };
+        }
+        catch (OperationCanceledException) when (_cleanupLockService.IsLocked)
+        {
+            _logger.LogDebug("{OperationName} request cancelled due to cleanup lock", nameof(DeleteMaintenanceChunkRefCount));
+
+            throw new RpcException(new Status(StatusCode.Cancelled, "DeleteMaintenanceChunkRefCount cancelled due to cleanup lock being acquired"));
+        }
+    }
+
     public override async Task<UpdateResponse> RemoveZeroRefCountChunks(RemoveZeroRefCountChunksMessage message, ServerCallContext context)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, _cleanupLockService.CancellationToken);
