@@ -72,7 +72,7 @@ namespace LorriNo.Sync.Client.Migrations
                     IsFolder = table.Column<bool>(type: "INTEGER", nullable: false),
                     FileSize = table.Column<long>(type: "INTEGER", nullable: false),
                     FileModificationTimeUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    FileKey = table.Column<string>(type: "TEXT", nullable: false),
+                    FileKey = table.Column<string>(type: "TEXT", nullable: true),
                     BlobStoreFileId = table.Column<Guid>(type: "TEXT", nullable: true),
                     IsDownloaded = table.Column<bool>(type: "INTEGER", nullable: false)
                 },

@@ -159,7 +159,6 @@ namespace LorriNo.Sync.Client.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("FileKey")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("FileModificationTimeUtc")

@@ -210,7 +210,7 @@ public class SqlLiteFileStore : IFileStore
             	SELECT sf.Id as owner, sf.ParentId, sf.name, sf.BlobStoreFileId, 0 AS ordr
             	FROM SyncFile sf
             	INNER JOIN SyncTask st ON st.Id = sf.TaskId
-            	WHERE st.TaskId = @taskId AND st.RevisionStateType = 'LocalState'
+            	WHERE st.TaskId = @taskId AND st.RevisionStateType = 'DestinationState'
             	UNION ALL
             	SELECT f.owner, sf.ParentId, sf.name, f.BlobStoreFileId, f.ordr + 1
             	FROM SyncFolder sf

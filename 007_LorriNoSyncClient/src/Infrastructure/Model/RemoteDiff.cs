@@ -22,7 +22,7 @@ public class RemoteDiff
 
     public DateTime FileModificationTimeUtc { get; set; }
 
-    public string FileKey { get; set; }
+    public string? FileKey { get; set; }
 
     public Guid? BlobStoreFileId { get; set; }
 

@@ -344,9 +344,14 @@ public sealed class SynchronizeLocationActor : ReceiveActor
             _scannerServiceFactory.SetDirectory(localDestinationPath, destinationState.State)
                 .SetFileSystemHelperFactory(systemHelperFactory).Build();
 
+        // The scanner diffs from the stored state to the folder; the folder must undergo the
+        // reverse: what it lacks is created, what the state lacks is deleted.
         foreach (var item in await scannerService.ExecuteAsync(cancellationToken))
         {
-            yield return item;
+            yield return item.ChangeType == StateChange.Changed
+                ? item
+                : new StateDiff(item.ChangeType == StateChange.Created ? StateChange.Deleted : StateChange.Created,
+                    item.Path, item.FileInfo, -item.DiffDuration, -item.SizeDifference);
         }
     }
 }
