@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using LanvoTec.Messages;
 
 namespace LanvoTec.Client.API.Infrastructure.ClientLink
 {
@@ -9,5 +10,6 @@ namespace LanvoTec.Client.API.Infrastructure.ClientLink
     {
         Task NotifyClient(string topic, string? message);
         Task LiveLinkStatus(bool status);
+        Task CarrierChanged(LanvoTecCarrierChanged carrierChanged);
     }
 }
