@@ -4,6 +4,7 @@ using Garrato.BlobStore.Tests.Service;
 using LanvoTec.Client.API.Infrastructure.Entities;
 using LanvoTec.Tests.ClientApi;
 using LorriNo.Sync.Client;
+using LorriNo.Sync.Client.Infrastructure;
 using LorriNo.Sync.Client.Options;
 using LorriNo.Sync.Client.Stores;
 using Microsoft.Data.Sqlite;
@@ -81,6 +82,12 @@ public abstract class SyncServiceTests(ClientApiFixture f) : IAsyncLifetime
                 ["Kestrel:Endpoints:Grpc:Protocols"] = "Http2"
             }))
             .Build();
+        // The write semaphore is static, so shared by every host in this process: one that an
+        // earlier test stopped in the middle of a write leaves it taken.
+        if (SyncContext.WriteSemaphore.CurrentCount == 0)
+        {
+            SyncContext.WriteSemaphore.Release();
+        }
         await _host.MigrateDbContext();
         await _host.StartAsync();
         return _host.Services.GetRequiredService<IConfigurationList>();

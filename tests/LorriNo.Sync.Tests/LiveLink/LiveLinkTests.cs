@@ -69,6 +69,7 @@ public class LiveLinkTests(ClientApiFixture f) : SyncServiceTests(f)
         (await http.PostAsync($"{F.CloudUrl}sync/{_task}/1/infected", null)).EnsureSuccessStatusCode();
         await Until(() => RemoteState() == "0 0");
         Assert.Equal(0L, Scalar("select count(*) from TransferDiffs d join SyncTask t on t.Id = d.TaskId where t.TaskId = $task", _task));
+        Assert.True(File.Exists(Path.Combine(source, "eicar.txt")));
     }
 
     Task Carrier(Guid provider, params Guid[] configured) => F.Notify(new
