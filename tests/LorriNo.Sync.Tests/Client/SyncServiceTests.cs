@@ -82,12 +82,11 @@ public abstract class SyncServiceTests(ClientApiFixture f) : IAsyncLifetime
                 ["Kestrel:Endpoints:Grpc:Protocols"] = "Http2"
             }))
             .Build();
-        // The write semaphore is static, so shared by every host in this process: one that an
-        // earlier test stopped in the middle of a write leaves it taken.
-        if (SyncContext.WriteSemaphore.CurrentCount == 0)
-        {
-            SyncContext.WriteSemaphore.Release();
-        }
+        // The write semaphore is static, so shared by every host in this process: a host that an
+        // earlier test stopped in the middle of a write may leave it taken. Either it is taken here
+        // and given back, or, still held after the wait, it is freed.
+        await SyncContext.WriteSemaphore.WaitAsync(TimeSpan.FromSeconds(30));
+        SyncContext.WriteSemaphore.Release();
         await _host.MigrateDbContext();
         await _host.StartAsync();
         return _host.Services.GetRequiredService<IConfigurationList>();
