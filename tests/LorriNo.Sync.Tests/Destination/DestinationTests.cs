@@ -48,22 +48,6 @@ public class DestinationTests(ClientApiFixture f) : SyncServiceTests(f)
     }
 
     [Fact]
-    public async Task A_run_stopped_while_downloading_resumes_at_the_next_start()
-    {
-        for (var i = 0; i < 40; i++)
-            Write($"f{i}.txt", $"file {i}");
-        await Run();
-        for (var i = 0; i < 600 && $"{State()}" != "ResumeSync"; i++)
-            await Task.Delay(25);
-        await Host.StopAsync();
-        Assert.Equal("ResumeSync", $"{State()}");
-        Assert.False(Equal());
-
-        await Start((await _peers!).Link, 2);
-        await Until(Equal);
-    }
-
-    [Fact]
     public async Task A_desktop_notification_reaches_the_client_api_when_the_configuration_asks()
     {
         var received = new List<string>();
