@@ -1,4 +1,5 @@
 using System.Text;
+using Autofac;
 using System.Text.Json.Nodes;
 using Garrato.BlobStore.Tests.Service;
 using LanvoTec.Client.API.Infrastructure.Entities;
@@ -64,7 +65,7 @@ public abstract class SyncServiceTests(ClientApiFixture f) : IAsyncLifetime
         return link;
     }
 
-    protected async Task<IConfigurationList> Start(string link, int fileScannerWaitTime = 30)
+    protected async Task<IConfigurationList> Start(string link, int fileScannerWaitTime = 30, Action<ContainerBuilder>? container = null)
     {
         var peer = (await _peers!).BlobStore;
         Directory.SetCurrentDirectory(_folder);
@@ -81,6 +82,7 @@ public abstract class SyncServiceTests(ClientApiFixture f) : IAsyncLifetime
                 ["Kestrel:Endpoints:Grpc:Url"] = _cli,
                 ["Kestrel:Endpoints:Grpc:Protocols"] = "Http2"
             }))
+            .ConfigureContainer(container ?? (_ => { }))
             .Build();
         // The write semaphore is static, so shared by every host in this process: a host that an
         // earlier test stopped in the middle of a write may leave it taken. Either it is taken here

@@ -1,6 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using Autofac;
+using Garrato.BlobStore;
 using LanvoTec.Tests.ClientApi;
+using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Tests.Client;
 using Microsoft.AspNetCore.SignalR.Client;
 using static LanvoTec.Tests.ClientApi.ClientApiFixture;
@@ -44,6 +47,26 @@ public class DestinationTests(ClientApiFixture f) : SyncServiceTests(f)
         File.WriteAllText(Path.Combine(_destination, "a.txt"), "changed by hand");
         File.WriteAllText(Path.Combine(_destination, "foreign.txt"), "foreign");
         await F.Notify(new { topic = "LorriNo.Sync", message = _task.ToString(), serviceNames = new[] { "LorriNo.Sync.Client" } });
+        await Until(Equal);
+    }
+
+    [Fact]
+    public async Task A_run_stopped_while_downloading_resumes_at_the_next_start()
+    {
+        for (var i = 0; i < 3; i++)
+            Write($"f{i}.txt", $"file {i}");
+        // The first blob is pulled; the later pulls are held until the run is stopped.
+        var pulls = 0;
+        await Run(container: b => b.RegisterDecorator<IBlobTransferSyncService>((_, _, inner) =>
+            new HeldPull(inner, () => Interlocked.Increment(ref pulls) > 1)));
+        await Until(() => $"{State()}" == "ResumeSync" &&
+            Convert.ToInt32(Scalar("select count(*) from RemoteDiff where TaskId = $task and IsDownloaded", _task)) == 1);
+        await Host.StopAsync();
+        Host.Dispose();
+        Assert.Equal("ResumeSync", $"{State()}");
+        Assert.False(Equal());
+
+        await Start((await _peers!).Link, 2);
         await Until(Equal);
     }
 
@@ -98,7 +121,7 @@ public class DestinationTests(ClientApiFixture f) : SyncServiceTests(f)
         File.WriteAllText(Path.Combine(_source, name), text);
     }
 
-    async Task Run(JsonObject? destination = null)
+    async Task Run(JsonObject? destination = null, Action<ContainerBuilder>? container = null)
     {
         destination ??= new JsonObject();
         (destination["name"], destination["isSource"], destination["location"]) = ("D", false, _destination);
@@ -107,7 +130,20 @@ public class DestinationTests(ClientApiFixture f) : SyncServiceTests(f)
         var data = JsonNode.Parse(File.ReadAllText(file))!;
         data["sync"] = new JsonObject { ["routes"] = new JsonObject { [_sourceTask.ToString()] = new JsonArray(_task.ToString()) } };
         File.WriteAllText(file, data.ToJsonString());
-        await Start((await _peers!).Link, 2);
+        await Start((await _peers!).Link, 2, container);
+    }
+
+    sealed class HeldPull(IBlobTransferSyncService inner, Func<bool> held) : IBlobTransferSyncService
+    {
+        public Task<SyncReport> Push(Guid blobStoreFileId, Guid correlationId, IProgress<long> progress, CancellationToken cancellationToken = default) =>
+            inner.Push(blobStoreFileId, correlationId, progress, cancellationToken);
+
+        public async Task<SyncReport> Pull(Guid blobFileId, Guid syncClientId, IProgress<long> progressCallback, CancellationToken stoppingToken = default)
+        {
+            if (held())
+                await Task.Delay(Timeout.Infinite, stoppingToken);
+            return await inner.Pull(blobFileId, syncClientId, progressCallback, stoppingToken);
+        }
     }
 
     static IEnumerable<string> Tree(string root) =>
