@@ -1,10 +1,12 @@
 using System.Text;
 using Autofac;
 using System.Text.Json.Nodes;
+using Garrato.BlobStore;
 using Garrato.BlobStore.Tests.Service;
 using LanvoTec.Client.API.Infrastructure.Entities;
 using LanvoTec.Tests.ClientApi;
 using LorriNo.Sync.Client;
+using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Client.Infrastructure;
 using LorriNo.Sync.Client.Options;
 using LorriNo.Sync.Client.Stores;
@@ -92,6 +94,30 @@ public abstract class SyncServiceTests(ClientApiFixture f) : IAsyncLifetime
         await _host.MigrateDbContext();
         await _host.StartAsync();
         return _host.Services.GetRequiredService<IConfigurationList>();
+    }
+
+    /// <summary>
+    /// Blob transfers (Push or Pull) for which held answers true wait until their run is cancelled;
+    /// the others go to the service's own.
+    /// </summary>
+    protected static Action<ContainerBuilder> Hold(Func<string, bool> held) =>
+        b => b.RegisterDecorator<IBlobTransferSyncService>((_, _, inner) => new HeldTransfers(inner, held));
+
+    sealed class HeldTransfers(IBlobTransferSyncService inner, Func<string, bool> held) : IBlobTransferSyncService
+    {
+        public async Task<SyncReport> Push(Guid blobStoreFileId, Guid correlationId, IProgress<long> progress, CancellationToken cancellationToken = default)
+        {
+            if (held("Push"))
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            return await inner.Push(blobStoreFileId, correlationId, progress, cancellationToken);
+        }
+
+        public async Task<SyncReport> Pull(Guid blobFileId, Guid syncClientId, IProgress<long> progressCallback, CancellationToken stoppingToken = default)
+        {
+            if (held("Pull"))
+                await Task.Delay(Timeout.Infinite, stoppingToken);
+            return await inner.Pull(blobFileId, syncClientId, progressCallback, stoppingToken);
+        }
     }
 
     /// <summary>

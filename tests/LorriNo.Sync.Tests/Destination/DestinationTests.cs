@@ -1,9 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Autofac;
-using Garrato.BlobStore;
 using LanvoTec.Tests.ClientApi;
-using LorriNo.Sync.Client.Common;
 using LorriNo.Sync.Tests.Client;
 using Microsoft.AspNetCore.SignalR.Client;
 using static LanvoTec.Tests.ClientApi.ClientApiFixture;
@@ -57,8 +55,7 @@ public class DestinationTests(ClientApiFixture f) : SyncServiceTests(f)
             Write($"f{i}.txt", $"file {i}");
         // The first blob is pulled; the later pulls are held until the run is stopped.
         var pulls = 0;
-        await Run(container: b => b.RegisterDecorator<IBlobTransferSyncService>((_, _, inner) =>
-            new HeldPull(inner, () => Interlocked.Increment(ref pulls) > 1)));
+        await Run(container: Hold(transfer => transfer == "Pull" && Interlocked.Increment(ref pulls) > 1));
         await Until(() => $"{State()}" == "ResumeSync" &&
             Convert.ToInt32(Scalar("select count(*) from RemoteDiff where TaskId = $task and IsDownloaded", _task)) == 1);
         await Host.StopAsync();
@@ -131,19 +128,6 @@ public class DestinationTests(ClientApiFixture f) : SyncServiceTests(f)
         data["sync"] = new JsonObject { ["routes"] = new JsonObject { [_sourceTask.ToString()] = new JsonArray(_task.ToString()) } };
         File.WriteAllText(file, data.ToJsonString());
         await Start((await _peers!).Link, 2, container);
-    }
-
-    sealed class HeldPull(IBlobTransferSyncService inner, Func<bool> held) : IBlobTransferSyncService
-    {
-        public Task<SyncReport> Push(Guid blobStoreFileId, Guid correlationId, IProgress<long> progress, CancellationToken cancellationToken = default) =>
-            inner.Push(blobStoreFileId, correlationId, progress, cancellationToken);
-
-        public async Task<SyncReport> Pull(Guid blobFileId, Guid syncClientId, IProgress<long> progressCallback, CancellationToken stoppingToken = default)
-        {
-            if (held())
-                await Task.Delay(Timeout.Infinite, stoppingToken);
-            return await inner.Pull(blobFileId, syncClientId, progressCallback, stoppingToken);
-        }
     }
 
     static IEnumerable<string> Tree(string root) =>

@@ -38,22 +38,26 @@ public class LiveLinkTests(ClientApiFixture f) : SyncServiceTests(f)
     }
 
     [Fact]
-    public async Task A_carrier_the_transfer_rules_forbid_pauses_the_task_and_an_allowed_one_resumes_it()
+    public async Task A_carrier_the_transfer_rules_forbid_pauses_the_task_and_cancels_its_upload_and_an_allowed_one_resumes_it()
     {
         Guid allowed = Guid.NewGuid(), other = Guid.NewGuid();
+        var source = Folder();
+        File.WriteAllText(Path.Combine(source, "a.txt"), "a");
         ConfigureTasks((_task, new JsonObject
         {
-            ["name"] = "S", ["isSource"] = true, ["location"] = Folder(),
+            ["name"] = "S", ["isSource"] = true, ["location"] = source,
             ["transferRules"] = new JsonObject { ["enableProviders"] = true, ["providers"] = new JsonArray(allowed.ToString()) }
         }));
-        await Start((await _peers!).SilentLink);
+        // The first push is held until its upload is cancelled.
+        var pushes = 0;
+        await Start((await _peers!).Link, 2, Hold(transfer => transfer == "Push" && Interlocked.Increment(ref pushes) == 1));
         var system = Host.Services.GetRequiredService<ActorSystem>();
-        await Until(async () => (await Children(system, "source")).Count == 1);
+        await Until(() => Volatile.Read(ref pushes) == 1);
 
         await Carrier(other, allowed, other);
         await Until(async () => (await Children(system, "source")).Count == 0);
         await Carrier(allowed, allowed, other);
-        await Until(async () => (await Children(system, "source")).Count == 1);
+        await Until(() => RemoteState() == "1 0");
     }
 
     [Fact]
