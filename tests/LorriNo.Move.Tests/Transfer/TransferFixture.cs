@@ -193,8 +193,20 @@ public class TransferFixture : IAsyncLifetime
         }
     }
 
-    public static bool Holds(string folder, Dictionary<string, byte[]> files) =>
-        files.All(x => File.Exists(Path.Combine(folder, x.Key)) && File.ReadAllBytes(Path.Combine(folder, x.Key)).SequenceEqual(x.Value));
+    /// <summary>
+    /// Whether the folder holds the files; one the service is still writing does not count yet.
+    /// </summary>
+    public static bool Holds(string folder, Dictionary<string, byte[]> files)
+    {
+        try
+        {
+            return files.All(x => File.Exists(Path.Combine(folder, x.Key)) && File.ReadAllBytes(Path.Combine(folder, x.Key)).SequenceEqual(x.Value));
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
 
     public Task<(int ExitCode, string StdOut, string StdErr)> Cli(params string[] args)
         => ProgramRunner.RunAsync("LorriNo.Move.Client.Cli", [.. args, "--uri", _cliUri]);
