@@ -1,6 +1,6 @@
 using System.Text;
-using Autofac;
 using System.Text.Json.Nodes;
+using Autofac;
 using Garrato.BlobStore;
 using Garrato.BlobStore.Tests.Service;
 using LanvoTec.Client.API.Infrastructure.Entities;
