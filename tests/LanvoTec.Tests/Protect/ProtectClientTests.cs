@@ -55,6 +55,7 @@ public class ProtectClientTests : IDisposable
 
         unbound.Kill();
         await Until(() => Process.GetProcessesByName("unbound").Any(p => p.Id != unbound.Id) && Dig("printer.ship.example") == "127.0.0.10");
+        await Until(() => Control.ListForwards().Contains(". IN forward 127.0.0.1"));
     }
 
     [Fact]

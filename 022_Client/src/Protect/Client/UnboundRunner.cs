@@ -35,6 +35,11 @@ public class UnboundRunner
     /// Configuration most recently fetched from the server; null when the last fetch failed.
     /// </summary>
     private UnboundConfig? latestConfiguration;
+    /// <summary>
+    /// Whether the running instance has had the tier forward applied; an instance that Run starts
+    /// has not.
+    /// </summary>
+    private bool tierApplied;
     private readonly UnboundRemoteController unboundController;
 
     private Process? unboundInstance { get; set; }
@@ -103,6 +108,7 @@ public class UnboundRunner
         unboundInstance.OutputDataReceived += new DataReceivedEventHandler(UnboundLogHandler);
         unboundInstance.ErrorDataReceived += new DataReceivedEventHandler(UnboundLogHandler);
         unboundInstance.Start();
+        tierApplied = false;
         unboundInstance.BeginOutputReadLine();
         unboundInstance.BeginErrorReadLine();
 
@@ -264,9 +270,10 @@ public class UnboundRunner
                     throw new UnboundException("No current or past configuration, unable to start Unbound.");
                 }
 
-                // A full restart is needed only for the first apply or when the upstream tier
-                // addresses change; list changes are applied live over the control port.
-                if (activeConfiguration == null || latestConfiguration?.DnsFilter?.tier?.primaryIP != activeConfiguration?.DnsFilter?.tier?.primaryIP || latestConfiguration?.DnsFilter?.tier?.secondaryIP != activeConfiguration?.DnsFilter?.tier?.secondaryIP)
+                // A full restart is needed for the first apply, for an instance started without the
+                // tier forward, or when the upstream tier addresses change; list changes are
+                // applied live over the control port.
+                if (activeConfiguration == null || !tierApplied || latestConfiguration?.DnsFilter?.tier?.primaryIP != activeConfiguration?.DnsFilter?.tier?.primaryIP || latestConfiguration?.DnsFilter?.tier?.secondaryIP != activeConfiguration?.DnsFilter?.tier?.secondaryIP)
                 {
                     Stop();
                     // ship.json is rewritten before Run so the new instance reads the current
@@ -306,6 +313,7 @@ public class UnboundRunner
                         
                         _logger.LogInformation("Applied DnsFilter configuration {ConfigId} last updated {LastUpdate}", latestConfiguration.DnsFilter.id, latestConfiguration.DnsFilter.updatedUtc);
                     } 
+                    tierApplied = true;
                 }
 
                 // Each section below first removes the old entries, then adds the new ones, and
