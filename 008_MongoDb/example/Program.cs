@@ -16,7 +16,7 @@ builder.Configuration["ConnectionStrings:BlobStorePersistence"] = address;
 builder.Services.AddSingleton<IBlobStorePersistence, MongoDbBlobStorePersistence>();
 using var host = builder.Build();
 var persistence = host.Services.GetRequiredService<IBlobStorePersistence>();
-var chunks = new MongoClient(address).GetDatabase("BlobTransferDb").GetCollection<BsonDocument>("BlobTransferChunks");
+var chunks = new MongoClient(address).GetDatabase(MongoUrl.Create(address).DatabaseName ?? "BlobTransferDb").GetCollection<BsonDocument>("BlobTransferChunks");
 int RefCount(string key) => chunks.Find(new BsonDocument("_id", key)).First().GetValue("RefCount", 0).ToInt32();
 
 ByteChunk Chunk(string text) => ByteChunk.Create(Encoding.UTF8.GetBytes(text), HashingTools.ComputeHashStr(Encoding.UTF8.GetBytes(text)), 0);

@@ -60,7 +60,8 @@ public sealed class FetchCommand : AsyncCommand<FetchSettings>
             await client.FetchFile(stream, settings.TopKey!, settings.TopLevel!.Value, Guid.NewGuid());
         }
         stopwatch.Stop();
-        // The size shown is read from the FileInfo after writing.
+        // The size shown is read from the FileInfo after writing, so the stream is flushed first.
+        await stream.FlushAsync();
         settings.Output.Refresh();
         AnsiConsole.MarkupLine(
             $"Fetched blob to file [Yellow]{settings.Output.FullName}[/] ({settings.Output.Length.Bytes()}) with id [Yellow]{settings.BlobId?.ToString() ?? settings.TopKey}[/]. Operation took [Yellow]{stopwatch.Elapsed.Humanize()}[/]",

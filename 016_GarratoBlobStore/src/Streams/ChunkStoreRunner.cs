@@ -121,8 +121,30 @@ public class ChunkStoreRunner
                 // Materialize once so StoreChunks and the returned sequence see the same chunks
                 // without re-enumerating.
                 var byteChunkCollection = byteChunks as ICollection<ByteChunk> ?? byteChunks.ToList();
+                var leaves = byteChunkCollection.Where(x => x.ChunkInformation.Level == 0).ToList();
+                // ChunkExistsAsync answers the hashes that the store lacks.
+                var missing = await _blobStorePersistence.ChunkExistsAsync(
+                    leaves.Select(x => x.ChunkInformation.HashOfHash).ToHashSet(), false, cancellationToken).ToHashSetAsync();
                 await _blobStorePersistence.StoreChunks(byteChunkCollection, true,
                     false, cancellationToken, transaction);
+
+                // A leaf the store already held is reused; the others were written now.
+                lock (_storeReport)
+                {
+                    foreach (var leaf in leaves)
+                    {
+                        if (missing.Contains(leaf.ChunkInformation.HashOfHash))
+                        {
+                            _storeReport.StoredSize += leaf.ChunkInformation.Length;
+                            _storeReport.StoredChunks++;
+                        }
+                        else
+                        {
+                            _storeReport.DuplicatedBytes += leaf.ChunkInformation.Length;
+                            _storeReport.DuplicatedChunks++;
+                        }
+                    }
+                }
 
                 return byteChunkCollection.AsEnumerable();
             });
@@ -143,6 +165,16 @@ public class ChunkStoreRunner
             var alreadySeen = !_seenHashes.Add(byteChunk.ChunkInformation.Hash);
             if (alreadySeen)
             {
+                if (byteChunk.ChunkInformation.Level == 0)
+                {
+                    // The store stage updates the same figures from another thread.
+                    lock (_storeReport)
+                    {
+                        _storeReport.DuplicatedBytes += byteChunk.Data.Length;
+                        _storeReport.DuplicatedChunks++;
+                    }
+                }
+
                 // A dropped duplicate is filtered out here, so its buffer must be released now.
                 byteChunk.Dispose();
             }

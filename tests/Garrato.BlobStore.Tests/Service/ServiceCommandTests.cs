@@ -9,6 +9,8 @@ public class ServiceCommandTests
 {
     private static int Removed(string stdout) => int.Parse(Regex.Match(stdout, @"Removed (\d+) chunks").Groups[1].Value);
 
+    private static string Figure(string stdout, string name) => Regex.Match(stdout, name + @": ([\d,]+)").Groups[1].Value;
+
     [Fact]
     public async Task Stored_files_fetch_back_byte_for_byte_and_a_missing_id_fails()
     {
@@ -18,6 +20,14 @@ public class ServiceCommandTests
         {
             Assert.Equal(data, await service.Fetch(await service.Store(data)));
         }
+
+        // A fresh file's leaf chunks are all written; the same content stored again reuses them all.
+        var file = Path.Combine(service.Root, "twice");
+        await File.WriteAllBytesAsync(file, CoreTests.RandomBytes(300_000, 9));
+        var fresh = (await service.Cli("store", file)).StdOut;
+        var again = (await service.Cli("store", file)).StdOut;
+        Assert.Equal((Figure(fresh, "TotalChunks"), "0"), (Figure(fresh, "StoredChunks"), Figure(fresh, "DuplicatedChunks")));
+        Assert.Equal(("0", Figure(fresh, "TotalChunks")), (Figure(again, "StoredChunks"), Figure(again, "DuplicatedChunks")));
 
         var missing = await service.Cli("fetch", "-i", Guid.NewGuid().ToString(), "-o", Path.Combine(service.Root, "missing"));
         Assert.NotEqual(0, missing.ExitCode);
