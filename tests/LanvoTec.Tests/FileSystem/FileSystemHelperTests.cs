@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using System.Text;
 using LanvoTec.IO.FileSystem;
 using LanvoTec.IO.FileSystem.Local;
 using LanvoTec.IO.FileSystem.Samba;
 using Microsoft.Extensions.Logging.Abstractions;
 using SMBLibrary;
+using static LanvoTec.Tests.ClientApi.ClientApiFixture;
 
 namespace LanvoTec.Tests.FileSystem;
 
@@ -55,6 +57,35 @@ public class FileSystemHelperTests
     {
         await using var helper = Smb();
         await CreateWriteListReadTimeDelete(helper, "");
+    }
+
+    [Fact]
+    public async Task Disposing_an_smb_helper_whose_session_the_server_ends_throws_nothing_and_leaves_no_connection()
+    {
+        var before = Ss($"dport = :445");
+        var helper = Smb();
+        await helper.FileExists("missing.txt", CancellationToken.None);
+        var port = Ss("dport = :445").Except(before).Single(l => l.Contains($"pid={Environment.ProcessId},")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[3].Split(':')[1];
+        var server = Ss($"sport = :445 and dport = :{port}").Single();
+        var smbd = server.Split("pid=")[1].Split(',')[0];
+
+        // The server stops while the helper ends its session, and is gone before it answers.
+        Process.Start("kill", ["-STOP", smbd]).WaitForExit();
+        var dispose = Task.Run(async () => await helper.DisposeAsync());
+        await Until(() => Ss($"sport = :445 and dport = :{port}").Any(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1] != "0"));
+        Process.Start("kill", ["-KILL", smbd]).WaitForExit();
+
+        await dispose;
+        Assert.DoesNotContain(Ss($"dport = :445"), l => l.Contains($":{port} "));
+    }
+
+    // The TCP connections that ss lists for the filter, one line each: state, receive queue, send queue, local, peer, process.
+    static string[] Ss(string filter)
+    {
+        var ss = Process.Start(new ProcessStartInfo("ss", ["-tanpH", filter]) { RedirectStandardOutput = true })!;
+        var lines = ss.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        ss.WaitForExit();
+        return lines;
     }
 
     [Fact]

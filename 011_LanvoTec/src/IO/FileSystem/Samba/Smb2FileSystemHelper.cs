@@ -259,14 +259,24 @@ namespace LanvoTec.IO.FileSystem.Samba
         {
             if (_fileStore != null)
             {
-                // The server may have closed an idle connection, and with it the session.
-                if (_client.IsConnected)
+                try
                 {
-                    _fileStore.Disconnect();
-                    _client.Logoff();
+                    // The server may have closed an idle connection, and with it the session.
+                    if (_client.IsConnected)
+                    {
+                        _fileStore.Disconnect();
+                        _client.Logoff();
+                    }
                 }
-                _client.Disconnect();
-                _fileStore = null;
+                catch (InvalidOperationException)
+                {
+                    // The connection was lost while ending the session: the server ended it already.
+                }
+                finally
+                {
+                    _client.Disconnect();
+                    _fileStore = null;
+                }
             }
 
             return ValueTask.CompletedTask;
