@@ -62,7 +62,7 @@ public class FileSystemHelperTests
     [Fact]
     public async Task Disposing_an_smb_helper_whose_session_the_server_ends_throws_nothing_and_leaves_no_connection()
     {
-        var before = Ss($"dport = :445");
+        var before = Ss("dport = :445");
         var helper = Smb();
         await helper.FileExists("missing.txt", CancellationToken.None);
         var port = Ss("dport = :445").Except(before).Single(l => l.Contains($"pid={Environment.ProcessId},")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[3].Split(':')[1];
@@ -76,7 +76,7 @@ public class FileSystemHelperTests
         Process.Start("kill", ["-KILL", smbd]).WaitForExit();
 
         await dispose;
-        Assert.DoesNotContain(Ss($"dport = :445"), l => l.Contains($":{port} "));
+        Assert.DoesNotContain(Ss("dport = :445"), l => l.Contains($":{port} "));
     }
 
     // The TCP connections that ss lists for the filter, one line each: state, receive queue, send queue, local, peer, process.
