@@ -27,7 +27,8 @@ public static class Gzip
         var multiFileBuilder = new MultiFileBuilder();
         multiFileBuilder.Add(streams);
 
-        return await CompressAsync(multiFileBuilder.Build(), tempFileDirectory, cancellationToken);
+        using var multiFile = multiFileBuilder.Build();
+        return await CompressAsync(multiFile, tempFileDirectory, cancellationToken);
     }
 
     /// <summary>
