@@ -55,6 +55,7 @@ internal static class MultiFileSerializer
             await destination.WriteAsync(lengthBytes, 0, lengthBytes.Length, cancellationToken);
 
             // Write entry data
+            entry.Position = 0;
             await entry.CopyToAsync(destination, 81920, cancellationToken);
 
         }
