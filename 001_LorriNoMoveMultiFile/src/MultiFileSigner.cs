@@ -60,7 +60,7 @@ internal static class MultiFileSigner
             magicHeader.Length +
             formatAndVersion.Length +
             sizeof(ushort) +
-            extra.Length;
+            extraSize;
 
         var headerBuffer = new byte[capacity];
         var offset = 0;
@@ -74,7 +74,7 @@ internal static class MultiFileSigner
         Array.Copy(extraSizeBytes, 0, headerBuffer, offset, sizeof(ushort));
         offset += sizeof(ushort);
 
-        extra.CopyTo(headerBuffer, offset);
+        Array.Copy(extra, 0, headerBuffer, offset, extraSize);
 
         await fileStream.WriteAsync(headerBuffer, cancellationToken);
     }
