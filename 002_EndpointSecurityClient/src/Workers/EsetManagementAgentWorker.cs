@@ -100,7 +100,7 @@ internal class EsetManagementAgentWorker : BackgroundService
     {
       // The stopped time is recorded only on the transition into stopped, so repeated failed
       // checks do not push the 5-minute window back.
-      if (_lastEraAgentStatusReported != EEraAgentSvcStatus.ServiceStopped && _lastEraAgentStatusReported != EEraAgentSvcStatus.ServiceRestartFailed)
+      if (_currentEraAgentStatus != EEraAgentSvcStatus.ServiceStopped && _currentEraAgentStatus != EEraAgentSvcStatus.ServiceRestartFailed)
       {
         _logger.LogError("Service stopped. Current status: {status}. Last status reported: {lastStatus}", EEraAgentSvcStatus.ServiceStopped, _lastEraAgentStatusReported);
 
