@@ -64,7 +64,7 @@ public sealed class FetchCommand : AsyncCommand<FetchSettings>
         await stream.FlushAsync();
         settings.Output.Refresh();
         AnsiConsole.MarkupLine(
-            $"Fetched blob to file [Yellow]{settings.Output.FullName}[/] ({settings.Output.Length.Bytes()}) with id [Yellow]{settings.BlobId?.ToString() ?? settings.TopKey}[/]. Operation took [Yellow]{stopwatch.Elapsed.Humanize()}[/]",
+            $"Fetched blob to file [Yellow]{Markup.Escape(settings.Output.FullName)}[/] ({settings.Output.Length.Bytes()}) with id [Yellow]{settings.BlobId?.ToString() ?? settings.TopKey}[/]. Operation took [Yellow]{stopwatch.Elapsed.Humanize()}[/]",
             ConsoleColor.Green
         );
         AnsiConsole.WriteLine();

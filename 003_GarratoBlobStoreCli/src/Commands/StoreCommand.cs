@@ -88,19 +88,19 @@ public sealed class StoreCommand : AsyncCommand<StoreSettings>
         // share a channel.
         var client = ClientFactory.CreateClient(settings.Uri);
         AnsiConsole.MarkupLine(
-            $"Storing file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()})."
+            $"Storing file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()})."
         );
 
         await using var stream = fileInfo.OpenRead();
         var report = await client.StoreFile(stream, Guid.NewGuid());
         AnsiConsole.MarkupLine(
-            $"Stored file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{stopwatch.Elapsed.Humanize()}[/]"
+            $"Stored file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{stopwatch.Elapsed.Humanize()}[/]"
         );
 
         if (settings.Sync)
         {
             AnsiConsole.MarkupLine(
-                $"Syncing file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()})."
+                $"Syncing file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()})."
             );
             // Restarting the stopwatch makes the sync time exclude the time spent storing.
             stopwatch.Reset();
@@ -109,7 +109,7 @@ public sealed class StoreCommand : AsyncCommand<StoreSettings>
             await foreach (var _ in client.Push(report.BlobStoreId, Guid.NewGuid())) { }
             stopwatch.Stop();
             AnsiConsole.MarkupLine(
-                $"Synced file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{stopwatch.Elapsed.Humanize()}[/]"
+                $"Synced file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{stopwatch.Elapsed.Humanize()}[/]"
             );
         }
 
