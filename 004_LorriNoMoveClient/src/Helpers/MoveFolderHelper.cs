@@ -77,15 +77,34 @@ public static class MoveFolderHelper
             // Rules are read as security identifiers, so inherited and explicit rules are both
             // included.
             var accessRules = accessControl.GetAccessRules(true, true, typeof(SecurityIdentifier));
+            using var identity = WindowsIdentity.GetCurrent();
         
             var r = false;
             var w = false;
             foreach (FileSystemAccessRule accessRule in accessRules)
             {
-                // Read and write may come from different rules, for any identity, and deny rules
-                // are counted the same way; true only means some rule mentions each right.
-                r |= (FileSystemRights.Read & accessRule.FileSystemRights) != 0;
-                w |= (FileSystemRights.Write & accessRule.FileSystemRights) != 0;
+                // Only rules for the current identity or its groups count. Read and write may come
+                // from different allow rules; a deny rule on either right rejects the folder.
+                if (!Equals(identity.User, accessRule.IdentityReference)
+                    && identity.Groups?.Contains(accessRule.IdentityReference) != true)
+                {
+                    continue;
+                }
+
+                var readRule = (FileSystemRights.Read & accessRule.FileSystemRights) != 0;
+                var writeRule = (FileSystemRights.Write & accessRule.FileSystemRights) != 0;
+                if (accessRule.AccessControlType == AccessControlType.Deny)
+                {
+                    if (readRule || writeRule)
+                    {
+                        return false;
+                    }
+
+                    continue;
+                }
+
+                r |= readRule;
+                w |= writeRule;
             }
         
             return r && w;
