@@ -209,11 +209,14 @@ public class FileTransferContext : DbContext
     {
         SqliteConnection connection = InitializeEncryptedSQLiteConnection(encryptedDBName);
 
+        string tempDBName = newDBName + ".tmp";
+        File.Delete(tempDBName);
+
         SqliteCommand command = connection.CreateCommand();
 
         // Attach a encrypted db to unencrypted db
         command.CommandText = "ATTACH DATABASE $newDBName AS plaintext KEY '';  -- empty key will disable encryption";
-        command.Parameters.AddWithValue("$newDBName", newDBName);
+        command.Parameters.AddWithValue("$newDBName", tempDBName);
         command.ExecuteNonQuery();
         command.Parameters.Clear();
 
@@ -225,6 +228,9 @@ public class FileTransferContext : DbContext
         command.ExecuteNonQuery();
 
         connection.Close();
+        SqliteConnection.ClearPool(connection);
+
+        File.Move(tempDBName, newDBName);
 
         return InitializePlainSqliteConnection(newDBName);
     }
