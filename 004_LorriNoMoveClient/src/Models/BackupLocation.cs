@@ -37,14 +37,14 @@ namespace LorriNo.Move.Client.Models
         }
 
         /// <summary>
-        /// Throws when Location or WindowsShareLocation is null, even though Equals accepts null
+        /// A null Location or WindowsShareLocation contributes zero, since Equals accepts null
         /// for both.
         /// </summary>
         public override int GetHashCode()
         {
             var hashType = Type.GetHashCode();
-            var hashLocation = Location.GetHashCode();
-            var hashWindowsShareLocation = WindowsShareLocation.GetHashCode();
+            var hashLocation = Location?.GetHashCode() ?? 0;
+            var hashWindowsShareLocation = WindowsShareLocation?.GetHashCode() ?? 0;
 
             var result = hashType ^ hashLocation ^ hashWindowsShareLocation;
 
