@@ -48,9 +48,9 @@ public class TransferRules
         int hashEnableProviders = EnableProviders.GetHashCode();
         int hashBlockOnNoProviders = BlockOnNoProviders.GetHashCode();
         int hashBlockOnUnknownProvider = BlockOnUnknownProvider.GetHashCode();
-        // Providers.GetHashCode() is the collection's reference hash, while Equals compares its
-        // contents.
-        int hashProviders = Providers.GetHashCode();
+        // Only the provider count is hashed, since Equals compares the collection's contents
+        // regardless of order and instance.
+        int hashProviders = Providers.Count();
 
         return hashEnableProviders ^
             hashBlockOnNoProviders ^
