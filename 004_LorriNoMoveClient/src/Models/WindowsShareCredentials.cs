@@ -27,14 +27,13 @@ public class WindowsShareCredentials
 
     public override int GetHashCode()
     {
-        // Id takes part in the hash but not in Equals, so two equal credentials with different Ids
-        // hash differently.
-        int hashId = Id.GetHashCode();
+        // Id is left out of the combined hash, as it is left out of Equals, so two equal credentials
+        // with different Ids hash alike.
         int hashUsername = Username.GetHashCode();
         int hashPassword = Password.GetHashCode();
         // Domain is optional, so a null domain counts as 0.
         int hashDomain = Domain?.GetHashCode() ?? 0;
 
-        return hashId ^ hashUsername ^ hashPassword ^ hashDomain;
+        return hashUsername ^ hashPassword ^ hashDomain;
     }
 }
