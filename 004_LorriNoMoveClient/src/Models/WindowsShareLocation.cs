@@ -32,15 +32,14 @@ public class WindowsShareLocation
 
     public override int GetHashCode()
     {
-        // Id and SpecifyCredentials are hashed while Credentials is not, and Id is not part of
+        // SpecifyCredentials is hashed while Credentials is not, and Id is left out as it is in
         // Equals.
-        int hashId = Id.GetHashCode();
         int hashServerAddress = ServerAddress.GetHashCode();
         int hashShareName = ShareName.GetHashCode();
         int hashPath = Path.GetHashCode();
         int hashSpecifyCredentials = SpecifyCredentials.GetHashCode();
         int hashIsCredentialsShareLocation = SpecifyCredentials.GetHashCode();
 
-        return hashId ^ hashServerAddress ^ hashShareName ^ hashPath ^ hashSpecifyCredentials ^ hashIsCredentialsShareLocation;
+        return hashServerAddress ^ hashShareName ^ hashPath ^ hashSpecifyCredentials ^ hashIsCredentialsShareLocation;
     }
 }
