@@ -93,6 +93,7 @@ public class Program
                     MoveFolderHelper.Initialize(host.Services);
                 });
                 await RUN;
+                return 0;
             }
 
             if (IsService)
