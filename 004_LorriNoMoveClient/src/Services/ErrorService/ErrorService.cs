@@ -140,9 +140,8 @@ public class ErrorService(ILogger<IErrorService> logger, IServiceProvider servic
 
   public async Task<IEnumerable<string>> ReportSourceErrorFilesResolved(Guid configId, IEnumerable<DuaFile> duaFileDtos, CancellationToken cancellationToken)
   {
-    // Both source and destination rows are matched here, not only source ones, yet they are
-    // reported with the source flag.
-    var reportedErrorFiles = await _contextProxy.ExecuteAsync(context => context.ErrorFiles.Where(errFile => errFile.ConfigComputedId == configId).ToListAsync());
+    // Only source rows are matched here, and they are reported with the source flag.
+    var reportedErrorFiles = await _contextProxy.ExecuteAsync(context => context.ErrorFiles.Where(errFile => errFile.ConfigComputedId == configId && errFile.IsSource).ToListAsync());
     if (reportedErrorFiles.Any())
     {
       var errorFilesToReport = reportedErrorFiles.Where(errFile => duaFileDtos.Any(duaFile => duaFile.Filename == errFile.Name && duaFile.Path == errFile.Path));
@@ -297,8 +296,8 @@ public class ErrorService(ILogger<IErrorService> logger, IServiceProvider servic
     }
 
     // Uses the snapshot read before the insert, so a file saved just now is never resolved in the
-    // same call.
-    var reportedErrorFilesToReport = reportedErrorFiles.Where(resErrFile => unpackedFiles.Any(file => resErrFile.Name == file.Filename && resErrFile.Path == file.Path));
+    // same call. Only destination rows are resolved here, as they are reported with the destination flag.
+    var reportedErrorFilesToReport = reportedErrorFiles.Where(resErrFile => !resErrFile.IsSource && unpackedFiles.Any(file => resErrFile.Name == file.Filename && resErrFile.Path == file.Path));
 
     if (reportedErrorFilesToReport.Any())
     {
