@@ -626,6 +626,7 @@ public class FileChangeListener
                 context.Providers.RemoveRange(storedRules.SelectMany(x => x.Providers ?? Enumerable.Empty<Provider>()));
                 context.TransferRules.RemoveRange(storedRules);
                 context.TransferRules.Add(refreshedRules);
+                await context.SaveChangesAsync(_stoppingToken);
             }
 
             await context.MoveConfigs
