@@ -213,7 +213,7 @@ public abstract class FileDeliveryHandler
             else
             {
                 // Preserve input order for grouped files in case of duplicates
-                var filesToArchive = filesDistinct.Where(p => actualHashes.Contains(p.Key)).Select(p => p.Value);
+                var filesToArchive = filesDistinct.Where(p => expectedHashes.Contains(p.Key)).Select(p => p.Value);
 
                 var packagedFile = await Gzip.CompressAsync(filesToArchive, MoveFolderHelper.GetPackagedDirectory(package.LorriNoId, package.Guid).ToString(), stoppingToken);
 
