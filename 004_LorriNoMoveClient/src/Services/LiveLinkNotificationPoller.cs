@@ -36,6 +36,7 @@ public class LiveLinkNotificationPoller
     private readonly ConcurrentDictionary<Guid, object> _isWorking = new ConcurrentDictionary<Guid, object>();
 
     private List<Guid> _notCheckedTasks;
+    private readonly object _notCheckedTasksLock = new object();
     private readonly TimeSpan _timeToCheckForDownloads;
     private bool _parametersChanged;
     private TaskCompletionSource<bool> _parametersChangedTask;
@@ -113,7 +114,9 @@ public class LiveLinkNotificationPoller
                         List<Guid> checkedTasks = new List<Guid>();
                         // Distinct matters because the same id can be added to _notCheckedTasks
                         // more than once, by CheckTask and by ProcessLiveLinkNotification.
-                        foreach (var notCheckedTask in _notCheckedTasks.Distinct())
+                        List<Guid> notCheckedSnapshot;
+                        lock (_notCheckedTasksLock) notCheckedSnapshot = _notCheckedTasks.Distinct().ToList();
+                        foreach (var notCheckedTask in notCheckedSnapshot)
                         {
                             _logger.LogInformation("Checking tasks that previously were halted or could not be checked.");
                             if (Configs.TryGetValue(notCheckedTask, out var config))
@@ -139,7 +142,7 @@ public class LiveLinkNotificationPoller
                         }
                         // Only tasks that finished are dropped. Tasks still blocked by filters or
                         // disk space wait for the next ParametersChanged event.
-                        _notCheckedTasks = _notCheckedTasks.Except(checkedTasks).ToList();
+                        lock (_notCheckedTasksLock) _notCheckedTasks = _notCheckedTasks.Except(checkedTasks).ToList();
                         // The flag is cleared after the pass. If ParametersChanged fires during
                         // the pass, setting the flag to false here means that event is not acted
                         // on in the next iteration.
@@ -208,7 +211,10 @@ public class LiveLinkNotificationPoller
         packageService.RemoveTasksWithAvailableDownload(config.Guid);
         // Only filter and disk-space failures are remembered for a later retry. Other failures are
         // left to the hourly check.
-        if (status.FailureReason == Status.FilterChange || status.FailureReason == Status.NotEnoughSpace) _notCheckedTasks.Add(config.Guid);
+        if (status.FailureReason == Status.FilterChange || status.FailureReason == Status.NotEnoughSpace)
+        {
+            lock (_notCheckedTasksLock) _notCheckedTasks.Add(config.Guid);
+        }
     }
 
     private async Task ProcessLiveLinkNotification(IFilterService filterService, Guid taskId, PackageService packageService, CancellationToken stoppingToken)
@@ -222,13 +228,16 @@ public class LiveLinkNotificationPoller
                 packageService.RemoveTasksWithAvailableDownload(taskId);
                 if (!status.Finished)
                 {
-                    if (status.FailureReason == Status.FilterChange || status.FailureReason == Status.NotEnoughSpace) _notCheckedTasks.Add(config.Guid);
+                    if (status.FailureReason == Status.FilterChange || status.FailureReason == Status.NotEnoughSpace)
+                    {
+                        lock (_notCheckedTasksLock) _notCheckedTasks.Add(config.Guid);
+                    }
                 }
                 else
                 {
                     // This removes every occurrence of the finished task's id, including
                     // duplicates.
-                    _notCheckedTasks = _notCheckedTasks.Except(_notCheckedTasks.Where(x => x == taskId)).ToList();
+                    lock (_notCheckedTasksLock) _notCheckedTasks = _notCheckedTasks.Except(_notCheckedTasks.Where(x => x == taskId)).ToList();
                 }
             }
             else
