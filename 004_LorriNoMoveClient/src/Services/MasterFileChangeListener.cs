@@ -225,8 +225,9 @@ namespace LorriNo.Move.Client.Services
                     var newLiveLinkPoller = new LiveLinkNotificationPoller(_services, configs, _liveLinkNotificationCoordinator, _logger);
                     // The token source is also published on the synchronization service so other
                     // parts of the client can stop the poller.
-                    _backgroundWorkerSynchronizationService.CancellationTokenSource = new CancellationTokenSource();
-                    _liveLinkPoller = (newLiveLinkPoller, _backgroundWorkerSynchronizationService.CancellationTokenSource);
+                    var pollerCts = new CancellationTokenSource();
+                    _backgroundWorkerSynchronizationService.CancellationTokenSource = pollerCts;
+                    _liveLinkPoller = (newLiveLinkPoller, pollerCts);
 
                     // The poller runs detached as a long-running task; its failures are only
                     // logged and the next pass of the main loop starts a new poller.
@@ -234,7 +235,7 @@ namespace LorriNo.Move.Client.Services
                     {
                         try
                         {
-                            await newLiveLinkPoller.PollForLiveLinkNotifications(_backgroundWorkerSynchronizationService.CancellationTokenSource.Token);
+                            await newLiveLinkPoller.PollForLiveLinkNotifications(pollerCts.Token);
                         }
                         catch (Exception e)
                         {
@@ -245,7 +246,7 @@ namespace LorriNo.Move.Client.Services
                             // Cancelling here on every exit, normal or not, marks this poller as
                             // finished, so a later pass sees its source as cancelled and does not
                             // cancel it again.
-                            _backgroundWorkerSynchronizationService.CancellationTokenSource.Cancel();
+                            pollerCts.Cancel();
                             // Only clear the poller slot if it still holds this poller; if a newer
                             // poller has already replaced it, setting null here would orphan the
                             // running replacement.
