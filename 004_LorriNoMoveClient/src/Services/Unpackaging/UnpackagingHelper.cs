@@ -145,9 +145,6 @@ public static class UnpackagingHelper
             }
 
             await _fileTransferRepository.SaveUnpackedDuaFileInBatch(p, contextProxy);
-
-            // Dispose of the temp files
-            files.ToList().ForEach(x => x.Dispose());
         }
         catch (ArgumentException argEx) when (argEx.Message is "Not a valid Garrato multifile." or "Stream is not a Garrato multifile.")
         {
@@ -174,6 +171,11 @@ public static class UnpackagingHelper
                 HasError = true,
                 UnpackagedFiles = unpackedFiles
             };
+        }
+        finally
+        {
+            // Dispose of the temp files
+            files.ToList().ForEach(x => x.Dispose());
         }
 
         return new UnpackResult()
