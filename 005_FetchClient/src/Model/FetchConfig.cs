@@ -79,7 +79,7 @@ namespace Fetch.Client.Model
         /// Equals.
         /// </summary>
         public override int GetHashCode() => HashCode.Combine(EnableProviders, BlockOnNoProviders, BlockOnUnknownProvider,
-            Providers.Sum(x => x.GetHashCode()));
+            Providers.Aggregate(0, (acc, x) => unchecked(acc + x.GetHashCode())));
 
         public override bool Equals([NotNullWhen(true)] object? obj)
         {
