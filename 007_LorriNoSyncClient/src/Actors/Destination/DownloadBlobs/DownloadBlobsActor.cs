@@ -89,7 +89,18 @@ public sealed class DownloadBlobsActor : ReceiveActor, IWithTimers
     {
         Become(() =>
         {
-            ReceiveAsync<RetryComplete>(_ => CompleteDownload());
+            ReceiveAsync<RetryComplete>(async _ =>
+            {
+                try
+                {
+                    await CompleteDownload();
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(ex, "An error occurred while completing download");
+                    FailAndStop();
+                }
+            });
         });
     }
 
