@@ -103,7 +103,7 @@ public sealed class RedownloadFailedBlobsActor : ReceiveActor, IWithTimers
                         _log.Debug("Successfully redownloaded blob {BlobStoreFileId}, TotalBytes: {TotalBytes}", blobStoreFileId, report.TotalBytes);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (e is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     _log.Warning("An error occurred while redownloading blob {BlobStoreFileId}; {ErrorMessage}",
                         blobStoreFileId, e.Message);
