@@ -51,7 +51,7 @@ public class FolderStateWriter : IFolderStateWriter
         {
             var result = new FolderStateWriterResult(change.Path, change.ChangeType);
             // A failure is recorded on that change's result and the loop goes on, so one bad file
-            // never stops the others; the caller gets one result per change.
+            // never stops the others; only a cancellation of the run ends the loop.
             try
             {
                 await fs.HandleChange(change, dict, retrieveService, logger, cancellationToken);
@@ -61,7 +61,7 @@ public class FolderStateWriter : IFolderStateWriter
                     "Successfully updated destination folder; Path: {FullPath} ChangeType: {ChangeType}",
                     change.Path.FullPath, change.ChangeType);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is OperationCanceledException && cancellationToken.IsCancellationRequested))
             {
                 logger.LogError(
                     e,

@@ -230,7 +230,7 @@ public sealed class SynchronizeLocationActor : ReceiveActor
                     "I/O error while restoring the file {Path}. Error: {ExceptionMessage}",
                     fileState.FullPath, ioEx.Message);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
             {
                 _log.Error(
                     "An error occurred while restoring the file {Path}. Error: {ExceptionMessage}",
