@@ -59,9 +59,9 @@ public sealed class StateManagerActor : ReceiveActor, IWithTimers
         catch (Exception e)
         {
             _log.Error(e, "Error deleting state {StateType} for task with id {TaskId}. Retrying in 10 seconds", message.StateType, message.TaskId);
-            // No reply is sent for a single-state delete, and this timer key is shared by all
-            // state types of a task, so one pending retry can replace another.
-            Timers.StartSingleTimer(ActorNames.Timers.DeleteStates(message.TaskId), message, TimeSpan.FromSeconds(10));
+            // No reply is sent for a single-state delete, and this timer key is per task and
+            // state type, so retries for different state types of a task are kept apart.
+            Timers.StartSingleTimer((ActorNames.Timers.DeleteStates(message.TaskId), message.StateType), message, TimeSpan.FromSeconds(10));
         }
     }
 }
