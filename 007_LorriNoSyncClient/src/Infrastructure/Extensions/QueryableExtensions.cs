@@ -10,7 +10,7 @@ public static class QueryableExtensions
         where T : new()
     {
         // One enumerator spans all batches, so the query runs once and is read lazily.
-        var en = collection.AsEnumerable().GetEnumerator();
+        using var en = collection.AsEnumerable().GetEnumerator();
 
         while (true)
         {
