@@ -96,14 +96,14 @@ public class SyncTask : IEquatable<SyncTask>
     }
 
     /// <summary>
-    /// Id is not mixed in, unlike in Equals; collections are hashed by reference.
+    /// Id is not mixed in, unlike in Equals; collections contribute only their counts.
     /// </summary>
     public override int GetHashCode()
     {
         var hashCode = new HashCode();
         hashCode.Add(TaskType);
         hashCode.Add(TaskId);
-        hashCode.Add(Root);
+        hashCode.Add(Root is null);
         hashCode.Add(FolderId);
         hashCode.Add(StateType);
         hashCode.Add(CurrentRevision);
@@ -112,8 +112,8 @@ public class SyncTask : IEquatable<SyncTask>
         hashCode.Add(RevisionStateType);
         hashCode.Add(DestinationState);
         hashCode.Add(DestinationId);
-        hashCode.Add(ErrorReports);
-        hashCode.Add(Folders);
+        hashCode.Add(ErrorReports.Count);
+        hashCode.Add(Folders.Count);
         return hashCode.ToHashCode();
     }
 }
