@@ -85,10 +85,10 @@ public class BlobStoreCleanup(IServiceProvider serviceProvider) : IBlobStoreClea
             var maintenanceTopKeys = new List<MaintenanceTopKeyExternalKey>();
 
             // The enabled flag is folded into the SQL filter, so when maintenance is on the query
-            // returns nothing. Rows with a null target key are dropped after Take, so a batch can
-            // hold fewer than 32 items.
+            // returns nothing. Rows with a null target key are excluded before Take, so they do
+            // not fill the batch.
             referencedTargetkeys = [.. context.BlobStoreCurrentFile
-                .Where(x => x.LastChecked <= topFolderStaleCutoff && blobStoreMaintenanceEnabled == false)
+                .Where(x => x.LastChecked <= topFolderStaleCutoff && blobStoreMaintenanceEnabled == false && x.CurrentReferencedTargetKey != null)
                 .Select(x => new
                 {
                     x.BlobStoreFileId,
@@ -117,7 +117,7 @@ public class BlobStoreCleanup(IServiceProvider serviceProvider) : IBlobStoreClea
 
             if (hasReferencedTargetkeys)
             {
-                foreach (var batch in referencedTargetkeys.Batch(BatchSize))
+                foreach (var batch in referencedTargetkeys.ToList().Batch(BatchSize))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     var batchList = batch.ToList();
@@ -143,7 +143,7 @@ public class BlobStoreCleanup(IServiceProvider serviceProvider) : IBlobStoreClea
             await context.SaveChangesAsync(cancellationToken);
             if (hasMaintenanceTopKeys)
             {                
-                foreach (var batch in maintenanceTopKeysIds.Batch(BatchSize))
+                foreach (var batch in maintenanceTopKeysIds.ToList().Batch(BatchSize))
                 {
                     var batchList = batch.ToList();
                     if (batchList.Count == 0) {
