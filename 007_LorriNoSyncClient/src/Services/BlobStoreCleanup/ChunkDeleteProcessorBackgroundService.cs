@@ -51,6 +51,7 @@ public class ChunkDeleteProcessorBackgroundService(IServiceProvider serviceProvi
             catch (Exception exception)
             {
                 logger.LogError(exception, "Chunk delete processor error. {Message}", exception.Message);
+                await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken);
             }
         }
     }
