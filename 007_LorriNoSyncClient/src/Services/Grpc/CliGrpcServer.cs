@@ -34,6 +34,7 @@ namespace LorriNo.Sync.Client.Services.Grpc
         /// </summary>
         public override async Task BlobstoreCleanupStart(CleanupRequest request, IServerStreamWriter<CleanupResponse> responseStream, ServerCallContext context)
         {
+            CliLogger? cliLogger = null;
             try
             {
                 // A scope per call gives the cleanup and settings services their own lifetime,
@@ -49,17 +50,22 @@ namespace LorriNo.Sync.Client.Services.Grpc
                 };
                 // Log lines from the cleanup are streamed back to the CLI client as well as
                 // written to the service log.
-                var cliLogger = new CliLogger(responseStream, _logger);
+                cliLogger = new CliLogger(responseStream, _logger);
                 foreach (var func in functions)
                 {
                     // The client's cancellation token reaches each step, so a disconnect stops the
                     // sequence. The resulting exception is reported as a failure response.
                     await func(cliLogger, context.CancellationToken);
                 }
+                await cliLogger.WhenWritesCompleteAsync();
                 await responseStream.WriteAsync(new CleanupResponse() { Success = true });
             }
             catch (Exception e)
             {
+                if (cliLogger != null)
+                {
+                    await cliLogger.WhenWritesCompleteAsync();
+                }
                 await responseStream.WriteAsync(new CleanupResponse() { Success = false, Message = "Error: " + e.Message });
             }
         }
@@ -124,6 +130,8 @@ namespace LorriNo.Sync.Client.Services.Grpc
         {
             private IServerStreamWriter<CleanupResponse> _responseStream;
             private ILogger _internalLogger;
+            private readonly object _writeLock = new object();
+            private Task _pendingWrite = Task.CompletedTask;
 
             public CliLogger(IServerStreamWriter<CleanupResponse> responseStream, ILogger internalLogger)
             {
@@ -147,9 +155,34 @@ namespace LorriNo.Sync.Client.Services.Grpc
             public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
             {
                 // The write is not awaited. gRPC stream writers allow only one pending write at a
-                // time, so callers depend on log calls being spaced apart.
-                _responseStream.WriteAsync(new CleanupResponse() { Severity = (int)logLevel, Message = state?.ToString() });
+                // time, so each write is queued behind the previous one.
+                var response = new CleanupResponse() { Severity = (int)logLevel, Message = state?.ToString() };
+                lock (_writeLock)
+                {
+                    _pendingWrite = WriteAfterAsync(_pendingWrite, response);
+                }
                 _internalLogger.Log(logLevel, eventId, state, exception, formatter);
+            }
+
+            internal Task WhenWritesCompleteAsync()
+            {
+                lock (_writeLock)
+                {
+                    return _pendingWrite;
+                }
+            }
+
+            private async Task WriteAfterAsync(Task previous, CleanupResponse response)
+            {
+                await previous;
+                try
+                {
+                    await _responseStream.WriteAsync(response);
+                }
+                catch (Exception e)
+                {
+                    _internalLogger.LogWarning(e, "Streaming cleanup log line to CLI failed");
+                }
             }
         }
     }
