@@ -140,16 +140,15 @@ public class SqlLiteFileStore : IFileStore
         
         // The chain starts at the immediate parent and walks upward; the last entry added is the
         // top folder below the root.
-        var parents = new List<SyncFolder> { file.Parent };
+        var parents = new List<SyncFolder>();
         GetAllParents(file.Parent.Id, folders, parents);
         
         var dirState = new EditableDirectoryState();
         var parentState = dirState;
             
-        // Starts at Count - 2 so the topmost entry in the list is not added as a folder, then adds
-        // folders from the top down so the file lands at its nested path. With parents [C, B, A],
-        // only B and then C are added.
-        for (var i = parents.Count - 2; i >= 0; i--)
+        // Adds folders from the top down so the file lands at its nested path. With parents
+        // [C, B, A], A, B and then C are added.
+        for (var i = parents.Count - 1; i >= 0; i--)
         {
             parentState = parentState.AddOrUpdateFolder(parents.ElementAt(i).Name);
         }
@@ -216,7 +215,7 @@ public class SqlLiteFileStore : IFileStore
             	FROM SyncFolder sf
             	JOIN folders AS f ON sf.Id = f.ParentId
             )
-            SELECT SUBSTR(REPLACE(GROUP_CONCAT(name ORDER BY ordr DESC), ',', '/'), 2) AS full_path, BlobStoreFileId
+            SELECT SUBSTR(GROUP_CONCAT(name, '/' ORDER BY ordr DESC), 2) AS full_path, BlobStoreFileId
             FROM folders
             GROUP BY owner
             """;
