@@ -83,7 +83,7 @@ namespace LorriNo.Sync.Client.Stores
 
             var path = GetPath(stateDiff);
 
-            if (stateCache.TryGetValue(path, out var folder))
+            if ((keepLastPathItem || !stateDiff.Path.IsFolder) && stateCache.TryGetValue(path, out var folder))
             {
                 return folder;
             }
