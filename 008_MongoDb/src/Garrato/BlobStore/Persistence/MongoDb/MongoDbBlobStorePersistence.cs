@@ -106,10 +106,15 @@ public class MongoDbBlobStorePersistence : IBlobStorePersistence
             chunkCount++;
         }
 
+        if (operations.Count == 0)
+        {
+            return;
+        }
+
         // Execute all upserts in a single bulk write operation with retry logic
         await _storePipeline.ExecuteAsync(async (state, ct) =>
         {
-            // An empty operations list is passed through unchanged when the input has no chunks.
+            // The operations list always holds at least one chunk here.
             await collection.BulkWriteAsync(state, cancellationToken: ct);
         }, operations, cancellationToken);
 
