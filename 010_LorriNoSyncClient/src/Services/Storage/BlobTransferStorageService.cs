@@ -93,7 +93,7 @@ public class BlobTransferStorageService(
                 return success;
             }
         }
-        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Message == "Operation cannot be performed while cleanup is locked.")
+        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Status.Detail == "Operation cannot be performed while cleanup is locked.")
         {
             throw new BlobStoreLockedException();
         }
@@ -112,6 +112,7 @@ public class BlobTransferStorageService(
     private async Task<bool> FetchBlobWithRecoveryAsync(Guid blobStoreFileId, Stream stream, Guid correlationId, CancellationToken cancellationToken)
     {
         // First attempt: try to get the blob
+        ResetStream(stream);
         var success = await _blobStoreClient.FetchBlob(blobStoreFileId, stream, correlationId, downloadIfNotFoundLocally: true, verifyIfFoundLocally: true, cancellationToken: cancellationToken);
 
         // A false result is not treated as a final failure. It may mean the local copy failed
@@ -233,7 +234,7 @@ public class BlobTransferStorageService(
                 return blobStoreFileId;
             }
         }
-        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Message == "Operation cannot be performed while cleanup is locked.")
+        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Status.Detail == "Operation cannot be performed while cleanup is locked.")
         {
             throw new BlobStoreLockedException();
         }
@@ -268,7 +269,7 @@ public class BlobTransferStorageService(
                     cancellationToken);
             }
         }
-        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Message == "Operation cannot be performed while cleanup is locked.")
+        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Status.Detail == "Operation cannot be performed while cleanup is locked.")
         {
             throw new BlobStoreLockedException();
         }
@@ -329,7 +330,7 @@ public class BlobTransferStorageService(
                     cancellationToken);
             }
         }
-        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Message == "Operation cannot be performed while cleanup is locked.")
+        catch (RpcException ex) when (ex.Status.StatusCode == StatusCode.Unavailable && ex.Status.Detail == "Operation cannot be performed while cleanup is locked.")
         {
             throw new BlobStoreLockedException();
         }
