@@ -459,6 +459,11 @@ namespace LanvoTec.Common.ServiceInfo
                         return ClaimError.ConfigCanNotBeSpecifiedTwice;
                     }
                 }
+
+                if (claimType.ClaimRule == ClaimRule.OneConfigPerInstallation && claimService.ConfigClaims.Count(x => x.Include) > 1)
+                {
+                    return ClaimError.NotPossibleToClaimAccordingToClaimRules;
+                }
             }
 
             return ClaimError.Ok;
