@@ -103,7 +103,7 @@ public sealed class ChunkContainerActor : ReceiveActor
                 _ => { },
                 error =>
                 {
-                    HandleFolderExistsError(error.Value, hash, command.Origin);
+                    HandleFolderExistsError(error.Value, hash, command.Origin, command.Sender);
                     isError = true;
                 });
 
@@ -143,12 +143,12 @@ public sealed class ChunkContainerActor : ReceiveActor
             error => HandleWriteChunkError(command, error.Value));
     }
 
-    private void HandleFolderExistsError(string error, string hash, IActorRef origin)
+    private void HandleFolderExistsError(string error, string hash, IActorRef origin, IActorRef replyTo)
     {
         _logger.Error("An error occurred while creating chunk file in store: {Error}", error);
         var out_ = new ChunkStoreFailed(hash, _filePath, error, origin);
-        // Replies to Sender, not to command.Sender as the success path does.
-        Sender.Tell(out_);
+        // Replies to the command's reply target, as the success path does.
+        replyTo.Tell(out_);
     }
 
     private void HandleWriteChunkSuccess(StoreChunk command, long position)
@@ -176,7 +176,7 @@ public sealed class ChunkContainerActor : ReceiveActor
         var hash = command.IsFlaggedHash ? command.Hash[1..] : command.Hash;
         _logger.Error("An error occurred while writhing chunk to file store: {Error}", error);
         var out_ = new ChunkStoreFailed(hash, _filePath, error, command.Origin);
-        Sender.Tell(out_);
+        command.Sender.Tell(out_);
     }
 
     public static Props Props(IDependencyResolver dependencyResolver, string filePath, string dbPath)
