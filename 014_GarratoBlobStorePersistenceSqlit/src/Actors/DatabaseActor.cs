@@ -139,6 +139,8 @@ public sealed class DatabaseActor : ReceiveActor
         // Only unflagged hashes reach this line, because flagged ones returned above. The slice
         // therefore never applies here.
         var hash = HashingTools.IsFlaggedHash(originalHash) ? originalHash[1..] : originalHash;
+        try
+        {
         var existingChunk = _dbProvider.GetChunkLocation(hash);
         existingChunk.Switch(chunkLocation =>
         {
@@ -188,6 +190,12 @@ public sealed class DatabaseActor : ReceiveActor
                 command.Transaction);
             _storeChunkDispatcher.Tell(storeCommand);
         });
+        }
+        catch (Exception ex)
+        {
+            Sender.Tell(new Status.Failure(ex));
+            _logger.Error(ex, "Failed to store chunk {Hash}", hash);
+        }
     }
 
     private void HandleDeleteChunk(Commands.DeleteChunk command)
