@@ -207,6 +207,9 @@ VALUES (@topHashId, @hash, @level, @createTime, @lastAccessTime, @assumedLength,
         var countChange = (count > 0) 
             ? $"RefCount + {count}"
             : $"MAX(0, RefCount - {Math.Abs(count)})";
+        // A decrease only touches rows with a known count, so unknown (-1) and maintenance rows
+        // keep their value.
+        var countFilter = (count > 0) ? "" : " AND RefCount >= 0";
 
         var query = $@"UPDATE Blob
 SET RefCount = {countChange},
@@ -214,7 +217,7 @@ DeleteTime = CASE
     WHEN {countChange} > 0 THEN NULL
     ELSE @deleteTime
 END
-WHERE Key in @hashes";
+WHERE Key in @hashes{countFilter}";
         var parameters = new DynamicParameters();
         parameters.Add("@deleteTime", DateTime.UtcNow);
         parameters.Add("@hashes", hashes);
@@ -448,7 +451,10 @@ WHERE Key = @hash";
                 await connection.ExecuteAsync(
                     "CREATE TABLE IF NOT EXISTS BlobBackupOnMigrate AS SELECT Key, PartialPathToContainer, Offset, StoreLength, PlainLength FROM Blob");
                 await connection.ExecuteAsync("DROP TABLE IF EXISTS Blob");
-                await connection.ExecuteAsync("CREATE TABLE Blob AS SELECT * FROM BlobBackupOnMigrate");
+                await connection.ExecuteAsync(
+                    "CREATE TABLE Blob (Key TEXT PRIMARY KEY, PartialPathToContainer TEXT NOT NULL, Offset INTEGER NOT NULL, StoreLength INTEGER NOT NULL, PlainLength INTEGER)");
+                await connection.ExecuteAsync(
+                    "INSERT INTO Blob (Key, PartialPathToContainer, Offset, StoreLength, PlainLength) SELECT Key, PartialPathToContainer, Offset, StoreLength, PlainLength FROM BlobBackupOnMigrate");
             }
         }
 
@@ -636,14 +642,18 @@ AND PartialPathToContainer IN (
 
     public void CommitTransaction(IDbTransaction dbTransaction)
     {
+        var connection = dbTransaction.Connection;
         dbTransaction.Commit();
         dbTransaction.Dispose();
+        connection?.Dispose();
     }
 
     public void RollbackTransaction(IDbTransaction dbTransaction)
     {
+        var connection = dbTransaction.Connection;
         dbTransaction.Rollback();
         dbTransaction.Dispose();
+        connection?.Dispose();
     }
 
     public int DecreaseChunkOffset(IDbTransaction dbTransaction, string wherePartialPathToContainer,
