@@ -44,7 +44,7 @@ public class RijandelEncryptionProvider : IEncryptionProvider
         {
             if (!MemoryMarshal.TryGetArray(data, out var arr))
                 throw new Exception("Failed to get array from memory");
-            var encrypted = encryptor.TransformFinalBlock(arr.Array!, 0, data.Length);
+            var encrypted = encryptor.TransformFinalBlock(arr.Array!, arr.Offset, data.Length);
             var memory = MemoryPool<byte>.Shared.Rent(encrypted.Length + 2);
             memory.Memory.Span[0] = 0; // No compression
             memory.Memory.Span[1] = 1; // Encrypted is true
@@ -81,7 +81,7 @@ public class RijandelEncryptionProvider : IEncryptionProvider
         var decryptor = _aes.CreateDecryptor();
 
         var index = 0;
-        int headerOffset = 2;
+        int headerOffset = arraySegment.Offset + 2;
         do
         {
             var charsWrote = decryptor.TransformBlock(
@@ -94,9 +94,9 @@ public class RijandelEncryptionProvider : IEncryptionProvider
             index += charsWrote;
 
             headerOffset += decryptor.InputBlockSize;
-        } while (headerOffset < arraySegment.Count - 2 - decryptor.InputBlockSize);
+        } while (headerOffset - arraySegment.Offset < arraySegment.Count - 2 - decryptor.InputBlockSize);
 
-        var last = decryptor.TransformFinalBlock(arraySegment.Array!, headerOffset, arraySegment.Count - headerOffset);
+        var last = decryptor.TransformFinalBlock(arraySegment.Array!, headerOffset, arraySegment.Offset + arraySegment.Count - headerOffset);
         last.CopyTo(sharedArray, index);
         index += last.Length;
 
