@@ -129,7 +129,7 @@ public class Chunker : IDisposable
 
         await reader.CompleteAsync();
 
-        if (nextLevelAwaiter is not null && !nextLevelAwaiter.IsCompleted)
+        if (nextLevelAwaiter is not null)
         {
             await nextLevelAwaiter;
         }
