@@ -106,6 +106,10 @@ namespace LanvoTec.Client.API.Controllers
             var livelinkUrl = this._garratoCloudService.LiveLinkUrl();
             var clientapiUrl = this._garratoCloudService.ClientApiUrl();
             var userapiUrl = this._garratoCloudService.UserPublicUrl();
+            if (authenticationUrl == null || livelinkUrl == null || clientapiUrl == null || userapiUrl == null)
+            {
+                return NotFound();
+            }
 
             CloudEndpoint FormatUri(string description, Uri uri)
             {
