@@ -37,10 +37,12 @@ namespace LanvoTec.Client.API.Infrastructure.MessageHandlers
                 // example, 503 is retried while 404 is returned as is.
                 if (!result.IsSuccessStatusCode && IsTransientStatusCode(result.StatusCode))
                 {
+                    var statusCode = result.StatusCode;
+                    result.Dispose();
                     throw new HttpRequestException(
-                        $"Received transient status code {result.StatusCode}.",
+                        $"Received transient status code {statusCode}.",
                         inner: null,
-                        result.StatusCode);
+                        statusCode);
                 }
 
                 return result;
