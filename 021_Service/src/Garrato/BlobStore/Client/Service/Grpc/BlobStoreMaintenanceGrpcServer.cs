@@ -154,7 +154,8 @@ public sealed class BlobStoreMaintenanceGrpcServer : BlobStoreMaintenanceBase
                 var hashes = root.RealiseAllHashes(blobInformation.Level, _blobStorePersistence, encryptionProvider, cancellationToken);
                 // The Akka stream is materialized as an async enumerable, so hashes are produced
                 // lazily as AdjustRefCountAsync consumes them. Cancelling the token stops both.
-                var chunks = hashes.RunAsAsyncEnumerable(_actorSystem.Materializer());
+                using var materializer = _actorSystem.Materializer();
+                var chunks = hashes.RunAsAsyncEnumerable(materializer);
                 // Counts are adjusted by HashOfHash, the key the persistence layer uses for
                 // chunks. The null argument is passed through as it stands.
                 await _blobStorePersistence.AdjustRefCountAsync(chunks.Select(x => x.HashOfHash), 1, null, cancellationToken);

@@ -51,7 +51,8 @@ public sealed class AdjustRefCountService : IRefCountService
             .RealiseAllHashes(blobInformation.Level, _blobStorePersistence, new RijandelEncryptionProvider(),
                 cancellationToken);
 
-        IAsyncEnumerable<ChunkInformation> argument = allPartsAndCountSource.RunAsAsyncEnumerable(_actorSystem.Materializer());
+        using var materializer = _actorSystem.Materializer();
+        IAsyncEnumerable<ChunkInformation> argument = allPartsAndCountSource.RunAsAsyncEnumerable(materializer);
 
         // The chunk stream is consumed lazily by the persistence call; deleteTime is not passed
         // through, null is sent instead.
