@@ -100,7 +100,10 @@ namespace Protect.Client
                 catch (TaskCanceledException)
                 {
                     _logger.LogInformation("Shutting down Unbound");
-                    _unboundRunner.Stop();
+                    lock (_unboundRunner)
+                    {
+                        _unboundRunner.Stop();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -118,11 +121,14 @@ namespace Protect.Client
             return false;
         }
 
-        public override Task StopAsync(CancellationToken stoppingToken)
+        public override async Task StopAsync(CancellationToken stoppingToken)
         {
             _logger.LogInformation("Stopping");
-            _unboundRunner.Stop();
-            return Task.CompletedTask;
+            await base.StopAsync(stoppingToken);
+            lock (_unboundRunner)
+            {
+                _unboundRunner.Stop();
+            }
         }
 
         public class Notifier :
