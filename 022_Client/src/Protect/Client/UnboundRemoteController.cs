@@ -642,11 +642,12 @@ namespace Protect.Client
         }
 
         /// <summary>
-        /// List local data RRs
+        /// Add a list of local data RRs to the view, one record per item, ended by the \x0004 end
+        /// marker as in LocalDatas.
         /// </summary>
-        public string ViewLocalDatas(string view)
+        public string ViewLocalDatas(string view, params string[] datas)
         {
-            return SendTCP("view_Local_datas " + view);
+            return SendTCP("view_local_datas " + view + "\n" + string.Concat(datas.Select(data => data + "\n")) + "\x0004");
         }
 
         #region internals
