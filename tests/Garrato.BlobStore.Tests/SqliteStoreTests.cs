@@ -139,6 +139,20 @@ public class SqliteStoreTests
     }
 
     [Fact]
+    public async Task A_delete_during_a_recount_leaves_the_shared_chunks_in_the_recount()
+    {
+        await using var store = await Store.Open(Directory.CreateTempSubdirectory().FullName);
+        var data = CoreTests.RandomBytes(300_000, 5);
+        var first = await store.Put(data);
+        var second = await store.Put(data);
+
+        store.Provider.SetNonMaintenanceChunksRefCountTo(-10000);
+        await store.Delete(first);
+
+        Assert.All(await store.RefCounts(second), count => Assert.Equal(-10000, count));
+    }
+
+    [Fact]
     public async Task Compaction_removes_dead_chunks_and_keeps_live_ones_readable()
     {
         var root = Directory.CreateTempSubdirectory().FullName;
