@@ -29,6 +29,10 @@ public class ServiceCommandTests
         Assert.Equal((Figure(fresh, "TotalChunks"), "0"), (Figure(fresh, "StoredChunks"), Figure(fresh, "DuplicatedChunks")));
         Assert.Equal(("0", Figure(fresh, "TotalChunks")), (Figure(again, "StoredChunks"), Figure(again, "DuplicatedChunks")));
 
+        var bracketed = Path.Combine(service.Root, "report[1].bin");
+        await File.WriteAllBytesAsync(bracketed, CoreTests.RandomBytes(10_000, 10));
+        Assert.Equal(0, (await service.Cli("store", bracketed)).ExitCode);
+
         var missing = await service.Cli("fetch", "-i", Guid.NewGuid().ToString(), "-o", Path.Combine(service.Root, "missing"));
         Assert.NotEqual(0, missing.ExitCode);
         Assert.Contains("NotFound", missing.StdOut);
