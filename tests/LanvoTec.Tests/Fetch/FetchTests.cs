@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using Fetch.Client.Configuration;
+using Fetch.Client.Model;
 using LanvoTec.Client.API.Infrastructure.Entities;
 using LanvoTec.Tests.ClientApi;
 using Microsoft.Extensions.Configuration;
@@ -149,6 +150,15 @@ public class FetchTests(ClientApiFixture f)
         Assert.Equal(("0,0,0,1,0,0,0,1", "0,0,0,1,0,0,0,0"), (Lines(_host, "LinesBySeverity"), Lines(_host, "LinesSentBySeverity")));
         Assert.Equal(("0,0,0,1,0,0,0,0", "0,0,0,0,0,0,0,0"), (Lines(_host + "-b", "LinesBySeverity"), Lines(_host + "-b", "LinesSentBySeverity")));
         Assert.Equal(("0,0,0,0,0,1,0,0", "0,0,0,0,0,0,0,0"), (Lines("127.0.0.1", "LinesBySeverity"), Lines("127.0.0.1", "LinesSentBySeverity")));
+    }
+
+    [Fact]
+    public void Two_equal_configurations_whose_rule_names_several_providers_compare_equal()
+    {
+        FetchConfigData Data() => new() { Exceptions = [new TransferException { Facilities = [], TransferRule = new TransferRules
+            { Providers = [Guid.Parse("7fffffff-0000-0000-0000-000000000000"), Guid.Parse("00000001-0000-0000-0000-000000000000")] } }] };
+
+        Assert.True(Data().Equals(Data()));
     }
 
     [Fact]
