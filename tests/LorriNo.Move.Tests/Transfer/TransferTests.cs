@@ -71,6 +71,10 @@ public class TransferTests(TransferFixture f)
         await Until(() => Task.FromResult(File.Exists(Path.Combine(f.Folder("store"), "move", "destinationfileerrors.log"))), 60);
         Assert.Contains("unwritable.txt", File.ReadAllText(Path.Combine(f.Folder("store"), "move", "destinationfileerrors.log")));
         Assert.Contains((string)f.Package(Blocked)!["guid"]!, (await f.Cli("packages", "list", "--state", "finished")).StdOut);
+
+        // The package is unpacked again every second; each attempt deletes the files it decompressed.
+        await Task.Delay(TimeSpan.FromSeconds(5));
+        Assert.True(Directory.GetFiles(Path.Combine(f.Work, "LorriNo.Move.Folder", $"Unpackaging_{Blocked}"), "*.garrato").Length < 3);
     }
 
     [Fact]
