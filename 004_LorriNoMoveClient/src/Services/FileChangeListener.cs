@@ -224,9 +224,9 @@ public class FileChangeListener
 
                                     if (package.Files.Any())
                                     {
-                                        var fileHelper2 = new FileSystemHelper();
+                                        var localFileHelper = new FileSystemHelper();
 
-                                        await UpdateDuaFilesMetadataFromTemp(fileHelper2, tmpFolderPath, package.Files);
+                                        await UpdateDuaFilesMetadataFromTemp(localFileHelper, tmpFolderPath, package.Files);
 
                                         var moveTask = new LorriNo.Move.Client.Models.MoveTask()
                                         {
@@ -1253,10 +1253,10 @@ public class FileChangeListener
             // to since, it is dropped until it reaches the minimum age again.
             if (_files.Keys.Contains(file.Name))
             {
-                //BFO-2466: Test for access here too.
-                var fileSmallEnough = await CanFileBeAdded(filePath, fileHelper);
+                // Test for access here too.
+                var fileOldEnough = await CanFileBeAdded(filePath, fileHelper);
 
-                if (!fileSmallEnough)
+                if (!fileOldEnough)
                 {
                     //File exists but age from last modified time is to low.
                     _files.Remove(file.Name);
@@ -1266,9 +1266,9 @@ public class FileChangeListener
             {
                 try
                 {
-                    var fileSmallEnough = await CanFileBeAdded(filePath, fileHelper);
+                    var fileOldEnough = await CanFileBeAdded(filePath, fileHelper);
 
-                    if (!fileSmallEnough)
+                    if (!fileOldEnough)
                     {
                         //We do not care, it should not be in send queue yet.
                         continue;
@@ -1276,7 +1276,7 @@ public class FileChangeListener
 
                     DuaFile duaFile = await CreateDuaFile(filePath, fileHelper);
 
-                    //BFO-2304: Collect error files, if larger than package limit.
+                    // Collect error files, if larger than package limit.
                     if (duaFile.Size > this.Config.PackageLimit)
                     {
                         _logger.LogWarning($"The size of {file.Name} is {duaFile.Size}, " +

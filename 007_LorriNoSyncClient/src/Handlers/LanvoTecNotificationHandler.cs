@@ -136,20 +136,20 @@ public class LanvoTecNotificationHandler : INotificationHandler<LanvoTecNotifica
                 await MigrateDatabase(kvp.Key, c);
             }
 
-            Guid[] configNow2 = configs.Keys.ToArray();
+            Guid[] currentTaskIds = configs.Keys.ToArray();
 
             // get existing configurations
             List<ISyncConfiguration> oldConfig = _configurationList.GetConfigurations().ToList();
-            Guid[] oldConfig2 = oldConfig.Select(c => c.TaskId).ToArray();
+            Guid[] oldTaskIds = oldConfig.Select(c => c.TaskId).ToArray();
 
             // find config which does not exist in existing configs oldConfig
-            IEnumerable<Guid> newIds = configNow2.Except(oldConfig2);
+            IEnumerable<Guid> newIds = currentTaskIds.Except(oldTaskIds);
 
             // find config which does not exist in new configs
-            IEnumerable<Guid> deletedIds = oldConfig2.Except(configNow2);
+            IEnumerable<Guid> deletedIds = oldTaskIds.Except(currentTaskIds);
 
             // find existing configs, which exist in new and old configs.
-            IEnumerable<Guid> existingIds = configNow2.Intersect(oldConfig2);
+            IEnumerable<Guid> existingIds = currentTaskIds.Intersect(oldTaskIds);
 
             var existingConfigLookup = oldConfig.ToDictionary(c => c.TaskId);
 

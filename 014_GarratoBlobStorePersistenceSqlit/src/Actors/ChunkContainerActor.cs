@@ -146,15 +146,15 @@ public sealed class ChunkContainerActor : ReceiveActor
     private void HandleFolderExistsError(string error, string hash, IActorRef origin, IActorRef replyTo)
     {
         _logger.Error("An error occurred while creating chunk file in store: {Error}", error);
-        var out_ = new ChunkStoreFailed(hash, _filePath, error, origin);
+        var reply = new ChunkStoreFailed(hash, _filePath, error, origin);
         // Replies to the command's reply target, as the success path does.
-        replyTo.Tell(out_);
+        replyTo.Tell(reply);
     }
 
     private void HandleWriteChunkSuccess(StoreChunk command, long position)
     {
         // StoreLength is the written byte count; PlainLength is the caller-supplied length.
-        var out_ = new ChunkStored(
+        var reply = new ChunkStored(
             command.IsFlaggedHash ? command.Hash[1..] : command.Hash,
             _dbPath,
             position,
@@ -164,7 +164,7 @@ public sealed class ChunkContainerActor : ReceiveActor
             command.IncreaseRefCount,
             command.Transaction);
 
-        command.Sender.Tell(out_);
+        command.Sender.Tell(reply);
 
         // Compares the chunk's start offset, not its end, against the limit.
         if (position > MaxContainerSize)
@@ -175,8 +175,8 @@ public sealed class ChunkContainerActor : ReceiveActor
     {
         var hash = command.IsFlaggedHash ? command.Hash[1..] : command.Hash;
         _logger.Error("An error occurred while writhing chunk to file store: {Error}", error);
-        var out_ = new ChunkStoreFailed(hash, _filePath, error, command.Origin);
-        command.Sender.Tell(out_);
+        var reply = new ChunkStoreFailed(hash, _filePath, error, command.Origin);
+        command.Sender.Tell(reply);
     }
 
     public static Props Props(IDependencyResolver dependencyResolver, string filePath, string dbPath)

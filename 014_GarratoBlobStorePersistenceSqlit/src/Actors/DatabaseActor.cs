@@ -124,7 +124,7 @@ public sealed class DatabaseActor : ReceiveActor
         // instead we will store it anew.
         if (HashingTools.IsFlaggedHash(originalHash))
         {
-            var flaggedCommand1 = new ChunkContainerActor.StoreChunk(
+            var flaggedStoreChunk = new ChunkContainerActor.StoreChunk(
                 originalHash,
                 command.Length,
                 command.Data,
@@ -132,7 +132,7 @@ public sealed class DatabaseActor : ReceiveActor
                 Self,
                 command.IncreaseRefCount,
                 command.Transaction);
-            _storeChunkDispatcher.Tell(flaggedCommand1);
+            _storeChunkDispatcher.Tell(flaggedStoreChunk);
             return;
         }
 
