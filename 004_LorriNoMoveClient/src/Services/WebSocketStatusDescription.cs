@@ -31,11 +31,11 @@ namespace LorriNo.Move.Client.Services
                 throw new ArgumentException("Not a valid protocol");
             if (CheckIfOffsetNotExists(res))
                 throw new ArgumentException("Offset was not provided");
-            if (CheckIfContentLengthExists(res))
+            if (CheckIfContentLengthNotExists(res))
                 throw new ArgumentException("Content length was not provided");
             if (CheckIfMetaDataFailed(res))
                 throw new ArgumentException("No metadata exists for this package");
-            if (CheckIfPackageExists(res))
+            if (CheckIfPackageNotExists(res))
                 throw new ArgumentException("The requested package does not exist");
             // Must run before the general internal-error check, which would otherwise claim the
             // "scanningformalware" frame as a plain server failure.
@@ -82,7 +82,7 @@ namespace LorriNo.Move.Client.Services
             return res.CloseStatus == WebSocketCloseStatus.ProtocolError && res.CloseStatusDescription == "offset";
         }
 
-        private static bool CheckIfContentLengthExists(this WebSocketReceiveResult res)
+        private static bool CheckIfContentLengthNotExists(this WebSocketReceiveResult res)
         {
             return res.CloseStatus == WebSocketCloseStatus.ProtocolError && res.CloseStatusDescription == "contentlength";
         }
@@ -92,7 +92,7 @@ namespace LorriNo.Move.Client.Services
             return res.CloseStatus == WebSocketCloseStatus.ProtocolError && res.CloseStatusDescription == "metadata";
         }
 
-        private static bool CheckIfPackageExists(this WebSocketReceiveResult res)
+        private static bool CheckIfPackageNotExists(this WebSocketReceiveResult res)
         {
             return res.CloseStatus == WebSocketCloseStatus.ProtocolError && res.CloseStatusDescription == "filedoesnotexist";
         }

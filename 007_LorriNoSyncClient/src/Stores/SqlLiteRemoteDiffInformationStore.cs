@@ -28,10 +28,10 @@ public class SqlLiteRemoteDiffInformationStore : IRemoteDiffInformationStore
     var persistedItem = await dbContext.Context.RemoteDiffInformation.AsQueryable()
       .Where(di => di.TaskId == taskId).FirstOrDefaultAsync();
 
-    var isNew = true;
+    var exists = true;
     if (persistedItem == null)
     {
-      isNew = false;
+      exists = false;
       persistedItem = new RemoteDiffInformation
       {
         TaskId = taskId
@@ -41,7 +41,7 @@ public class SqlLiteRemoteDiffInformationStore : IRemoteDiffInformationStore
     persistedItem.Revision = revision;
     persistedItem.DestinationId = destinationId;
 
-    if (!isNew)
+    if (!exists)
     {
       dbContext.Context.RemoteDiffInformation.Add(persistedItem);
     }
