@@ -93,7 +93,7 @@ public class Chunker : IDisposable
                 {
                     if (numberOfChunks == 0 && _level == 0)
                     {
-                        var byteChunk = ByteChunk.Create(ReadOnlySpan<byte>.Empty, "47DEQpj8HBSa+/TImW+5JCeuQeRkm5NMpJWZG3hSuFU=",
+                        var byteChunk = ByteChunk.Create(ReadOnlySpan<byte>.Empty, Constants.ZeroSizeHash,
                             _level);
                         await channel.WriteAsync(byteChunk, cancellationToken);
                     }

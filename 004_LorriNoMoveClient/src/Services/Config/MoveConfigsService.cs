@@ -46,7 +46,7 @@ public class MoveConfigsService : IMoveConfigsService
             // An absent packageLimit defaults to 3 GiB: 3 * 1024L * 1024 * 1024 = 3,221,225,472
             // bytes. The L suffix makes the product a long; as int it would overflow past
             // 2,147,483,647.
-            moveConfig.PackageLimit = (long)(config["packageLimit"] == null ? 3 * 1024L * 1024 * 1024 : JsonSerializer.Deserialize<long>(config["packageLimit"], _options));
+            moveConfig.PackageLimit = config["packageLimit"] == null ? 3 * 1024L * 1024 * 1024 : JsonSerializer.Deserialize<long>(config["packageLimit"], _options);
             // An absent numberOfFilesLimit defaults to 1000 files.
             moveConfig.NumberOfFilesLimit = config["numberOfFilesLimit"] == null ? 1000 : JsonSerializer.Deserialize<int>(config["numberOfFilesLimit"], _options);
             // Indexes filter with "!", so the filter object must be present here, even though the

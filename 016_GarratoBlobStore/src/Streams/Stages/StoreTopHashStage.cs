@@ -85,7 +85,7 @@ public class StoreTopHashStage : GraphStage<FlowShape<ChunkInformation, Guid>>
         /// <summary>
         /// Hash of the topmost chunk.
         /// </summary>
-        private string _hash = "47DEQpj8HBSa+/TImW+5JCeuQeRkm5NMpJWZG3hSuFU=";
+        private string _hash = Constants.ZeroSizeHash;
 
         public Logic(StoreTopHashStage stage, Shape shape)
             : base(shape)

@@ -22,7 +22,7 @@ public sealed class GrpcBlobStoreSyncPullClient(PullService.PullServiceClient pu
         {
             Metadata metadata = new()
             {
-                { "X-Correlation-Id", correlationId.ToString() }
+                { Constants.Headers.CorrelationId, correlationId.ToString() }
             };
 
             ChunkInformation? topChunk = null;

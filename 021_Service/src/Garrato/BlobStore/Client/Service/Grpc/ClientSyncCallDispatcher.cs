@@ -23,7 +23,7 @@ public sealed class ClientSyncCallDispatcher : ISyncCallDispatcher, IAsyncDispos
     this._logger = logger;
     // Every message on this call shares the correlation id, because it is sent once in the call
     // headers.
-    var headers = new Metadata { { "X-Correlation-Id", correlationId.ToString() } };
+    var headers = new Metadata { { Constants.Headers.CorrelationId, correlationId.ToString() } };
 
     var call = client.Push(headers);
     _requestStream = call.RequestStream;

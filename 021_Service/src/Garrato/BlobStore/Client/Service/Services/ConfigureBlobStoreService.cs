@@ -62,7 +62,7 @@ public class ConfigureBlobStoreService : IHostedService
             configuration.BlobStorePersistence = $"Data Source={root}ChunkStore.db; Pooling=True;".Replace('/', Path.DirectorySeparatorChar);
 
             // Only fills BatchSize when it is unset.
-            configuration.BatchSize ??= _options.BatchSize ?? 256;
+            configuration.BatchSize ??= _options.BatchSize ?? ApplicationConstants.BatchSize;
         }
         finally
         {
