@@ -121,7 +121,7 @@ public static class UpstreamBlobStore
     /// </summary>
     public static IAsyncEnumerable<ChunkInformation> Tree(IBlobStorePersistence persistence, ActorMaterializer materializer, string hash, short level, CancellationToken cancellationToken) =>
         Source.Single(new ChunkInformation(hash, level, -1))
-            .RealiseAllHashes(level, persistence, new RijandelEncryptionProvider(), cancellationToken)
+            .RealiseAllHashes(level, persistence, new RijndaelEncryptionProvider(), cancellationToken)
             .RunAsAsyncEnumerable(materializer);
 }
 
@@ -194,7 +194,7 @@ public class UpstreamPullService(CloudStore store, IBlobStorePersistence persist
         var report = new SyncReport { BlobStoreId = info.BlobStoreId, TotalBytes = info.Length };
         var options = new SyncFactoryOptions { ForceSync = initiate.ForcePull };
         var tracker = new SyncProgressTracker(info.BlobStoreId, installation.InstallationId, options, new NoOpSyncCheckpointStore(), 0);
-        await new SyncFactory(persistence, new PullCallDispatcher(requestStream, responseStream), new RijandelEncryptionProvider(), tracker, options, logger)
+        await new SyncFactory(persistence, new PullCallDispatcher(requestStream, responseStream), new RijndaelEncryptionProvider(), tracker, options, logger)
             .Sync(info.Hash, info.Level, report, cancellationToken)
             .RunWith(Sink.Ignore<ChunkInformation>(), materializer);
 

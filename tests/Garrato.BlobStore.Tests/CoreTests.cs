@@ -48,7 +48,7 @@ public class CoreTests
     [Fact]
     public void Encryption_round_trips()
     {
-        var provider = new RijandelEncryptionProvider();
+        var provider = new RijndaelEncryptionProvider();
         foreach (var length in new[] { 0, 16, 32736 })
         {
             var data = RandomBytes(length, length);

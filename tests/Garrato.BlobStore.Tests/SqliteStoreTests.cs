@@ -86,7 +86,7 @@ sealed class Store : IAsyncDisposable
     /// </summary>
     private IAsyncEnumerable<ChunkInformation> Tree(BlobInformation info) =>
         Source.Single(new ChunkInformation(info.Hash, info.Level, -1))
-            .RealiseAllHashes(info.Level, Persistence, new RijandelEncryptionProvider(), CancellationToken.None)
+            .RealiseAllHashes(info.Level, Persistence, new RijndaelEncryptionProvider(), CancellationToken.None)
             .RunAsAsyncEnumerable(Materializer);
 
     /// <summary>
@@ -101,7 +101,7 @@ sealed class Store : IAsyncDisposable
     public async Task<byte[]> Fetch(Guid id)
     {
         var info = await Info(id);
-        var encryption = new RijandelEncryptionProvider();
+        var encryption = new RijndaelEncryptionProvider();
         var parts = await Source.Single(new ChunkInformation(info.Hash, info.Level, -1))
             .RealiseLeafHashes(info.Level, Persistence, encryption, CancellationToken.None)
             .Select(c => c.Hash).Grouped(32).FetchChunks(Persistence, encryption)

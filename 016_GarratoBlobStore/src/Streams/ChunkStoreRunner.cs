@@ -31,7 +31,7 @@ public class ChunkStoreRunner
         _blobStorePersistence = blobStorePersistence;
         _materializer = materializer;
         _parallelization = parallelization;
-        _encryptionProvider = new RijandelEncryptionProvider();
+        _encryptionProvider = new RijndaelEncryptionProvider();
         _storeReport = new StoreReport();
         _seenHashes = new HashSet<string>(1024);
     }

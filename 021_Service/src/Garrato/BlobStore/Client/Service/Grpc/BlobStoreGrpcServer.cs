@@ -156,7 +156,7 @@ public sealed class BlobStoreGrpcServer(
             var top = string.IsNullOrEmpty(request.BlobStoreId)
                 ? new ChunkInformation(request.TopKey, (short)request.TopLevel, -1)
                 : await GetTopChunk(request, syncCorrelationId, cts.Token);
-            var encryptionProvider = new RijandelEncryptionProvider();
+            var encryptionProvider = new RijndaelEncryptionProvider();
 
             // The local copy must be whole: every chunk of the tree indexed and readable from its
             // container, as a verifying pull checks it.
@@ -254,7 +254,7 @@ public sealed class BlobStoreGrpcServer(
             await using (var dispatcher = new ClientSyncCallDispatcher(_pushClient, syncCorrelationId, _logger))
             {
                 await dispatcher.InitiateAsync(info.Hash, info.Level, cts.Token);
-                await new SyncFactory(_blobStorePersistence, dispatcher, new RijandelEncryptionProvider(), tracker, options, _logger)
+                await new SyncFactory(_blobStorePersistence, dispatcher, new RijndaelEncryptionProvider(), tracker, options, _logger)
                     .Sync(info.Hash, info.Level, report, cts.Token)
                     .RunWith(Sink.Ignore<ChunkInformation>(), _materializer);
                 await dispatcher.InitiateRefCount(info.Hash, info.Level, cts.Token);
@@ -339,7 +339,7 @@ public sealed class BlobStoreGrpcServer(
                     // argument.
                     var inner = Source.Single(new ChunkInformation(blobInformation.Hash, blobInformation.Level, -1))
                         .RealiseAllHashes(blobInformation.Level, _blobStorePersistence,
-                            new RijandelEncryptionProvider(), cts.Token)
+                            new RijndaelEncryptionProvider(), cts.Token)
                         .RunAsAsyncEnumerable(_materializer);
 
                     IDbTransaction? transaction = null;

@@ -141,7 +141,7 @@ public sealed class BlobStoreMaintenanceGrpcServer : BlobStoreMaintenanceBase
     {
         // A new provider per call; RealiseAllHashes needs it to walk the chunk tree starting from
         // the root.
-        var encryptionProvider = new RijandelEncryptionProvider();
+        var encryptionProvider = new RijndaelEncryptionProvider();
 
         OneOf<BlobInformation, OneOf.Types.NotFound> result = await _blobStorePersistence.GetBlobInformationAsync(topKeyExternalKey, cancellationToken);
         await result.Match(

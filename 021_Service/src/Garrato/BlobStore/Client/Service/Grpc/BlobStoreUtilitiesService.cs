@@ -86,7 +86,7 @@ public sealed class BlobStoreUtilitiesService(IBlobStorePersistence blobStorePer
       var source = Source.Single(new ChunkInformation(blobInformation.Hash, blobInformation.Level, -1))
                          .RealiseAllHashes(blobInformation.Level,
                                            blobStorePersistence,
-                                           new RijandelEncryptionProvider(),
+                                           new RijndaelEncryptionProvider(),
                                            cts.Token);
 
       // The bounded capacity of 16 makes the Akka stream wait while the gRPC writer is behind,
@@ -165,7 +165,7 @@ public sealed class BlobStoreUtilitiesService(IBlobStorePersistence blobStorePer
     var localChunksList = await Source.Single(new ChunkInformation(blobInformation.Hash, blobInformation.Level, -1))
                                       .RealiseAllHashes(blobInformation.Level,
                                                         blobStorePersistence,
-                                                        new RijandelEncryptionProvider(),
+                                                        new RijndaelEncryptionProvider(),
                                                         cts.Token)
                                       .RunAsAsyncEnumerable(actorSystem.Materializer())
                                       .ToListAsync(cts.Token);

@@ -48,7 +48,7 @@ public sealed class AdjustRefCountService : IRefCountService
         var countSource = Source.Single(new ChunkInformation(blobInformation.Hash, blobInformation.Level, -1));
 
         var allPartsAndCountSource = countSource
-            .RealiseAllHashes(blobInformation.Level, _blobStorePersistence, new RijandelEncryptionProvider(),
+            .RealiseAllHashes(blobInformation.Level, _blobStorePersistence, new RijndaelEncryptionProvider(),
                 cancellationToken);
 
         using var materializer = _actorSystem.Materializer();

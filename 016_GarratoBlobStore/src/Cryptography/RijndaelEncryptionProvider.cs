@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace Garrato.BlobStore.Cryptography;
 
-public class RijandelEncryptionProvider : IEncryptionProvider
+public class RijndaelEncryptionProvider : IEncryptionProvider
 {
     private readonly static byte[] _salt = new byte[]
     {
@@ -30,7 +30,7 @@ public class RijandelEncryptionProvider : IEncryptionProvider
     // A passphrase that "never" changes
     private const string _neverChangeGuid = "REPLACE_WITH_KEY_PASSPHRASE";
 
-    public RijandelEncryptionProvider()
+    public RijndaelEncryptionProvider()
     {
         var pdb = new Rfc2898DeriveBytes(_neverChangeGuid, _salt); // NOSONAR
         _aes = Aes.Create();
