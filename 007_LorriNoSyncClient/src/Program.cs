@@ -255,9 +255,9 @@ namespace LorriNo.Sync.Client
 
                     services.AddTransient<IBlobTransferMaintenanceService, BlobTransferMaintenanceService>();
 
-                    // IFileStore is also registered in SqlLiteModule through Autofac. Whichever
+                    // IFileStore is also registered in SqliteModule through Autofac. Whichever
                     // registration is applied last decides which one resolves.
-                    services.AddTransient<IFileStore, SqlLiteFileStore>();
+                    services.AddTransient<IFileStore, SqliteFileStore>();
                     services.AddTransient<ISyncDownloadReporter, SyncDownloadReporter>();
 
                     services.AddHostedService<BlobTransferStatusService>();
@@ -289,7 +289,7 @@ namespace LorriNo.Sync.Client
         {
             builder.RegisterModule(new CommonModule());
             builder.RegisterModule(new RestModule());
-            builder.RegisterModule(new SqlLiteModule());
+            builder.RegisterModule(new SqliteModule());
             builder.RegisterModule(new BlobTransferStatus.BlobTransferStatusModule());
         }
 

@@ -16,12 +16,12 @@ using SyncStateEntityInMigration = LorriNo.Sync.Client.Common.Domain.SyncStateEn
 
 namespace LorriNo.Sync.Client.Services.BlobTransferSync;
 
-public class SqlLiteSyncStateService : ISyncStateService
+public class SqliteSyncStateService : ISyncStateService
 {
     private readonly ISyncContextFactory _syncContextFactory;
-    private readonly ILogger<SqlLiteSyncStateService> _logger;
+    private readonly ILogger<SqliteSyncStateService> _logger;
 
-    public SqlLiteSyncStateService(ISyncContextFactory syncContextFactory, ILogger<SqlLiteSyncStateService> logger)
+    public SqliteSyncStateService(ISyncContextFactory syncContextFactory, ILogger<SqliteSyncStateService> logger)
     {
         _logger = logger;
         _syncContextFactory = syncContextFactory;

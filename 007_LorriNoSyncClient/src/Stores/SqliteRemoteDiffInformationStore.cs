@@ -8,11 +8,11 @@ namespace LorriNo.Sync.Client.Stores;
 /// Keeps at most one row per task with the last synced revision and destination; every method opens
 /// and disposes its own context.
 /// </summary>
-public class SqlLiteRemoteDiffInformationStore : IRemoteDiffInformationStore
+public class SqliteRemoteDiffInformationStore : IRemoteDiffInformationStore
 {
   private readonly ISyncContextFactory _syncContextFactory;
 
-  public SqlLiteRemoteDiffInformationStore(ISyncContextFactory syncContextFactory)
+  public SqliteRemoteDiffInformationStore(ISyncContextFactory syncContextFactory)
   {
     _syncContextFactory = syncContextFactory;
   }

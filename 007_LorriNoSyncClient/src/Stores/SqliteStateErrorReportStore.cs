@@ -12,13 +12,13 @@ using System.Threading.Tasks;
 
 namespace LorriNo.Sync.Client.Stores
 {
-    public class SqlLiteStateErrorReportStore: IStateErrorReportStore
+    public class SqliteStateErrorReportStore: IStateErrorReportStore
     {
         private readonly ISyncContextFactory _syncContextFactory;
-        private readonly ILogger<SqlLiteStateErrorReportStore> _logger;
+        private readonly ILogger<SqliteStateErrorReportStore> _logger;
 
-        public SqlLiteStateErrorReportStore(ISyncContextFactory syncContextFactory,
-            ILogger<SqlLiteStateErrorReportStore> logger)
+        public SqliteStateErrorReportStore(ISyncContextFactory syncContextFactory,
+            ILogger<SqliteStateErrorReportStore> logger)
         {
             _syncContextFactory = syncContextFactory;
             _logger = logger;

@@ -7,12 +7,12 @@ using BlobTransferJob = LorriNo.Sync.Client.Infrastructure.Model.BlobTransferJob
 
 namespace LorriNo.Sync.Client.Stores;
 
-public class SqlLiteBlobTransferStateStore : IBlobTransferStateStore
+public class SqliteBlobTransferStateStore : IBlobTransferStateStore
 {
     private readonly ISyncContextFactory _syncContextFactory;
-    private readonly ILogger<SqlLiteBlobTransferStateStore> _logger;
+    private readonly ILogger<SqliteBlobTransferStateStore> _logger;
 
-    public SqlLiteBlobTransferStateStore(ISyncContextFactory syncContextFactory, ILogger<SqlLiteBlobTransferStateStore> logger)
+    public SqliteBlobTransferStateStore(ISyncContextFactory syncContextFactory, ILogger<SqliteBlobTransferStateStore> logger)
     {
         _syncContextFactory = syncContextFactory;
         _logger = logger;

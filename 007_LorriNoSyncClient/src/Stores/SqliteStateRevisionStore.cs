@@ -9,12 +9,12 @@ namespace LorriNo.Sync.Client.Stores
     /// Reads the resume point for a sync task from the local SQLite database, creating the task
     /// record on first request so callers always get a revision back.
     /// </summary>
-    public class SqlLiteStateRevisionStore : IStateRevisionStore
+    public class SqliteStateRevisionStore : IStateRevisionStore
     {
         private readonly ISyncContextFactory _syncContextFactory;
-        private readonly ILogger<SqlLiteStateRevisionStore> _logger;
+        private readonly ILogger<SqliteStateRevisionStore> _logger;
 
-        public SqlLiteStateRevisionStore(ISyncContextFactory syncContextFactory, ILogger<SqlLiteStateRevisionStore> logger)
+        public SqliteStateRevisionStore(ISyncContextFactory syncContextFactory, ILogger<SqliteStateRevisionStore> logger)
         {
             _syncContextFactory = syncContextFactory;
             _logger = logger;

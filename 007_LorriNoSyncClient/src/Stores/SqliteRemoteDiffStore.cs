@@ -9,13 +9,13 @@ namespace LorriNo.Sync.Client.Stores;
 /// <summary>
 /// Holds the ordered list of remote changes per task and tracks which ones have been downloaded.
 /// </summary>
-public sealed class SqlLiteRemoteDiffStore : IRemoteDiffStore
+public sealed class SqliteRemoteDiffStore : IRemoteDiffStore
 {
   private readonly ISyncContextFactory _syncContextFactory;
-  private readonly ILogger<SqlLiteRemoteDiffStore> _logger;
+  private readonly ILogger<SqliteRemoteDiffStore> _logger;
 
 
-  public SqlLiteRemoteDiffStore(ISyncContextFactory syncContextFactory, ILogger<SqlLiteRemoteDiffStore> logger)
+  public SqliteRemoteDiffStore(ISyncContextFactory syncContextFactory, ILogger<SqliteRemoteDiffStore> logger)
   {
     _logger = logger;
     _syncContextFactory = syncContextFactory;

@@ -6,11 +6,11 @@ namespace LorriNo.Sync.Client.Stores;
 /// Stores destination status per task and state type; each call opens its own context, so no
 /// tracked entities survive between calls.
 /// </summary>
-public class SqlLiteDestinationTaskStatusStore : IDestinationTaskStatusStore
+public class SqliteDestinationTaskStatusStore : IDestinationTaskStatusStore
 {
     private readonly ISyncContextFactory _syncContextFactory;
 
-    public SqlLiteDestinationTaskStatusStore(ISyncContextFactory syncContextFactory)
+    public SqliteDestinationTaskStatusStore(ISyncContextFactory syncContextFactory)
     {
         _syncContextFactory = syncContextFactory;
     }

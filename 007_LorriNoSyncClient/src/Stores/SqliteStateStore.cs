@@ -21,12 +21,12 @@ using RestDiff = LorriNo.Sync.Rest.v2.Diff;
 
 namespace LorriNo.Sync.Client.Stores
 {
-    public class SqlLiteStateStore : IStateStore
+    public class SqliteStateStore : IStateStore
     {
         private readonly ISyncContextFactory _syncContextFactory;
-        private readonly ILogger<SqlLiteStateStore> _logger;
+        private readonly ILogger<SqliteStateStore> _logger;
 
-        public SqlLiteStateStore(ISyncContextFactory syncContextFactory, ILogger<SqlLiteStateStore> logger)
+        public SqliteStateStore(ISyncContextFactory syncContextFactory, ILogger<SqliteStateStore> logger)
         {
             _syncContextFactory = syncContextFactory;
             _logger = logger;

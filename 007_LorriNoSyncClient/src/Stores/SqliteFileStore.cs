@@ -13,7 +13,7 @@ namespace LorriNo.Sync.Client.Stores;
 /// Stores file state per sync task in SQLite; each public call opens its own context scope from the
 /// factory and disposes it before returning.
 /// </summary>
-public class SqlLiteFileStore : IFileStore
+public class SqliteFileStore : IFileStore
 {
     private readonly ISyncContextFactory _syncContextFactory;
     private readonly ILogger<IFileStore> _logger;
@@ -23,7 +23,7 @@ public class SqlLiteFileStore : IFileStore
     /// </summary>
     private Dictionary<string, IExistingFileState>? _fileHashLookup = null!;
 
-    public SqlLiteFileStore(ISyncContextFactory syncContextFactory, ILogger<IFileStore> logger)
+    public SqliteFileStore(ISyncContextFactory syncContextFactory, ILogger<IFileStore> logger)
     {
         _syncContextFactory = syncContextFactory;
         _logger = logger;
