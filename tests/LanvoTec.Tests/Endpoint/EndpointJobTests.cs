@@ -62,7 +62,7 @@ public class EndpointJobTests(ClientApiFixture f)
         using var http = new HttpClient();
         await Until(async () => (await http.GetAsync(_link + "/config/serviceEndpoint/es-client-public-api")).IsSuccessStatusCode);
 
-        var build = AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanvoTec.Tests"), "002_EndpointSecurityClient");
+        var build = AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanvoTec.Tests"), "EndpointSecurity.Client");
         foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(file => !Path.GetFileName(file).StartsWith("Previous")))
         {
             var copy = Path.Combine(Output, Path.GetRelativePath(build, file));

@@ -20,7 +20,7 @@ public class ProtectClientTests : IDisposable
     const string Printer = """{"aRecord": {"name": "printer.ship.example", "address": "127.0.0.10"}}""";
     static readonly Guid Id = Guid.NewGuid(), User = Guid.NewGuid();
     // Protect.Client runs from its own output folder: this one lacks the hosting assemblies it loads.
-    static readonly string Output = AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanvoTec.Tests"), "022_Client");
+    static readonly string Output = AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanvoTec.Tests"), "Protect.Client");
     static readonly UnboundRemoteController Control = new() { server = "127.0.0.1", port = 25353, logger = NullLogger<UnboundRunner>.Instance };
     readonly string _root = Directory.CreateTempSubdirectory().FullName;
     readonly List<Process> _processes = new();
