@@ -120,7 +120,7 @@ public class FetchTests(ClientApiFixture f)
         await Until(async () =>
         {
             await f.Notify(new { topic = "GarratoSyslogCollector.ConfigChanged", message = "", serviceNames = new[] { "GarratoSyslogCollector.Client" } });
-            return fetch.Services.GetRequiredService<ConfigurationContext>().FetchConfiguration.Data.Exceptions.Single().Hostname == $"^{_host}-b$";
+            return fetch.Services.GetRequiredService<ConfigurationContext>().FetchConfiguration.Data.Exceptions.SingleOrDefault()?.Hostname == $"^{_host}-b$";
         });
         Send($"<131>1 - {_host} - - - - before");
         Send($"<131>1 - {_host}-b - - - - after");
