@@ -17,15 +17,24 @@ public class PackageService
 
     /// <summary>
     /// Returns a task that completes when a new id arrives. A completed source is replaced so the
-    /// next waiter gets a fresh signal. A pending one is shared by all waiters.
+    /// next waiter gets a fresh signal, unless an id still waits in the set. A pending one is
+    /// shared by all waiters.
     /// </summary>
     public Task GetNewTask()
     {
-        if (_taskCompletionSource.Task.IsCompleted)
+        _bagLock.Wait();
+        try
         {
-            _taskCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (_taskCompletionSource.Task.IsCompleted && _bag.Count == 0)
+            {
+                _taskCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
+            return _taskCompletionSource.Task;
         }
-        return _taskCompletionSource.Task;
+        finally
+        {
+            _bagLock.Release();
+        }
     }
 
     /// <summary>
@@ -113,7 +122,7 @@ public class PackageService
         _apbLock.Wait();
         try
         {
-            return _alreadyProcessedBag.Distinct();
+            return _alreadyProcessedBag.Distinct().ToList();
         }
         finally
         {
