@@ -1,8 +1,10 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Autofac;
 using LanvoTec.IO.FileSystem.Samba;
 using LanvoTec.Tests.ClientApi;
+using LorriNo.Sync.Client.Services.ReportService;
 using LorriNo.Sync.Tests.Client;
 using Microsoft.Extensions.Logging.Abstractions;
 using static LanvoTec.Tests.ClientApi.ClientApiFixture;
@@ -103,18 +105,54 @@ public class SourceTests(ClientApiFixture f) : SyncServiceTests(f)
         Assert.Equal(["ok.txt"], Server()!["files"]!.AsObject().Select(p => p.Key));
     }
 
+    [Fact]
+    public async Task A_file_error_whose_report_was_pending_at_a_stop_is_reported_at_the_next_start()
+    {
+        Write("locked.txt", "locked");
+        using var locked = new FileStream(Path.Combine(_source, "locked.txt"), FileMode.Open, FileAccess.Read, FileShare.None);
+        var pending = new TaskCompletionSource();
+        await Run(new JsonObject { ["location"] = _source },
+            b => b.RegisterDecorator<IReportService>((_, _, inner) => new PendingFileErrors(inner, pending)));
+        await pending.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await Host.StopAsync();
+        Host.Dispose();
+
+        await Start((await _peers!).Link, 2);
+        var log = Path.Combine(F.Store, "sync", "source-file-errors.log");
+        await Until(() => File.Exists(log) && File.ReadLines(log).Any(l => l.Contains(_task.ToString()) && l.Contains("locked.txt")));
+    }
+
+    /// <summary>
+    /// A Sync server that never answers the file errors, as one that is down while the retries go on.
+    /// </summary>
+    sealed class PendingFileErrors(IReportService inner, TaskCompletionSource pending) : IReportService
+    {
+        public Task<ReportDownloadCompleteResult> ReportDownloadComplete(Guid taskId, long revisionNo, IEnumerable<FileEntryException> exceptions) =>
+            inner.ReportDownloadComplete(taskId, revisionNo, exceptions);
+
+        public async Task<ReportTaskErrorResult> ReportFileErrors(IEnumerable<ErrorFileDto> taskErrorsDto, bool isSource, CancellationToken cancellationToken)
+        {
+            pending.TrySetResult();
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new ReportTaskErrorResult(false);
+        }
+
+        public Task<ReportTaskErrorResult> ReportTaskError(TaskErrorDto taskError, bool isSource, CancellationToken cancellationToken) =>
+            inner.ReportTaskError(taskError, isSource, cancellationToken);
+    }
+
     void Write(string name, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_source, name))!);
         File.WriteAllText(Path.Combine(_source, name), text);
     }
 
-    async Task Run(JsonObject task)
+    async Task Run(JsonObject task, Action<ContainerBuilder>? container = null)
     {
         task["name"] = "S";
         task["isSource"] = true;
         ConfigureTasks((_task, task));
-        await Start((await _peers!).Link, 2);
+        await Start((await _peers!).Link, 2, container);
     }
 
     /// <summary>

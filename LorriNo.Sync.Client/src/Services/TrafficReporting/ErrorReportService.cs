@@ -259,7 +259,6 @@ public class ErrorReportService : IErrorReportService
             });
 
             await context.ErrorFiles.AddRangeAsync(errorFiles, cancellationToken);
-            await context.SaveChangesAsync(cancellationToken);
 
             await _retryPolicy.ExecuteAsync(async ct =>
                 {
@@ -269,6 +268,10 @@ public class ErrorReportService : IErrorReportService
                     return result;
                 },
                 cancellationToken);
+
+            // The files are stored as reported only after the service accepted them. Until then a
+            // later call sends them again.
+            await context.SaveChangesAsync(cancellationToken);
 
             _logger.LogInformation("Successfully reported error files.");
         }
