@@ -72,15 +72,17 @@ public class UnboundRunner
 
         var instanceName = $"unbound{(RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "" : ".exe")}";
         _logger.LogTrace(instanceName);
+        // Process names carry no extension, so the search leaves the ".exe" out.
+        var processName = Path.GetFileNameWithoutExtension(instanceName);
 
         // Any other unbound process would compete for the resolver port, so all of them are
         // killed; a failure to kill is only logged and startup continues.
-        if (Process.GetProcessesByName(instanceName).Count() > 0)
+        if (Process.GetProcessesByName(processName).Count() > 0)
         {
-            _logger.LogDebug("Found {UnboundCount} other unbound instance(s) running. Trying to kill them now.", Process.GetProcessesByName(instanceName).Count().ToString());
+            _logger.LogDebug("Found {UnboundCount} other unbound instance(s) running. Trying to kill them now.", Process.GetProcessesByName(processName).Count().ToString());
             try
             {
-                foreach (var p in Process.GetProcessesByName(instanceName))
+                foreach (var p in Process.GetProcessesByName(processName))
                 {
                     p.Kill();
                 }
